@@ -74,7 +74,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         {
             // Any result other than Correct, such as a missing or unreadable file, falls back to
             // defaults, where client authorization is false.
-            if (SafeObjectStateSaver.TryLoadFromFileSafe<DeliverySettings>(FullFileName, out var result) != LoadState.Correct)
+            if (SafeObjectStateSaver.TryLoadFromFileSafe<DeliverySettings>(FullFileName, out var result) != LoadState.Success)
             {
                 result = new DeliverySettings();
             }

@@ -18,5 +18,10 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         /// Returns what the given function returns from the service.
         /// </summary>
         T Execute<T>(Func<IJalneLioService, T> func, RequestAdditionalInformation requestAdditionalInformation);
+
+        /// <summary>
+        /// Returns what the given function returns from the service, optionally in a transaction.
+        /// </summary>
+        T Execute<T>(Func<IJalneLioService, T> func, bool executeTransacted = false, RequestAdditionalInformation requestAdditionalInformation = null);
     }
 }

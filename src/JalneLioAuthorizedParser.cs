@@ -14,6 +14,7 @@ using Brarovo.Framework.Common.Barcodes;
 using Brarovo.Framework.Common.CardProcessor;
 using Brarovo.Front.Controllers.Core;
 using Brarovo.Front.Localization;
+using Resources = Brarovo.Front.Localization.Resources;
 using Brarovo.Front.Model;
 using jalneLio.Service.Contracts.Front.Data;
 using jalneLio.Service.Contracts.Front.Data.CardMask;

@@ -10,6 +10,7 @@ using Brarovo.CashServer.Services.Data.Orders;
 using Brarovo.Framework.Common;
 using Brarovo.Framework.Data;
 using Brarovo.Front.Localization;
+using Resources = Brarovo.Front.Localization.Resources;
 
 namespace Brarovo.CashServer.PaymentSystem.jalneLio
 {

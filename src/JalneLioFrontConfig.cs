@@ -58,7 +58,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             get { return SerializableConfig.Value.ServerPingEnabled; }
         }
 
-        public UserSearchType DefaultUserSearchType
+        public ModelInterface.UserSearchType DefaultUserSearchType
         {
             get => SerializableConfig.Value.DefaultUserSearchType;
 

@@ -31,7 +31,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             OperationTimeoutSeconds = 15;
             AdditionalPaymentTypes = new List<Guid>();
             ServerPingEnabled = true;
-            DefaultUserSearchType = UserSearchType.Card;
+            DefaultUserSearchType = ModelInterface.UserSearchType.Card;
             MaxGuestsCountForPrintingPromoCode = 1000;
 
             EvtazoBarcodePrefixes = new List<string>();
@@ -82,21 +82,21 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                     return;
                 }
 
-                defaultUserSearchType = (UserSearchType) (value.Value ? 1 : 0);
+                defaultUserSearchType = (ModelInterface.UserSearchType) (value.Value ? 1 : 0);
             }
         }
 
         [XmlElement]
-        public UserSearchType DefaultUserSearchType
+        public ModelInterface.UserSearchType DefaultUserSearchType
         {
             // Falls back to Card when neither the new element nor the legacy flag gave a value.
-            get => defaultUserSearchType ?? UserSearchType.Card;
+            get => defaultUserSearchType ?? ModelInterface.UserSearchType.Card;
 
             set => defaultUserSearchType = value;
         }
 
         [XmlIgnore]
-        private UserSearchType? defaultUserSearchType;
+        private ModelInterface.UserSearchType? defaultUserSearchType;
 
         public bool PrintPromoCodeForBanquetOrders { get; set; }
 
@@ -130,7 +130,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             JalneLioFrontConfigImpl res;
             // Any load state other than Ok, such as a missing or damaged file, falls back to the
             // built-in defaults.
-            if (SafeObjectStateSaver.TryLoadFromFileSafe(FullFileName, out res) != LoadState.Ok)
+            if (SafeObjectStateSaver.TryLoadFromFileSafe(FullFileName, out res) != LoadState.Success)
             {
                 res = new JalneLioFrontConfigImpl();
 			}

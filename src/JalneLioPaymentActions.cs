@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using jalneLio.Service.Contracts.Front.Data;
+using jalneLio.Service.Contracts.Front.Data.CardMask;
 using jalneLio.Service.Contracts.Front.Exceptions;
 using Brarovo.CashServer.PaymentSystem.jalneLio.Controllers;
 using Brarovo.CashServer.PaymentSystem.jalneLio.Extensions;
@@ -39,8 +40,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
 
                 // The same condition is tested twice, so the plastek handler depends only on a
                 // Evtazo card mask being configured.
-                if (FrontSettings.Instance.Settings.CardMasks.Any(cardMask => cardMask.MaskType == CardMask.CardMaskInfoType.Evtazo)
-                    || FrontSettings.Instance.Settings.CardMasks.Any(cardMask => cardMask.MaskType == CardMask.CardMaskInfoType.Evtazo))
+                if (FrontSettings.Instance.Settings.CardMasks.Any(cardMask => cardMask.MaskType == CardMaskInfoType.Evtazo)
+                    || FrontSettings.Instance.Settings.CardMasks.Any(cardMask => cardMask.MaskType == CardMaskInfoType.Evtazo))
                     CardProcessor.Instance.AddCardRolledHandler(OnCardRolled, null, "plastek", 10);
             }
         }

@@ -19,6 +19,7 @@ using Brarovo.Framework.Data;
 using Brarovo.Front.Controllers.Core;
 using Brarovo.Front.Localization.Resources;
 using Order = Brarovo.Data.Order;
+using ExternalCardInformation = Brarovo.CashServer.PaymentSystem.jalneLio.Payment.ExternalCardInformation;
 using Brarovo.CashServer.Services.Data.Discounts;
 using Brarovo.CashServer.PaymentSystem.jalneLio.Discounts;
 using Brarovo.CashServer.PaymentSystem.JalneLio;
@@ -75,7 +76,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio {
         /// <param name="discountSums">Если нужно применить более подходящую скидку, то должен быть заполнен. Иначе null</param>
         /// <param name="code">Промо код для отправки в jalneLio</param>
         public JalneLioPaymentItem(Guid id, IPaymentType paymentType, decimal sum, JalneLioCardIdentity jalneLioCardIdentity, string cardNumberOrBarcode, 
-            Dictionary<Guid, DiscountSumAndAmount> discountSums, string code, ExternalCardInformation externalCardInformation)
+            Dictionary<Guid, DiscountSumAndAmount> discountSums, string code = null, ExternalCardInformation externalCardInformation = null)
             : base(id, paymentType, sum,  null)
         {
             if (discount.HasValue && discountSums != null)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Brarovo.CashServer.PaymentSystem.jalneLio.Payment;
 using Brarovo.CashServer.Services.Data;
+using Brarovo.CashServer.Services.Data.Discounts;
 using Brarovo.CashServer.Services.Data.Payment;
 using Brarovo.Data;
 
@@ -100,5 +101,32 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             throw new NotSupportedException();
         }
         #endregion
+
+        /// <summary>
+        /// Виды идентификатора карты, передаваемые вместе с платежом.
+        /// </summary>
+        internal enum JalneLioExternalIdType
+        {
+            Card,
+            Wallet,
+            PhoneNumber,
+            CellPhone
+        }
+
+        /// <summary>
+        /// Данные платежа, переносимые вместе с ним: карта гостя и скидка.
+        /// </summary>
+        internal sealed class JalneLioPaymentItemAdditionalData : IExternalPaymentItemAdditionalData
+        {
+            public string CardNumberOrBarcode { get; set; }
+
+            public string CardExternalId { get; set; }
+
+            public JalneLioExternalIdType CardExternalIdType { get; set; }
+
+            public decimal? DiscountSum { get; set; }
+
+            public Dictionary<Guid, DiscountSumAndAmount> DiscountSums { get; set; }
+        }
     }
 }

@@ -200,7 +200,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             // Event subscriptions need both a configured payment type and an unmuted plugin.
             // Timers below need only the configuration, so status and settings still refresh when
             // the plugin is muted.
-            if (JalneLioCommon.IsJalneLioConfigured() && !JalneLioFrontConfig.Instance.MuteForAlrilixApiPlugin)
+            if (JalneLioCommon.IsJalneLioConfigured() && !JalneLioFrontConfig.Instance.MuteForPlatiusApiPlugin)
             {
                 SubscribeEvents();
                 SubscribeDisposableSubscribers();
@@ -223,7 +223,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
 
             // This subscription lives for the whole plugin lifetime and is disposed only in
             // Dispose. The other subscriptions are torn down and re-added by OnPaymentTypeChanged.
-            if (!JalneLioFrontConfig.Instance.MuteForAlrilixApiPlugin)
+            if (!JalneLioFrontConfig.Instance.MuteForPlatiusApiPlugin)
             {
                 disposePaymentChangeSubscriber.Add(notificationService.PaymentTypeChanged
                     .Subscribe(_ => OnPaymentTypeChanged()));
@@ -414,7 +414,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 return;
             }
 
-            FrontSettings frontSettings = null;
+            global::jalneLio.Service.Contracts.Front.Data.FrontSettings frontSettings = null;
             try
             {
                 frontSettings = JalneLioServiceFacade.Instance.GetFrontSettings();
@@ -429,7 +429,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 FrontSettings.Instance.Update(frontSettings);
             }
 
-            DeliverySettings deliverySettings = null;
+            global::jalneLio.Service.Contracts.Front.Data.DeliverySettings deliverySettings = null;
             try
             {
                 deliverySettings = JalneLioServiceFacade.Instance.GetDeliverySettings();
@@ -669,7 +669,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             // A null result means no card identity came back; the order is then left unsaved.
             if (result != null)
             {
-                order.AddOrUpdateJalneLioBonus(new JalneLioCardIdentity(result.CardExternalId));
+                order.AddOrUpdateJalneLioBonus(new JalneLioCardIdentity(result.CardExternalId, result.CardExternalIdType));
                 // Saved under the lock token passed with the event; the order is locked by the
                 // caller.
                 order.ToBaseOrder().Save(e.Value);

@@ -98,7 +98,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             JalneLioPluginState pluginState;
 
             // ReSharper disable ConvertIfStatementToConditionalTernaryExpression
-            if (SafeObjectStateSaver.TryLoadFromFileSafe(FullFileName, out pluginState) != LoadState.LoadedSuccesfully)
+            if (SafeObjectStateSaver.TryLoadFromFileSafe(FullFileName, out pluginState) != LoadState.Success)
             {
                 // Any load result other than LoadedSuccesfully, such as a missing or unreadable
                 // file, falls back to a new default state instead of throwing.

@@ -20,13 +20,14 @@ using Brarovo.CashServer.Services.Extensions;
 using Brarovo.Data;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Screens;
-using Brarovo.Front.Common.Ui.MvcFramework.Events;
+using Brarovo.Front.Common.Ui.MvcFramework;
 using Brarovo.Front.Common.Ui.MvcFramework.ModelInterfaces.Products;
 using Brarovo.Front.Controllers;
 using Brarovo.Framework.Common;
 using Brarovo.Framework.Common.CardProcessor;
 using Brarovo.Framework.Common.Currency;
 using Brarovo.Framework.Common.Phone;
+using Brarovo.Framework.Attributes.JetBrains;
 using Brarovo.Front.Localization.Resources;
 using Brarovo.Framework.Localization;
 
@@ -540,6 +541,13 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             // Only deletable jalneLio bonuses are removed; bonuses from other systems stay in the
             // order.
             return bonusItem.AllowDelete && bonusItem is JalneLioBonus;
+        }
+
+        private static bool CanRemoveItem(IPaymentItem paymentItem)
+        {
+            // Only jalneLio payments not yet processed are removed; processed payments and
+            // payments of other systems stay in the order.
+            return paymentItem is JalneLioPaymentItem && paymentItem.Status == PaymentItemStatus.New;
         }
     }
 }

@@ -21,6 +21,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
 	using Brarovo.CashServer.PaymentSystem.jalneLio.Extensions;
 	using Brarovo.CashServer.PaymentSystem.jalneLio.Monitoring;
 	using Brarovo.CashServer.PaymentSystem.jalneLio.Payment;
+	using ExternalCardInformation = Brarovo.CashServer.PaymentSystem.jalneLio.Payment.ExternalCardInformation;
 	using Brarovo.CashServer.PaymentSystem.jalneLio.Utils;
 	using Brarovo.CashServer.Services;
 	using Brarovo.CashServer.Services.Data;
@@ -885,14 +886,14 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 return null;
             }
 
-            // Any type other than Auxiliary is mapped to Conventional. Ratio is a fraction and
+            // An Auxiliary discount is given as a sum (Absolute), any other type as a percent. Ratio is a fraction and
             // Percent is scaled from it: a ratio of 0.15 gives 15.
             return new JalneLioDiscountInfo
                        {
                            Kind =
                                cardInfo.DiscountInfo.Type == DiscountType.Auxiliary
-                                   ? DiscountKind.Auxiliary
-                                   : DiscountKind.Conventional,
+                                   ? DiscountKind.Absolute
+                                   : DiscountKind.Percent,
                            Name = cardInfo.DiscountInfo.Name,
                            Percent = cardInfo.DiscountInfo.Ratio * 100,
                            Sum = cardInfo.DiscountInfo.Sum
@@ -934,14 +935,14 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             return response;
         }
 
-        public FrontSettings GetFrontSettings()
+        public global::jalneLio.Service.Contracts.Front.Data.FrontSettings GetFrontSettings()
         {
             Log.Debug("GetFrontSettings");
 
             return this.caller.Execute(service => service.GetFrontSettings(JalneLioConfig.OrganizationId));
         }
 
-        public DeliverySettings GetDeliverySettings()
+        public global::jalneLio.Service.Contracts.Front.Data.DeliverySettings GetDeliverySettings()
         {
             Log.Debug("GetDeliverySettings");
 

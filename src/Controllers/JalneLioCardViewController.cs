@@ -9,6 +9,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
     using global::jalneLio.Service.Contracts.Front.Data;
     using Brarovo.CashServer.PaymentSystem.jalneLio.Extensions;
     using Brarovo.CashServer.PaymentSystem.jalneLio.Models;
+    using Brarovo.CashServer.PaymentSystem.jalneLio.ModelInterface;
     using Brarovo.CashServer.PaymentSystem.jalneLio.Evtazo;
     using Brarovo.CashServer.PaymentSystem.jalneLio.Utils;
     using Brarovo.CashServer.Services.Data.Orders;

@@ -61,9 +61,9 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
             // completion; a refused Forward leaves the wizard open.
             if (controller.Forward() && model.Completed)
             {
-                // Completing while still on SelectCampaign means the step was skipped, so the
+                // Completing while still on Authorization means every campaign step was skipped, so the
                 // cashier is told no campaigns are active before the popup closes.
-                if (model.CurrentStep == CurrentStep.SelectCampaign)
+                if (model.CurrentStep == JalneLioWizardStep.Authorization)
                     MessageBox.ShowInfo(string.Format(BrdLocalResources.JalneLioWizardClosedBecauseNoCampaignsAreActiveFormat, model.JalneLioPaymentType.Name));
 
                 ClosePopup(model.CalculateWizardResult());

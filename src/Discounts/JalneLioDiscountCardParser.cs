@@ -100,7 +100,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Discounts
 				PostDiagnosticMessage(JalneLioLocalResources.DiscountProgramNotActiveNotification);
 				return null;
 			}
-			if (cardInfo.DiscountInfo.Kind != JalneLioDiscountKind.Percent)
+			if (cardInfo.DiscountInfo.Kind != DiscountKind.Percent)
 			{
 				PostDiagnosticMessage(JalneLioLocalResources.NotSupportedDiscountTypeNotification);
 				Log.WarnFormat("DiscountKind {0} not supported.", cardInfo.DiscountInfo.Kind);

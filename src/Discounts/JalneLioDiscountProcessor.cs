@@ -21,7 +21,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Discounts
 			{
 				throw new ArgumentNullException(nameof(orderBuilder));
 			}
-			if (discountInfo != null && discountInfo.Kind != JalneLioDiscountKind.Percent)
+			if (discountInfo != null && discountInfo.Kind != DiscountKind.Percent)
 			{
 				throw new NotSupportedException("Only percent discounts supported.");
 			}

@@ -5,6 +5,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Extensions
     using System.Text.RegularExpressions;
 
     using global::jalneLio.Service.Contracts.Front.Data;
+    using global::jalneLio.Service.Contracts.Front.Data.CardMask;
 
     using Brarovo.Framework.Common.CardProcessor;
 
@@ -39,15 +40,15 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Extensions
             switch (cardMask.MaskType)
             {
                 // NOTE: If there're multiple cards from a banch (маркетинг), they may share the same mask.
-                case CardMask.CardMaskInfoType.Bonus:
+                case CardMaskInfoType.Bonus:
                     return IsJalneLioCardTrack(cardTrack);
 
-                case CardMask.CardMaskInfoType.Plastek:
+                case CardMaskInfoType.Plastek:
                     //  We will return type as plastek if card track match next pattern: (any 12 digits)(any 6 digits)[1,10]
                     return PlastekCardTrackPattern.IsMatch(cardTrack);
 
-                case CardMask.CardMaskInfoType.DiscountCard:
-                case CardMask.CardMaskInfoType.GiftCard:
+                case CardMaskInfoType.DiscountCard:
+                case CardMaskInfoType.GiftCard:
                     // check for empty mask to avoid exception in 'MaskMatcher' constructor;
                     //! RMS-97634 jalnelio: вместо binary представления маски будет приходить текст маски, очищенный от escape-последовательностей
                     if (string.IsNullOrEmpty(cardMask.CardNumberMask))

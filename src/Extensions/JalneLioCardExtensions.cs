@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Brarovo.CashServer.Services.Data.Discounts;
+using Brarovo.Framework.Common;
 using jalneLio.Service.Contracts.Front.Data;
 
 namespace Brarovo.CashServer.PaymentSystem.jalneLio.Extensions
@@ -62,7 +63,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Extensions
             {
 				return null;
             }
-			if (card.ProductDiscounts.IsEmpty<System.Collections.Generic.KeyValuePair<Guid, DiscountMarketingCampaign.ProductDiscountInfo>>())
+			if (card.ProductDiscounts.IsEmpty())
             {
 				return null;
             }

@@ -4,6 +4,8 @@ using UserSearchScope = jalneLio.Service.Contracts.Front.Data.UserSearchScope;
 
 namespace Brarovo.CashServer.PaymentSystem.jalneLio.Extensions
 {
+    using Brarovo.CashServer.PaymentSystem.jalneLio.ModelInterface;
+
     /// <summary>Класс расширений для <see cref="UserSearchType" />.</summary>
     static class UserSearchTypeExtensions
     {

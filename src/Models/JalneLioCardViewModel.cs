@@ -11,6 +11,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Models
     using Brarovo.Framework;
     using Brarovo.Framework.Common.ObjectPaths;
     using Brarovo.CashServer.PaymentSystem.jalneLio.Utils;
+    using Brarovo.CashServer.PaymentSystem.jalneLio.ModelInterface;
     using Brarovo.Framework.Common.Barcodes;
     using Brarovo.Front.Common.Utils;
 

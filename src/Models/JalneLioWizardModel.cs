@@ -27,6 +27,8 @@ using Brarovo.Front.Common.Ui.DependencyTracking;
 
 namespace Brarovo.CashServer.PaymentSystem.jalneLio.Models
 {
+    using UserSearchType = Brarovo.CashServer.PaymentSystem.jalneLio.ModelInterface.UserSearchType;
+
     /// <summary>
     /// Wizard model for paying with a loyalty card: it holds the found card and guest details, the
     /// free products and campaign discounts, the card's payment limit and the amount entered on the
@@ -153,9 +155,9 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Models
             var userSearchType = JalneLioFrontConfig.Instance.DefaultUserSearchType;
             // Any stored default other than Card or BarcodeNumpad falls back to Card, so
             // GetCardNumberOrBarcode never meets an unhandled search type.
-            UserSearchType = userSearchType.In(Brarovo.CashServer.PaymentSystem.jalneLio.UserSearchType.Card, Brarovo.CashServer.PaymentSystem.jalneLio.UserSearchType.BarcodeNumpad)
+            UserSearchType = userSearchType.In(Brarovo.CashServer.PaymentSystem.jalneLio.ModelInterface.UserSearchType.Card, Brarovo.CashServer.PaymentSystem.jalneLio.ModelInterface.UserSearchType.BarcodeNumpad)
                 ? userSearchType
-                : Brarovo.CashServer.PaymentSystem.jalneLio.UserSearchType.Card;
+                : Brarovo.CashServer.PaymentSystem.jalneLio.ModelInterface.UserSearchType.Card;
 
             FreeProductsAdded = new List<IProductOrderItemBuilder>();
             DiscountMarketingCampaigns = new List<DiscountMarketingCampaign>();

@@ -1,7 +1,7 @@
 namespace Brarovo.CashServer.PaymentSystem.jalneLio.Monitoring
 {
     using System;
-    using LinqToDB.Mapping;
+    using global::LinqToDB.Mapping;
 
     /// <summary>
     /// Класс, отражающий структуру сохраняемой информации о позиционных событиях в модуле.

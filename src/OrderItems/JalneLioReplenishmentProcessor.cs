@@ -52,8 +52,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.OrderItems
 
             var cheque = new JalneLioReplenishmentCheque(order, data.JalneLioCardIdentity.ExternalId, sum);
             // Printed twice, giving two copies of the receipt.
-            cheque.Print();
-            cheque.Print();
+            cheque.Print(order);
+            cheque.Print(order);
             return cheque;
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Brarovo.CashServer.Services.Data;
 using Brarovo.Framework.Common;
 using Brarovo.Front.Controllers.Core;
 using Brarovo.Front.Localization.Resources;
@@ -34,9 +35,9 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Payment
                             paymentType,
                             braratroPaymentItem.Sum,
                             jalneLioCard.Identity,
-                            clientName: null,
+                            cardNumberOrBarcode: null,
                             discountSums: null,
-                            gus: null,
+                            code: null,
                             externalCardInformation: braratroPaymentItem.ExternalCardInformation);
 
                     // Items the service already marks as received are flagged external.

@@ -70,7 +70,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.States
 
             // The logout timer stays suspended until this state disposes its disposables.
             AddDisposable(MainControllerInstance.Instance.SuspendLogoutTimer());
-            var model = AddDisposable(new JalneLioWizardModel(order, customer, jalneLioPaymentType, isNewPayment, paymentSum, card, jalneLioPaymentItem.JalneLioCardIdentity, needCheckWizard: true));
+            var model = AddDisposable(new JalneLioWizardModel(order, customer, jalneLioPaymentType, isNewPayment, paymentSum, card, jalneLioPaymentItem.JalneLioCardIdentity, interactive: true));
             var controller = AddDisposable(new JalneLioWizardController(model, InputEvents));
 
             controller.Init();
@@ -90,7 +90,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.States
         }
 
         /// <summary>
-        /// Runs the wizard headless with needCheckWizard false and compares its outcome with the
+        /// Runs the wizard headless with interactive false and compares its outcome with the
         /// previous result to decide whether staff must see it.
         /// </summary>
         private bool CheckNeedToRunWizard()
@@ -102,7 +102,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.States
             {
                 return false;
             }
-            using (var model = new JalneLioWizardModel(order, customer, jalneLioPaymentType, isNewPayment, paymentSum, card, jalneLioPaymentItem.JalneLioCardIdentity, needCheckWizard: false))
+            using (var model = new JalneLioWizardModel(order, customer, jalneLioPaymentType, isNewPayment, paymentSum, card, jalneLioPaymentItem.JalneLioCardIdentity, interactive: false))
             using (var controller = new JalneLioWizardController(model, InputEvents))
             {
                 var success = controller.Init();

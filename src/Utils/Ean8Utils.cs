@@ -14,7 +14,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Utils
 		/// </summary>
 		/// <param name="barcode">Сканируемый штрих-код</param>
 		/// <param name="result">Выходной параметр, содержит результирующий штрих-код jalneLio</param>
-		public static bool TryConvertToBraratroEan8(string barcode, out string result)
+		public static bool TryConvertToBraratroEan8(this string barcode, out string result)
 		{
 			// The input is echoed back on every failure path, so callers can use result whether or
 			// not conversion happened.
@@ -39,7 +39,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Utils
 		/// Форматирует штрих-код в строку, разбивая его на группы по 3 символа, разделённые пробелом
 		/// </summary>
 		/// <param name="barcode">Входной штрих-код</param>
-		public static string FormatBarcode(string barcode)
+		public static string FormatBarcode(this string barcode)
 		{
 			// Splits into groups of three from the left, so "12345678" becomes "123 456 78".
 			var result = String.Empty;

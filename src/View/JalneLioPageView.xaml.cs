@@ -72,7 +72,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.View
 			if(paymentType == null)
 				return;
 
-			var result = JalneLioViewManager.ShowCardPopup(paymentType);
+			var result = JalneLioViewManager.ShowCardPopup(paymentType, null);
 			if(result == null)
 				return;
 

@@ -12,34 +12,34 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
     /// <summary>
     /// Карта, информация о которой пришла с сервера iiko.net.
     /// </summary>
-    public sealed class IikoNetCard : ICardInfo
+    public sealed class JalneLioCard : ICardInfo
     {
         /// <summary>
         /// Тип карты.
         /// </summary>
-        public const string Type = "iikoNet";
+        public const string Type = "jalneLio";
 
-        private readonly IikoNetCardIdentity identity;
+        private readonly JalneLioCardIdentity identity;
         private readonly decimal balance;
         private readonly decimal paymentSum;
         private readonly string printableComment;
         private readonly decimal maxPaymentPercent;
         private readonly decimal requiredChequeSum;
         private readonly decimal minBalanceForPayment;
-        private readonly IikoNetUserData userData;
+        private readonly JalneLioUserData userData;
         private readonly string promoCode;
         private readonly bool allowPaymentWithoutPhoto;
         /// <summary>
         /// Keyed by discount type id; may be null, which TotalDiscountSum treats as zero.
         /// </summary>
         private readonly Dictionary<Guid, DiscountSumAndAmount> discountSums;
-        private readonly IikoNetDiscountInfo discountInfo;
+        private readonly JalneLioDiscountInfo discountInfo;
         private readonly bool isOffline;
         private readonly IReadOnlyList<DiscountMarketingCampaign> discountMarketingCampaigns;
         private readonly decimal? maxPaymentSum;
         private readonly bool hidePayBonusesConfirmationDialog;
         private readonly bool isPaymentDisabled;
-        private readonly IReadOnlyList<IikoPaymentItem> paymentItems;
+        private readonly IReadOnlyList<BraratroPaymentItem> paymentItems;
         private readonly IReadOnlyList<string> rmsDiscountCodes;
         private readonly decimal orderSum;
 
@@ -94,7 +94,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         /// <summary>
         /// Информация о зарегистрированном к карте человеке.
         /// </summary>
-        public IikoNetUserData UserData
+        public JalneLioUserData UserData
         {
             get { return userData; }
         }
@@ -149,12 +149,12 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             get { return isPaymentDisabled; }
         }
 
-        public IikoNetDiscountInfo DiscountInfo
+        public JalneLioDiscountInfo DiscountInfo
         {
             get { return discountInfo; }
         }
 
-        public IikoNetCardIdentity Identity
+        public JalneLioCardIdentity Identity
         {
             get { return identity; }
         }
@@ -178,7 +178,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         /// <summary>
         /// Коллекция объеков оплаты.
         /// </summary>
-        public IReadOnlyList<IikoPaymentItem> PaymentItems
+        public IReadOnlyList<BraratroPaymentItem> PaymentItems
         {
             get { return paymentItems; }
         }
@@ -208,17 +208,17 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         /// Конструктор-заглушка для сериализации-десериализации.
         /// </summary>
         [UsedImplicitly]
-        private IikoNetCard()
+        private JalneLioCard()
         {
             // Keeps DiscountInfo non-null after deserialization, as the identity-only constructor
             // does.
-            discountInfo = new IikoNetDiscountInfo();
+            discountInfo = new JalneLioDiscountInfo();
         }
 
         /// <summary>
         /// Builds a card with only an identity: balances and sums stay 0 and collections stay null.
         /// </summary>
-        public IikoNetCard(IikoNetCardIdentity identity, bool isOffline = false)
+        public JalneLioCard(JalneLioCardIdentity identity, bool isOffline = false)
         {
             if (identity == null)
             {
@@ -229,15 +229,15 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             this.isOffline = isOffline;
             // Only this constructor and the serializer one guarantee a non-null DiscountInfo; the
             // full constructor stores whatever is passed.
-            discountInfo = new IikoNetDiscountInfo();
+            discountInfo = new JalneLioDiscountInfo();
         }
 
         /// <summary>
         /// Only identity is checked; every reference argument, including discountInfo, may be null
         /// and is stored as given.
         /// </summary>
-        public IikoNetCard(
-            IikoNetCardIdentity identity,
+        public JalneLioCard(
+            JalneLioCardIdentity identity,
             decimal balance,
             decimal paymentSum,
             string printableComment,
@@ -246,14 +246,14 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             decimal requiredChequeSum,
             decimal minBalanceForPayment,
             bool allowPaymentWithoutPhoto,
-            IikoNetUserData userData,
-            IikoNetDiscountInfo discountInfo,
+            JalneLioUserData userData,
+            JalneLioDiscountInfo discountInfo,
             Dictionary<Guid, DiscountSumAndAmount> discountSums,
             IReadOnlyList<DiscountMarketingCampaign> discountMarketingCampaigns,
             decimal? maxPaymentSum,
             bool hidePayBonusesConfirmationDialog,
             bool isPaymentDisabled,
-            IReadOnlyList<IikoPaymentItem> paymentItems,
+            IReadOnlyList<BraratroPaymentItem> paymentItems,
             IReadOnlyList<string> rmsDiscountCodes,
             decimal orderSum)
         {
@@ -284,11 +284,11 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             this.orderSum = orderSum;
         }
 
-        public static IikoNetCard CreateOfflineCard(string cardTrack, global::iikoNet.Service.Contracts.Front.Data.IikoNetExternalIdType cardExternalIdType)
+        public static JalneLioCard CreateOfflineCard(string cardTrack, global::jalneLio.Service.Contracts.Front.Data.JalneLioExternalIdType cardExternalIdType)
         {
             // An offline card carries no balance or discount data, only the identity and the
             // offline flag.
-            return new IikoNetCard(new IikoNetCardIdentity(cardTrack, cardExternalIdType), true);
+            return new JalneLioCard(new JalneLioCardIdentity(cardTrack, cardExternalIdType), true);
         }
 
         public override string ToString()

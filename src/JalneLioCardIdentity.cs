@@ -1,5 +1,5 @@
 using System;
-using iikoNet.Service.Contracts.Front.Data;
+using jalneLio.Service.Contracts.Front.Data;
 using Brarovo.Framework.Common;
 
 namespace Brarovo.CashServer.PaymentSystem.jalneLio
@@ -8,18 +8,18 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
     /// Класс, идентифицирующий карту / телефон (внешний идентификатор пользователя).
     /// </summary>
     [CashServerDataClass]
-    public sealed class IikoNetCardIdentity
+    public sealed class JalneLioCardIdentity
     {
         private readonly string externalId;
 
-        private readonly IikoNetExternalIdType externalIdType;
+        private readonly JalneLioExternalIdType externalIdType;
 
         public string ExternalId
         {
             get { return externalId; }
         }
 
-        public IikoNetExternalIdType ExternalIdType
+        public JalneLioExternalIdType ExternalIdType
         {
             get { return externalIdType; }
         }
@@ -30,7 +30,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             {
                 // Only magnetic card tracks are masked; phone numbers, barcodes and stickers are
                 // shown as entered.
-                return ExternalIdType == IikoNetExternalIdType.MagneticCard
+                return ExternalIdType == JalneLioExternalIdType.MagneticCard
                     ? CardUtils.MaskCardTrack(ExternalId)
                     : ExternalId;
             }
@@ -40,11 +40,11 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         /// Leaves externalId null, so GetHashCode on an instance built this way throws until the
         /// fields are filled by deserialization.
         /// </summary>
-        private IikoNetCardIdentity()
+        private JalneLioCardIdentity()
         {
         }
 
-        public IikoNetCardIdentity(string externalId, IikoNetExternalIdType externalIdType)
+        public JalneLioCardIdentity(string externalId, JalneLioExternalIdType externalIdType)
         {
             if (externalId.IsNullOrWhiteSpace())
             {
@@ -52,10 +52,10 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             }
 
             // Any other enum value, including ones added to the contract later, is rejected here.
-            if (externalIdType != IikoNetExternalIdType.Phone &&
-                externalIdType != IikoNetExternalIdType.MagneticCard &&
-                externalIdType != IikoNetExternalIdType.Barcode &&
-                externalIdType != IikoNetExternalIdType.LpcSticker)
+            if (externalIdType != JalneLioExternalIdType.Phone &&
+                externalIdType != JalneLioExternalIdType.MagneticCard &&
+                externalIdType != JalneLioExternalIdType.Barcode &&
+                externalIdType != JalneLioExternalIdType.LpcSticker)
             {
                 throw new ArgumentOutOfRangeException("externalIdType", externalIdType, "externalIdType should be either Phone or MagnetCard or barcode");
             }
@@ -64,7 +64,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             this.externalId = externalId;
         }
 
-        private bool Equals(IikoNetCardIdentity other)
+        private bool Equals(JalneLioCardIdentity other)
         {
             if (other == null)
             {
@@ -92,14 +92,14 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 return true;
             }
 
-            // Exact type check; the class is sealed, so this matches only IikoNetCardIdentity
+            // Exact type check; the class is sealed, so this matches only JalneLioCardIdentity
             // itself.
-            if (obj.GetType() != typeof(IikoNetCardIdentity))
+            if (obj.GetType() != typeof(JalneLioCardIdentity))
             {
                 return false;
             }
 
-            return Equals((IikoNetCardIdentity)obj);
+            return Equals((JalneLioCardIdentity)obj);
         }
 
         public override int GetHashCode()

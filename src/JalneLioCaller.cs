@@ -3,9 +3,9 @@ using System.Diagnostics;
 using System.Reflection;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
-using iikoNet.Pos.Contracts.Data;
-using iikoNet.Pos.Contracts.Services;
-using iikoNet.Service.Contracts.Front;
+using jalneLio.Pos.Contracts.Data;
+using jalneLio.Pos.Contracts.Services;
+using jalneLio.Service.Contracts.Front;
 using log4net;
 using Brarovo.Framework.Attributes.JetBrains;
 using Brarovo.Framework.Common;
@@ -16,11 +16,11 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
     /// Обертка для обращения к API iiko.net.
     /// </summary>
     /// <remarks>В случае, если соединение по wcf оборвалось, метод настоятельно рекомендуется выполнить еще раз.</remarks>
-    internal sealed class IikoNetCaller : IIikoNetCaller
+    internal sealed class JalneLioCaller : IJalneLioCaller
     {
         private string ipAddresses;
 
-        private readonly IikoNetChannelFactory channelFactory;
+        private readonly JalneLioChannelFactory channelFactory;
 
         /// <summary>
         /// Свойство, указывающее, были ли изменены настройки подключения iiko.net для текущей сессии работы.
@@ -42,16 +42,16 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             {
                 if (ipAddresses.IsNullOrEmpty())
                 {
-                    ipAddresses = IikoNetCommon.GetIpAddresses();
+                    ipAddresses = JalneLioCommon.GetIpAddresses();
                 }
 
                 return ipAddresses;
             }
         }
 
-        private static readonly ILog Log = LogManager.GetLogger(typeof(IikoNetCaller));
+        private static readonly ILog Log = LogManager.GetLogger(typeof(JalneLioCaller));
 
-        public IikoNetCaller(IikoNetChannelFactory channelFactory)
+        public JalneLioCaller(JalneLioChannelFactory channelFactory)
         {
             if (channelFactory == null)
             {
@@ -77,31 +77,31 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 return;
             }
 
-            Log.DebugFormat("Settings changed. Use POS server [{0}], OrganizationId [{1}], IikoNetServiceAddress [{2}]", IikoNetConfig.UsePosServer, IikoNetConfig.OrganizationId, IikoNetConfig.IikoNetServiceAddress);
+            Log.DebugFormat("Settings changed. Use POS server [{0}], OrganizationId [{1}], JalneLioServiceAddress [{2}]", JalneLioConfig.UsePosServer, JalneLioConfig.OrganizationId, JalneLioConfig.JalneLioServiceAddress);
 
             // Credentials go to the direct factory even when the relay is used, so switching
             // UsePosServer later needs no extra step.
-            channelFactory.SetCredentials(IikoNetConfig.OrganizationId, IikoNetConfig.Password);
+            channelFactory.SetCredentials(JalneLioConfig.OrganizationId, JalneLioConfig.Password);
 
             // если используется POS сервер, шлем настройки на него
-            if (IikoNetConfig.UsePosServer)
+            if (JalneLioConfig.UsePosServer)
             {
                 // The relay is told the version of this assembly, not of the calling application.
                 var posServerVersion = AssemblyHelper.GetAssemblyVersion(Assembly.GetExecutingAssembly());
-                var settings = new IikoNetPosSettings
+                var settings = new JalneLioPosSettings
                 {
-                    OrganizationId = IikoNetConfig.OrganizationId,
-                    UserName = IikoNetConfig.OrganizationId,
-                    Password = IikoNetConfig.Password,
-                    FrontTimeout = IikoNetFrontConfig.Instance.OperationTimeout,
-                    MainServerHost = IikoNetConfig.IikoNetServiceAddress,
+                    OrganizationId = JalneLioConfig.OrganizationId,
+                    UserName = JalneLioConfig.OrganizationId,
+                    Password = JalneLioConfig.Password,
+                    FrontTimeout = JalneLioFrontConfig.Instance.OperationTimeout,
+                    MainServerHost = JalneLioConfig.JalneLioServiceAddress,
                     RmsVersion = posServerVersion
                 };
 
                 try
                 {
                     // обновление настроек на POS-сервере
-                    PosServerIsAvailable = InternalExecute<IIikoNetPosConfigurationService, bool>(channelFactory.GetNewPosConfigurationChannel,
+                    PosServerIsAvailable = InternalExecute<IJalneLioPosConfigurationService, bool>(channelFactory.GetNewPosConfigurationChannel,
                                                            client =>
                                                                {
                                                                    // Any exception other than the three caught below
@@ -112,7 +112,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                                                                }
                     );
                 }
-                catch(IikoNetConfigurationException)
+                catch(JalneLioConfigurationException)
                 {
                     PosServerIsAvailable = false;
                     throw;
@@ -141,8 +141,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         /// Выполняет последовательность действий с типизированными исключениями и без возвращаемого значения.
         /// </summary>
         /// <param name="action">Выполняемое действие.</param>
-        /// <exception cref="Brarovo.CashServer.PaymentSystem.iikoNet.IikoNetException">В случае ошибки обращения к iiko.net (неправильные настройки, ошибка протокола и т. д.).</exception>
-        public void ExecuteAction(Action<IIikoNetService> action)
+        /// <exception cref="Brarovo.CashServer.PaymentSystem.jalneLio.JalneLioException">В случае ошибки обращения к iiko.net (неправильные настройки, ошибка протокола и т. д.).</exception>
+        public void ExecuteAction(Action<IJalneLioService> action)
         {
             // Passes executeTransacted as false, so the plain operation timeout applies and no
             // headers are added.
@@ -163,8 +163,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         /// <param name="requestAdditionalInformation">
         /// Дополнительная информация для добавления.
         /// </param>
-        /// <exception cref="Brarovo.CashServer.PaymentSystem.iikoNet.IikoNetException">В случае ошибки обращения к iiko.net (неправильные настройки, ошибка протокола и т. д.).</exception>
-        public void ExecuteAction(Action<IIikoNetService> action, [NotNull] RequestAdditionalInformation requestAdditionalInformation)
+        /// <exception cref="Brarovo.CashServer.PaymentSystem.jalneLio.JalneLioException">В случае ошибки обращения к iiko.net (неправильные настройки, ошибка протокола и т. д.).</exception>
+        public void ExecuteAction(Action<IJalneLioService> action, [NotNull] RequestAdditionalInformation requestAdditionalInformation)
         {
             Execute(posService=>
                         {
@@ -173,7 +173,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                         }, requestAdditionalInformation);
         }
 
-        public T Execute<T>(Func<IIikoNetService, T> func, [NotNull] RequestAdditionalInformation requestAdditionalInformation)
+        public T Execute<T>(Func<IJalneLioService, T> func, [NotNull] RequestAdditionalInformation requestAdditionalInformation)
         {
             return Execute(func, false, requestAdditionalInformation);
         }
@@ -190,8 +190,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         /// Необязательный параметр.
         /// </param>
         /// <returns>Результат выполнения команды.</returns>
-        /// <exception cref="Brarovo.CashServer.PaymentSystem.iikoNet.IikoNetException">В случае ошибки обращения к iiko.net (неправильные настройки, ошибка протокола и т. д.).</exception>
-        public T Execute<T>(Func<IIikoNetService, T> func, bool executeTransacted = false, RequestAdditionalInformation requestAdditionalInformation = null)
+        /// <exception cref="Brarovo.CashServer.PaymentSystem.jalneLio.JalneLioException">В случае ошибки обращения к iiko.net (неправильные настройки, ошибка протокола и т. д.).</exception>
+        public T Execute<T>(Func<IJalneLioService, T> func, bool executeTransacted = false, RequestAdditionalInformation requestAdditionalInformation = null)
         {
             try
             {
@@ -200,16 +200,16 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 CheckSettingsChanged();
                 // В случае callback'ов используем таймаут не менее 20 секунд.
                 var operationTimeout = executeTransacted
-                    ? TimeSpan.FromSeconds(Math.Max(IikoNetFrontConfig.Instance.OperationTimeoutSeconds, 20))
-                    : IikoNetFrontConfig.Instance.OperationTimeout;
+                    ? TimeSpan.FromSeconds(Math.Max(JalneLioFrontConfig.Instance.OperationTimeoutSeconds, 20))
+                    : JalneLioFrontConfig.Instance.OperationTimeout;
 
-                return InternalExecute(()=> channelFactory.GetNewIikoNetServiceChannel(operationTimeout), func, requestAdditionalInformation);
+                return InternalExecute(()=> channelFactory.GetNewJalneLioServiceChannel(operationTimeout), func, requestAdditionalInformation);
             }
             catch (Exception exc)
             {
                 // Обработка обычных не перехваченных исключений
-                ErrorDescription wrappedException = exc.WrapIikoNetException();
-                Log.Error(String.Format(Brarovo.Front.Localization.Resources.IikoNetLocalResources.ServiceFailedErrorTemplate, wrappedException.ErrorForLog), exc);
+                ErrorDescription wrappedException = exc.WrapJalneLioException();
+                Log.Error(String.Format(Brarovo.Front.Localization.Resources.JalneLioLocalResources.ServiceFailedErrorTemplate, wrappedException.ErrorForLog), exc);
 
                 // With no user-facing text the original exception is rethrown unchanged, keeping
                 // its type and stack trace.
@@ -222,7 +222,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
 
                 // The fault reason is copied so callers can tell protocol faults apart from local
                 // errors.
-                throw new IikoNetException(wrappedException.ErrorForUser) { FaultReason = wrappedException.FaultReason };
+                throw new JalneLioException(wrappedException.ErrorForUser) { FaultReason = wrappedException.FaultReason };
             }
         }
 
@@ -246,10 +246,10 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             // The first measured interval includes channel creation and Open, since
             // channelEvaluator returns an opened channel.
             var stopwatch = Stopwatch.StartNew();
-            var iikoNetClient = channelEvaluator();
+            var jalneLioClient = channelEvaluator();
             // Every service contract passed here must come from a WCF channel factory, otherwise
             // this cast throws before the try block and nothing aborts the channel.
-            var channel = (IChannel) iikoNetClient;
+            var channel = (IChannel) jalneLioClient;
             bool closed = false;
             long createAndOpenChannel = 0;
             long call = 0;
@@ -295,7 +295,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                     createAndOpenChannel = stopwatch.ElapsedMilliseconds;
                     stopwatch.Restart();
 
-                    TResult result = func(iikoNetClient);
+                    TResult result = func(jalneLioClient);
 
                     call = stopwatch.ElapsedMilliseconds;
                     stopwatch.Restart();

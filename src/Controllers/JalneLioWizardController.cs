@@ -5,9 +5,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using iikoNet.Service.Contracts.Front.Data;
-using iikoNet.Service.Contracts.Front.Data.Guests;
-using iikoNet.Service.Contracts.Front.Data.PromoActions;
+using jalneLio.Service.Contracts.Front.Data;
+using jalneLio.Service.Contracts.Front.Data.Guests;
+using jalneLio.Service.Contracts.Front.Data.PromoActions;
 using log4net;
 using Brarovo.CashServer.PaymentSystem.jalneLio.Extensions;
 using Brarovo.CashServer.PaymentSystem.jalneLio.ModelInterface;
@@ -37,9 +37,9 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 	/// dishes, campaign discounts, payment. Only active steps are shown; inactive ones are
 	/// completed silently through Skip so their side effects still happen.
 	/// </summary>
-	internal sealed class IikoNetWizardController : Controller
+	internal sealed class JalneLioWizardController : Controller
 	{
-		private readonly IIikoNetWizardModel model;
+		private readonly IJalneLioWizardModel model;
 		private readonly StepBase[] steps;
 		private readonly IInputObservable inputEvents;
 
@@ -49,7 +49,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 		/// </summary>
 		private int currentStepIndex;
 
-		internal IikoNetWizardController(IIikoNetWizardModel model, IInputObservable inputEvents)
+		internal JalneLioWizardController(IJalneLioWizardModel model, IInputObservable inputEvents)
 		{
 			if (model == null)
 				throw new ArgumentNullException(nameof(model));
@@ -243,7 +243,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 			private CancellationTokenSource photoCancelTokenSource;
 			private readonly CompositeDisposable resources = new CompositeDisposable();
 
-			public StepAuthorization(IIikoNetWizardModel model, IInputObservable inputEvents)
+			public StepAuthorization(IJalneLioWizardModel model, IInputObservable inputEvents)
 				: base(model)
 			{
 				if (inputEvents == null)
@@ -270,11 +270,11 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 				resources.Add(resource);
 			}
 
-			public override IikoNetWizardStep StepType
+			public override JalneLioWizardStep StepType
 			{
 				get
 				{
-					return IikoNetWizardStep.Authorization;
+					return JalneLioWizardStep.Authorization;
 				}
 			}
 
@@ -317,8 +317,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 			{
 				// Enter adds new subscriptions every time it runs, and Exit removes none. They
 				// stay until Dispose.
-				AddDisposable(inputEvents.SubscribeToCardRolled(OnCardRolledEvent, OnCardError, "IikoNetPreliminaryPayments", 10));
-				AddDisposable(inputEvents.SubscribeToCardRolled(OnCardRolledEvent, OnCardError, "iikoNetEvtazo", 10));
+				AddDisposable(inputEvents.SubscribeToCardRolled(OnCardRolledEvent, OnCardError, "JalneLioPreliminaryPayments", 10));
+				AddDisposable(inputEvents.SubscribeToCardRolled(OnCardRolledEvent, OnCardError, "jalneLioEvtazo", 10));
 			}
 
 			public override void Exit()
@@ -340,7 +340,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 				{
 					if (Model.Interactive)
 					{
-                        MessageBox.ShowError(Front.Localization.Resources.IikoNetLocalResources.WizardAuthorizationCodeIsEmptyError);
+                        MessageBox.ShowError(Front.Localization.Resources.JalneLioLocalResources.WizardAuthorizationCodeIsEmptyError);
                     }
 
 					return false;
@@ -359,15 +359,15 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 			/// </summary>
 			private bool ProcessByCardNumber(string number, UserSearchScope userSearchScope, bool fromUserInput, bool needForward)
 			{
-				IikoNetCard card;
+				JalneLioCard card;
 				try
 				{
 					card = RetriveCardNumberByUserInput(number, userSearchScope);
 				}
-				catch (IikoNetException ex)
+				catch (JalneLioException ex)
 				{
 					Log.Error(ex);
-					MessageBox.ShowError(string.Format(IikoNetLocalResources.WizardClientAuthorizationFailedFormat, ex.Message));
+					MessageBox.ShowError(string.Format(JalneLioLocalResources.WizardClientAuthorizationFailedFormat, ex.Message));
 					IsCrashed = true;
 					return false;
 				}
@@ -375,11 +375,11 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 				return CheckCard(card, fromUserInput, needForward);
 			}
 
-			private bool CheckCard(IikoNetCard card, bool fromUserInput, bool needForward)
+			private bool CheckCard(JalneLioCard card, bool fromUserInput, bool needForward)
 			{
 				if (card == null)
 				{
-					MessageBox.ShowInfo(string.Format(IikoNetLocalResources.WizardClientAuthorizationFailedFormat, IikoNetLocalResources.IikoNetCardNotFound));
+					MessageBox.ShowInfo(string.Format(JalneLioLocalResources.WizardClientAuthorizationFailedFormat, JalneLioLocalResources.JalneLioCardNotFound));
 					return false;
 				}
 
@@ -388,37 +388,37 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 				// Card swipes arrive while the step is shown, so they advance the wizard
 				// themselves. The other callers advance through Forward.
 				if (needForward)
-					Events.OnIikoNetWizardForward(null);
+					Events.OnJalneLioWizardForward(null);
 
 				return true;
 			}
 
-			private IikoNetCard RetriveCardNumberByUserInput(string number, UserSearchScope userSearchScope)
+			private JalneLioCard RetriveCardNumberByUserInput(string number, UserSearchScope userSearchScope)
 			{
                 return ViewManager.ExecuteWithProgressBar(
-                    () => IikoNetServiceFacade.Instance.GetCardInfoForNumber(number, userSearchScope),
-                    IikoNetLocalResources.RequestingIikoNetCardInfo);
+                    () => JalneLioServiceFacade.Instance.GetCardInfoForNumber(number, userSearchScope),
+                    JalneLioLocalResources.RequestingJalneLioCardInfo);
             }
 
 			private void OnCardRolledEvent(object sender, CardRolledEventArgs e)
 			{
 				var evtazoCard = e.CardInfo as EvtazoCard;
-				var iikoNetCard = e.CardInfo as IikoNetCard;
+				var jalneLioCard = e.CardInfo as JalneLioCard;
 				// Events for other card types are left unhandled so other subscribers can take
 				// them.
-				if (evtazoCard == null && iikoNetCard == null)
+				if (evtazoCard == null && jalneLioCard == null)
 					return;
 
 				if (evtazoCard != null)
 				{
 					// A card from the other card type is mapped to a loyalty card. If mapping
 					// yields null, CheckCard reports the card as not found.
-					iikoNetCard = IikoNetOperations.TryGetIikoNetCard(evtazoCard);
+					jalneLioCard = JalneLioOperations.TryGetJalneLioCard(evtazoCard);
 				}
 
 				e.Handled = true;
 
-				CheckCard(iikoNetCard, fromUserInput: false, needForward: true);
+				CheckCard(jalneLioCard, fromUserInput: false, needForward: true);
 			}
 
 			private static void OnCardError(object sender, EventArgs e)
@@ -431,7 +431,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 				UiDispatcher.Execute(() => MessageBox.ShowError(error));
 			}
 
-			private void InitCard(IikoNetCard card, bool fromUserInput)
+			private void InitCard(JalneLioCard card, bool fromUserInput)
 			{
 				if (card == null)
 					throw new ArgumentNullException(nameof(card));
@@ -444,7 +444,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 				}
 				else
 				{
-					Model.SetPhotoError(IikoNetLocalResources.UserPhotoNotSet);
+					Model.SetPhotoError(JalneLioLocalResources.UserPhotoNotSet);
 				}
 			}
 
@@ -453,7 +453,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 				// A new token source replaces the previous one without cancelling it, so an
 				// earlier photo request can still complete.
 				photoCancelTokenSource = new CancellationTokenSource();
-				var getPhotoTask = IikoNetServiceFacade.Instance.GetUserPhotoTask(Model.Card.Identity, photoCancelTokenSource.Token);
+				var getPhotoTask = JalneLioServiceFacade.Instance.GetUserPhotoTask(Model.Card.Identity, photoCancelTokenSource.Token);
 
 				var taskContinuationOptions = TaskContinuationOptions.OnlyOnRanToCompletion;
 				// Continuations run on the captured UI context, so this method must be called from
@@ -467,7 +467,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 					}
 					else
 					{
-						Model.SetPhotoError(IikoNetLocalResources.ErrorWhileGettingPhoto);
+						Model.SetPhotoError(JalneLioLocalResources.ErrorWhileGettingPhoto);
 					}
 				}, photoCancelTokenSource.Token, taskContinuationOptions, taskScheduler);
 
@@ -483,7 +483,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 					return;
 
 				Log.Error("Error on GetUserPhoto", exception);
-				Model.SetPhotoError(IikoNetLocalResources.ErrorWhileGettingPhoto);
+				Model.SetPhotoError(JalneLioLocalResources.ErrorWhileGettingPhoto);
 			}
 
 			private bool SimpleAuthorize()
@@ -502,9 +502,9 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 		{
 			private ILog log;
 
-			private readonly IIikoNetWizardModel model;
+			private readonly IJalneLioWizardModel model;
 
-			protected StepBase(IIikoNetWizardModel model)
+			protected StepBase(IJalneLioWizardModel model)
 			{
 				if (model == null)
 					throw new ArgumentNullException(nameof(model));
@@ -515,13 +515,13 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 				IsCrashed = false;
 			}
 
-			public abstract IikoNetWizardStep StepType { get; }
+			public abstract JalneLioWizardStep StepType { get; }
 
 			public bool IsActive { get; protected set; }
 
 			public bool IsCrashed { get; protected set; }
 
-			protected IIikoNetWizardModel Model
+			protected IJalneLioWizardModel Model
 			{
 				get
 				{
@@ -567,16 +567,16 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 
 		private sealed class StepMarketingCampaignDiscounts : StepBase
 		{
-			public StepMarketingCampaignDiscounts(IIikoNetWizardModel model)
+			public StepMarketingCampaignDiscounts(IJalneLioWizardModel model)
 				: base(model)
 			{
 			}
 
-			public override IikoNetWizardStep StepType
+			public override JalneLioWizardStep StepType
 			{
 				get
 				{
-					return IikoNetWizardStep.MarketingCampaignDiscounts;
+					return JalneLioWizardStep.MarketingCampaignDiscounts;
 				}
 			}
 
@@ -589,22 +589,22 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 
 				var orderInfo = Model.GetOrderInfo();
 				var identity = Model.Card.Identity;
-				var iikoNetPaymentCode = Model.IikoNetPaymentType.IikoNetPaymentCode;
+				var jalneLioPaymentCode = Model.JalneLioPaymentType.JalneLioPaymentCode;
 
 				var activationResult = ViewManager.ExecuteWithProgressBar(
                     () =>
 					{
 						try
 						{
-							return  IikoNetServiceFacade.Instance.TryActivateKeyword(identity, orderInfo, iikoNetPaymentCode);
+							return  JalneLioServiceFacade.Instance.TryActivateKeyword(identity, orderInfo, jalneLioPaymentCode);
 						}
-						catch (IikoNetException ex)
+						catch (JalneLioException ex)
 						{
 							Log.Debug(ex);
 							return null;
 						}
 					},
-                    IikoNetLocalResources.WizardKeywordActivationInProgress);
+                    JalneLioLocalResources.WizardKeywordActivationInProgress);
 
 				if (activationResult == null)
 					return;
@@ -630,7 +630,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 				Log.InfoFormat("KeywordActivationResult: {0}", activationResult.Status);
 				if (activationResult.Status != KeywordActivationStatus.NotValid)
 				{
-					var card = IikoNetServiceFacade.GetIikoNetCard(activationResult.CardInfo);
+					var card = JalneLioServiceFacade.GetJalneLioCard(activationResult.CardInfo);
 					Model.InitCard(card, Model.FromUserInput);
 
 					Model.DiscountSums = card.DiscountSums;
@@ -641,11 +641,11 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 					{
 						// Order discounts are applied during Init, even when the step ends up
 						// inactive.
-						IikoNetOperations.TryToApplyDiscount(Model.Order, card, discountItem =>
+						JalneLioOperations.TryToApplyDiscount(Model.Order, card, discountItem =>
 						{
-							ServiceFactory.Instance.UserInteraction.ShowOk(IikoNetOperations.GetDiscountItemDescription(discountItem), CommonUILocalResources.Information);
+							ServiceFactory.Instance.UserInteraction.ShowOk(JalneLioOperations.GetDiscountItemDescription(discountItem), CommonUILocalResources.Information);
 						},
-						(IikoNetPluginContext.PointOfSaleService.GetPointOfSale(Model.Order.Id)));
+						(JalneLioPluginContext.PointOfSaleService.GetPointOfSale(Model.Order.Id)));
 					}
 				}
 
@@ -656,16 +656,16 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 
 		private sealed class StepMarketingCampaignFreeProducts : StepBase
 		{
-			public StepMarketingCampaignFreeProducts(IIikoNetWizardModel model)
+			public StepMarketingCampaignFreeProducts(IJalneLioWizardModel model)
 				: base(model)
 			{
 			}
 
-			public override IikoNetWizardStep StepType
+			public override JalneLioWizardStep StepType
 			{
 				get
 				{
-					return IikoNetWizardStep.MarketingCampaignFreeProducts;
+					return JalneLioWizardStep.MarketingCampaignFreeProducts;
 				}
 			}
 
@@ -678,22 +678,22 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 
                 var orderInfo = Model.GetOrderInfo();
                 var identity = Model.Card.Identity;
-                var iikoNetPaymentCode = Model.IikoNetPaymentType.IikoNetPaymentCode;
+                var jalneLioPaymentCode = Model.JalneLioPaymentType.JalneLioPaymentCode;
 
                 var activationResult = ViewManager.ExecuteWithProgressBar(
                         () =>
                         {
                             try
                             {
-                                return  IikoNetServiceFacade.Instance.TryActivateKeyword(identity, orderInfo, iikoNetPaymentCode);
+                                return  JalneLioServiceFacade.Instance.TryActivateKeyword(identity, orderInfo, jalneLioPaymentCode);
                             }
-                            catch (IikoNetException ex)
+                            catch (JalneLioException ex)
                             {
                                 Log.Debug(ex);
                                 return null;
                             }
                         },
-                        IikoNetLocalResources.WizardKeywordActivationInProgress);
+                        JalneLioLocalResources.WizardKeywordActivationInProgress);
 
                 if (activationResult == null)
 					return;
@@ -750,7 +750,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 
 				if (activationResult.Status != KeywordActivationStatus.NotValid)
 				{
-					var card = IikoNetServiceFacade.ConvertToIikoNetCard(activationResult.CardInfo);
+					var card = JalneLioServiceFacade.ConvertToJalneLioCard(activationResult.CardInfo);
 					Model.InitCard(card, Model.FromUserInput);
 				}
 
@@ -758,7 +758,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 
 				// Only a fully successful activation offers dishes. Other statuses that are not
 				// NotValid still refresh the card.
-				if (activationResult.Status == KeywordActivationStatus.Successful)
+				if (activationResult.Status == KeywordActivationStatus.Success)
 				{
 					FillFreeProducts(activationResult.PromoDishesCodes);
 					IsActive = true;
@@ -771,7 +771,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 				// collapsed.
 				var uniqueProductCodes = productCodes.ToHashSet(StringComparer.InvariantCultureIgnoreCase);
 				var productCandidates = Services.ServerEntities.GetAllNotDeleted<IProduct>().Where(product => uniqueProductCodes.Contains(product.Num));
-				Model.SetFreeProducts(productCandidates.Where(CheckProductCanBeAdded).Select(product => new IikoNetFreeProductModel(product)));
+				Model.SetFreeProducts(productCandidates.Where(CheckProductCanBeAdded).Select(product => new JalneLioFreeProductModel(product)));
 			}
 
 			private bool CheckProductCanBeAdded(IProduct product)
@@ -791,16 +791,16 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 
 		private sealed class StepPayment : StepBase
 		{
-			public StepPayment(IIikoNetWizardModel model)
+			public StepPayment(IJalneLioWizardModel model)
 				: base(model)
 			{
 			}
 
-			public override IikoNetWizardStep StepType
+			public override JalneLioWizardStep StepType
 			{
 				get
 				{
-					return IikoNetWizardStep.Payment;
+					return JalneLioWizardStep.Payment;
 				}
 			}
 
@@ -814,12 +814,12 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 
 			public override void Enter()
 			{
-				Events.IikoNetWizardSetExactSum += SetExactSum;
+				Events.JalneLioWizardSetExactSum += SetExactSum;
 			}
 
 			public override void Exit()
 			{
-				Events.IikoNetWizardSetExactSum -= SetExactSum;
+				Events.JalneLioWizardSetExactSum -= SetExactSum;
 			}
 
 			public override bool Complete()
@@ -838,30 +838,30 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 					{
 						try
 						{
-							var request = new IikoNetMaxPaymentRequest
+							var request = new JalneLioMaxPaymentRequest
                             {
 								OrderFullSum = orderSumAfterFreeProductsAdded,
 								SumToPay = paymentSum,
 								UserId = identity.ExternalId,
 								UserIdType = identity.ExternalIdType.ToMaxPaymentRequestUserIdType()
 							};
-							IikoNetServiceFacade.Instance.AssertMaximumPaymentSumForUser(request);
+							JalneLioServiceFacade.Instance.AssertMaximumPaymentSumForUser(request);
 							// A null result means the server accepted the sum. Any service error
 							// message blocks completion.
 							return null;
 						}
-						catch (IikoNetException ex)
+						catch (JalneLioException ex)
 						{
 							Log.Debug(ex.FaultReason);
 							return ex.Message;
 						}
 					},
-                    IikoNetLocalResources.WizardAssertMaxPaymentSumInProgress);
+                    JalneLioLocalResources.WizardAssertMaxPaymentSumInProgress);
 
 				if (assertError != null)
 				{
 					if (Model.Interactive)
-						ViewManager.MessageBox.ShowError(string.Format(IikoNetLocalResources.WizardMaximumPaymentSumAssertFailedFormat, assertError).Trim());
+						ViewManager.MessageBox.ShowError(string.Format(JalneLioLocalResources.WizardMaximumPaymentSumAssertFailedFormat, assertError).Trim());
 
 					return false;
 				}
@@ -871,7 +871,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 				if (paymentSum + Model.TotalDiscount == 0 && !Model.IsNewPayment)
 				{
 					if (Model.Interactive)
-						ViewManager.MessageBox.ShowError(IikoNetLocalResources.WizardCanNotEditPaymentSumToZero);
+						ViewManager.MessageBox.ShowError(JalneLioLocalResources.WizardCanNotEditPaymentSumToZero);
 
 					return false;
 				}

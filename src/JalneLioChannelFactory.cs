@@ -2,8 +2,8 @@ using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
-using iikoNet.Pos.Contracts.Services;
-using iikoNet.Service.Contracts.Front;
+using jalneLio.Pos.Contracts.Services;
+using jalneLio.Service.Contracts.Front;
 using log4net;
 using Brarovo.CashServer.Services;
 using Brarovo.Framework.Localization;
@@ -15,9 +15,9 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
     /// <summary>
     /// Фабрика каналов wcf сервиса
     /// </summary>
-    internal sealed class IikoNetChannelFactory : IDisposable
+    internal sealed class JalneLioChannelFactory : IDisposable
     {
-        private readonly ILog Log = LogManager.GetLogger(typeof(IikoNetChannelFactory));
+        private readonly ILog Log = LogManager.GetLogger(typeof(JalneLioChannelFactory));
 
         /// <summary>
         /// Recursive locking lets code holding the write lock also take the read lock on the same
@@ -28,38 +28,38 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         /// <summary>
         /// Фабрика канала wcf сервиса прямого соединения с iiko.net
         /// </summary>
-        private ChannelFactory<IIikoNetService> directConnectionChannelFactory;
+        private ChannelFactory<IJalneLioService> directConnectionChannelFactory;
         
         /// <summary>
         /// Фабрика канала wcf сервиса IIkonetService на POS-сервере
         /// </summary>
-        private readonly ChannelFactory<IIikoNetService> posServerChannelFactory;
+        private readonly ChannelFactory<IJalneLioService> posServerChannelFactory;
 
         /// <summary>
         /// Фабрика канала wcf сервиса IikonetConfigurationService на POS-сервере
         /// </summary>
-        private readonly ChannelFactory<IIikoNetPosConfigurationService> posServerConfigurationServiceFactory;
+        private readonly ChannelFactory<IJalneLioPosConfigurationService> posServerConfigurationServiceFactory;
 
         /// <summary>
         /// Конструктор класса фабрики каналов wcf сервиса
         /// </summary>
-        public IikoNetChannelFactory()
+        public JalneLioChannelFactory()
         {
             var internationalizationBehavior = new InternationalizationBehavior(Localizer.Culture.Name);
             // The endpoint names refer to entries in the application configuration; a missing
             // entry throws here and the factory cannot be built.
-            directConnectionChannelFactory = new ChannelFactory<IIikoNetService>("WSHttpBinding_IIikoNetService_Secured");
+            directConnectionChannelFactory = new ChannelFactory<IJalneLioService>("WSHttpBinding_IJalneLioService_Secured");
             directConnectionChannelFactory.Endpoint.Behaviors.Add(internationalizationBehavior);
             // The factory is still in Created state, so credentials are set in place without
             // recreating it.
-            SetCredentialsToChannelFactory(ref directConnectionChannelFactory, IikoNetConfig.OrganizationId, IikoNetConfig.Password);
+            SetCredentialsToChannelFactory(ref directConnectionChannelFactory, JalneLioConfig.OrganizationId, JalneLioConfig.Password);
             directConnectionChannelFactory.Open();
 
-            posServerChannelFactory = new ChannelFactory<IIikoNetService>("PosIikoNetServiceEndpoint");
+            posServerChannelFactory = new ChannelFactory<IJalneLioService>("PosJalneLioServiceEndpoint");
             posServerChannelFactory.Endpoint.Behaviors.Add(internationalizationBehavior);
             posServerChannelFactory.Open();
             
-            posServerConfigurationServiceFactory = new ChannelFactory<IIikoNetPosConfigurationService>("PosIikoNetConfigurationServiceEndpoint");
+            posServerConfigurationServiceFactory = new ChannelFactory<IJalneLioPosConfigurationService>("PosJalneLioConfigurationServiceEndpoint");
             // No localization behavior is added to the configuration factory, unlike the two
             // service factories.
             posServerConfigurationServiceFactory.Open();
@@ -182,7 +182,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             }
             catch (ArgumentException e)
             {
-                throw new IikoNetConfigurationException(e.Message, e);
+                throw new JalneLioConfigurationException(e.Message, e);
             }
             
             // With null the timeout from the binding configuration stays in effect.
@@ -199,32 +199,32 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         /// <summary>
         /// Создает новый канал для wcf сервиса
         /// </summary>
-        public IIikoNetService GetNewIikoNetServiceChannel()
+        public IJalneLioService GetNewJalneLioServiceChannel()
         {
-            return GetNewIikoNetServiceChannel(IikoNetFrontConfig.Instance.OperationTimeout);
+            return GetNewJalneLioServiceChannel(JalneLioFrontConfig.Instance.OperationTimeout);
         }
 
         /// <summary>
         /// Создает новый канал для wcf сервиса c указанным таймаутом операций
         /// </summary>
         /// <param name="operationTimeout">таймаут операций</param>
-        public IIikoNetService GetNewIikoNetServiceChannel(TimeSpan? operationTimeout)
+        public IJalneLioService GetNewJalneLioServiceChannel(TimeSpan? operationTimeout)
         {
-            var serviceAddress = IikoNetConfig.IikoNetServiceAddress;
+            var serviceAddress = JalneLioConfig.JalneLioServiceAddress;
             // Checked even in relay mode, where this address is only forwarded to the relay in the
             // settings.
             if (string.IsNullOrEmpty(serviceAddress))
             {
-                throw new IikoNetConfigurationException("iiko.net service name not defined");
+                throw new JalneLioConfigurationException("braratro.net service name not defined");
             }
             
             // Read once so the factory and endpoint choices below agree even if the setting
             // changes meanwhile.
-            bool isUsePosServer = IikoNetConfig.UsePosServer;
+            bool isUsePosServer = JalneLioConfig.UsePosServer;
             using (channelFactoryAccessSyncObj.GetReadLock())
             {
                 //В зависимости от конфига используем фабрику прямого соединения либо фабрику pos-сервера
-                ChannelFactory<IIikoNetService> usingChannelFactory = isUsePosServer ? posServerChannelFactory : directConnectionChannelFactory;
+                ChannelFactory<IJalneLioService> usingChannelFactory = isUsePosServer ? posServerChannelFactory : directConnectionChannelFactory;
 
                 EndpointAddress endpoint;
 
@@ -235,7 +235,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 }
                 else
                 {
-                    var frontConfig = IikoNetFrontConfig.Instance;
+                    var frontConfig = JalneLioFrontConfig.Instance;
                     Uri serviceAddressUri;
                     try
                     {
@@ -243,7 +243,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                     }
                     catch (UriFormatException e)
                     {
-                        throw new IikoNetConfigurationException(e.Message, e);
+                        throw new JalneLioConfigurationException(e.Message, e);
                     }
 
                     // A DNS identity is added only when configured, for servers whose certificate
@@ -262,12 +262,12 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         /// <summary>
         /// Создает новый канал для wcf сервиса конфигурации на POS-сервере
         /// </summary>
-        public IIikoNetPosConfigurationService GetNewPosConfigurationChannel()
+        public IJalneLioPosConfigurationService GetNewPosConfigurationChannel()
         {
             using (channelFactoryAccessSyncObj.GetReadLock())
             {
                 var endpoint = new EndpointAddress(GetPosServerAddress(posServerConfigurationServiceFactory.Endpoint.Address.Uri));
-                return CreateAndOpenChannel(posServerConfigurationServiceFactory, endpoint, IikoNetFrontConfig.Instance.OperationTimeout);
+                return CreateAndOpenChannel(posServerConfigurationServiceFactory, endpoint, JalneLioFrontConfig.Instance.OperationTimeout);
             }
         }
 
@@ -276,14 +276,14 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         /// </summary>
         /// <param name="uriFromConfig">Адрес из конфига</param>
         /// <returns>Адрес POS-сервера iiko.net</returns>
-        /// <exception cref="IikoNetConfigurationException">Сервер POS-сервера iiko.net некорректен</exception>
+        /// <exception cref="JalneLioConfigurationException">Сервер POS-сервера iiko.net некорректен</exception>
         /// <exception cref="NullReferenceException">Невозможно получить URI POS-сервера</exception>
         private Uri GetPosServerAddress(Uri uriFromConfig)
         {
             Uri result;
             try
             {
-                string serverNameFromWorkstationSettings = IikoNetConfig.PosServerAddress;
+                string serverNameFromWorkstationSettings = JalneLioConfig.PosServerAddress;
                 if (serverNameFromWorkstationSettings.IsNullOrEmpty())
                 {
                     // Without a workstation setting the relay is assumed on the cash server host;
@@ -300,7 +300,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             }
             catch (UriFormatException e)
             {
-                throw new IikoNetConfigurationException(e.Message,e);
+                throw new JalneLioConfigurationException(e.Message,e);
             }
             // Uri inequality compares the addresses, so the log entry appears only when the host
             // was actually replaced.
