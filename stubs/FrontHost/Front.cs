@@ -36,7 +36,24 @@ namespace FrontHost
                 { "paymenttype", args => SetPaymentTypeConfigured(args[0] == "on") },
                 { "settings", ChangeSettings },
             };
+            AddOrderCommands();
+            AddServiceCommands();
+            AddCardCommands();
+            AddPaymentCommands();
+            AddCloseCommands();
+            AddTopUpCommands();
         }
+
+        // Each part of the cashier's commands lives in its own file (Front.*.cs).
+        partial void AddServiceCommands();
+
+        partial void AddCardCommands();
+
+        partial void AddPaymentCommands();
+
+        partial void AddCloseCommands();
+
+        partial void AddTopUpCommands();
 
         public LoyaltyServiceHost Service { get; }
 

@@ -2,6 +2,7 @@
 using System;
 using System.Data.Common;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Brarovo.Framework.Common.XmlSerialization.DeserializationContexts;
@@ -97,6 +98,37 @@ namespace Brarovo.CashServer.Data
         {
         }
 
+        /// <summary>
+        /// Fills a new database: a table for the version row and for every <see cref="ITable{T}"/>
+        /// property of the context. The data of an old SqlCe database of the same name is copied
+        /// over when one exists (it is then set aside); otherwise the current version row is written.
+        /// </summary>
+        internal void CreateDatabase(string sqlCeDatabaseFile)
+        {
+            this.CreateTable<DBVersion>();
+            var createTable = typeof(VersionedDbDataContext).GetMethod(nameof(CreateTableOf), BindingFlags.NonPublic | BindingFlags.Instance);
+            foreach (var table in GetType().GetProperties().Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(ITable<>)))
+            {
+                createTable.MakeGenericMethod(table.PropertyType.GetGenericArguments()).Invoke(this, null);
+            }
+
+            if (File.Exists(sqlCeDatabaseFile))
+            {
+                CopyDataFromSqlCeToSQLite("Data Source=" + sqlCeDatabaseFile);
+                File.Move(sqlCeDatabaseFile, sqlCeDatabaseFile + ".copied");
+            }
+            else
+            {
+                this.Insert(new DBVersion { Id = DBVersion.CurrentVersion });
+            }
+        }
+
+        private void CreateTableOf<T>()
+            where T : class
+        {
+            this.CreateTable<T>();
+        }
+
         /// <summary>Closing (also done by Dispose) releases the storage lock.</summary>
         public override void Close()
         {
@@ -172,13 +204,24 @@ namespace Brarovo.CashServer.Data
             get { return Path.Combine(storageDirectory, SubFolderName, DbName + ".db"); }
         }
 
-        /// <summary>Creates the database folder (and drops the old file when asked).</summary>
+        /// <summary>
+        /// Creates the database folder (and drops the old file when asked), and the database with its
+        /// tables when there is none yet.
+        /// </summary>
         protected void PrepareEnvironment(bool recreate)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(DatabaseFilePath));
             if (recreate && File.Exists(DatabaseFilePath))
             {
                 File.Delete(DatabaseFilePath);
+            }
+
+            if (!File.Exists(DatabaseFilePath))
+            {
+                using (var context = GetDataContext(GetConnection(), AccessMode.ReadWrite))
+                {
+                    context.CreateDatabase(Path.ChangeExtension(DatabaseFilePath, ".sdf"));
+                }
             }
         }
 

@@ -267,6 +267,19 @@ namespace Brarovo.CashServer.Services
         {
             return CashServerTypes.ContainsKey(type);
         }
+
+        /// <summary>
+        /// Creates the registered cash server type that is assignable from the server's data object
+        /// (<see cref="Brarovo.CashServer.Data.IRmsAssignable{TSource}"/>) and fills it from that object.
+        /// </summary>
+        public static object ConvertFromServerData(object source)
+        {
+            var assignable = typeof(Brarovo.CashServer.Data.IRmsAssignable<>).MakeGenericType(source.GetType());
+            var type = CashServerTypes.Keys.Single(t => assignable.IsAssignableFrom(t));
+            var entity = Activator.CreateInstance(type, true);
+            assignable.GetMethod("ConvertFrom").Invoke(entity, new[] { source, null });
+            return entity;
+        }
     }
 
     /// <summary>Messages shown at the top of the front's screen; each is printed and kept.</summary>
@@ -311,7 +324,7 @@ namespace Brarovo.CashServer.Services
     {
         private readonly List<StatusBarItem> items = new List<StatusBarItem>();
 
-        public IReadOnlyList<IStatusBarItem> Items
+        public IReadOnlyList<StatusBarItem> Items
         {
             get { lock (items) { return items.ToList(); } }
         }
@@ -337,7 +350,7 @@ namespace Brarovo.CashServer.Services
             Console.WriteLine("[status bar] (removed)");
         }
 
-        private sealed class StatusBarItem : IStatusBarItem
+        public sealed class StatusBarItem : IStatusBarItem
         {
             private readonly StatusBarService owner;
 
