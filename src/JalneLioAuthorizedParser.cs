@@ -66,7 +66,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
 						mask.MaskType == CardMaskInfoType.CardBarcodeMask && mask.IsMatch(cardTrack)))
 					{
 						Log.Info("Barcode accepted as card.");
-						externalIdType = JalneLioExternalIdType.RegularCard;
+						externalIdType = JalneLioExternalIdType.CardNumber;
 					}
 					else
 					{
@@ -91,7 +91,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
 			{
 				// With no masks, a regular track that is a valid EAN-8 starting with the prefix is
 				// looked up as a barcode.
-				if (externalIdType == JalneLioExternalIdType.RegularCard && IsJalneLioBarcode(cardTrack))
+				if (externalIdType == JalneLioExternalIdType.CardNumber && IsJalneLioBarcode(cardTrack))
 				{
 					// обратная совместимость
 					Log.Info("Card track is on Plazius barcode format. ExternalIdType changed to Barcode.");
@@ -196,12 +196,12 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
 		/// </summary>
 		private static JalneLioExternalIdType GetExternalIdType(MagnetTrackData trackData)
 		{
-			var externalIdType = JalneLioExternalIdType.RegularCard;
+			var externalIdType = JalneLioExternalIdType.CardNumber;
 			if (!string.IsNullOrEmpty(trackData.Track1))
 			{
 				if (trackData.Track1.ToLowerInvariant().StartsWith("<qrcode"))
 				{
-					externalIdType = JalneLioExternalIdType.QrCode;
+					externalIdType = JalneLioExternalIdType.Qr;
 				}
 				else if (trackData.Track1.ToLowerInvariant().StartsWith("<barcode"))
 				{

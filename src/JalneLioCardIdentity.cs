@@ -30,7 +30,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             {
                 // Only magnetic card tracks are masked; phone numbers, barcodes and stickers are
                 // shown as entered.
-                return ExternalIdType == JalneLioExternalIdType.MagneticCard
+                return ExternalIdType == JalneLioExternalIdType.CardNumber
                     ? CardUtils.MaskCardTrack(ExternalId)
                     : ExternalId;
             }
@@ -52,8 +52,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             }
 
             // Any other enum value, including ones added to the contract later, is rejected here.
-            if (externalIdType != JalneLioExternalIdType.Phone &&
-                externalIdType != JalneLioExternalIdType.MagneticCard &&
+            if (externalIdType != JalneLioExternalIdType.PhoneNumber &&
+                externalIdType != JalneLioExternalIdType.CardNumber &&
                 externalIdType != JalneLioExternalIdType.Barcode &&
                 externalIdType != JalneLioExternalIdType.LpcSticker)
             {

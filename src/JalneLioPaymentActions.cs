@@ -38,9 +38,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 CardProcessor.Instance.AddCardRolledHandler(OnCardRolled, OnCardError, "jalneLio");
                 CardProcessor.Instance.AddCardRolledHandler(OnCardRolled, OnCardError, "jalneLioEvtazo");
 
-                // The same condition is tested twice, so the plastek handler depends only on a
-                // Evtazo card mask being configured.
-                if (FrontSettings.Instance.Settings.CardMasks.Any(cardMask => cardMask.MaskType == CardMaskInfoType.Evtazo)
+                // The plastek handler is added when a Plastek or a Evtazo card mask is configured.
+                if (FrontSettings.Instance.Settings.CardMasks.Any(cardMask => cardMask.MaskType == CardMaskInfoType.Plastek)
                     || FrontSettings.Instance.Settings.CardMasks.Any(cardMask => cardMask.MaskType == CardMaskInfoType.Evtazo))
                     CardProcessor.Instance.AddCardRolledHandler(OnCardRolled, null, "plastek", 10);
             }

@@ -297,7 +297,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio {
             {
                 OrderFullSum = JalneLioPluginContext.CurrentPreliminaryPaymentItemEditingContext.OrderSum,
                 SumToPay = JalneLioPluginContext.CurrentPreliminaryPaymentItemEditingContext.PaymentSum,
-                UserId = JalneLioCardIdentity.ExternalId,
+                UserId = JalneLioCardIdentityExtensions.ExternalIdOrDefault(JalneLioCardIdentity),
                 UserIdType = MaxPaymentRequestUserIdType.MaxPaymentRequestUserIdTypeJalneLioCardExternalId
             };
 
@@ -422,8 +422,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio {
                     return;
                 }
 
-                // The wizard reads the current order total and this payment's sum from the plugin
-                // context.
+                // Nothing in the wizard reads this context: the wizard state takes the order total
+                // from the order and this payment's sum from this item.
                 JalneLioPluginContext.CurrentPreliminaryPaymentItemEditingContext = new PreliminaryPaymentItemEditingContext(
                     ServiceFactory.Instance.Orders.GetResultSum(order), 
                     Sum);

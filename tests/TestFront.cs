@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Threading;
 using FrontHost;
 
@@ -9,20 +8,17 @@ namespace JalneLio.Tests
     /// <summary>Starts FrontHost's host part with the service stand-in on this machine, in a fresh data folder.</summary>
     internal static class TestFront
     {
-        // Mono's WCF finds a configured contract by scanning the loaded assemblies in load order and
-        // fails on the first one with WPF types, so the contract assembly is loaded first.
-        [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void LoadContractsFirst()
+        public static Front Start(string guestsFile = "guests.xml", string dataFolder = null)
         {
-            Assembly.Load("jalneLio.Service.Contracts");
-        }
-
-        public static Front Start(string guestsFile = "guests.xml")
-        {
-            var dataFolder = Path.Combine(Path.GetTempPath(), "JalneLioTests", Guid.NewGuid().ToString("N"));
+            dataFolder = dataFolder ?? NewDataFolder();
             var front = new Front(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, guestsFile), new Uri("http://127.0.0.1:" + (Environment.GetEnvironmentVariable("JALNELIO_TEST_PORT") ?? "8751") + "/"), dataFolder);
             front.Start();
             return front;
+        }
+
+        public static string NewDataFolder()
+        {
+            return Path.Combine(Path.GetTempPath(), "JalneLioTests", Guid.NewGuid().ToString("N"));
         }
 
         /// <summary>Waits for what the plug-in does on its own threads.</summary>
@@ -34,13 +30,5 @@ namespace JalneLio.Tests
                 Thread.Sleep(100);
             }
         }
-    }
-}
-
-namespace System.Runtime.CompilerServices
-{
-    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
-    internal sealed class ModuleInitializerAttribute : Attribute
-    {
     }
 }

@@ -196,8 +196,9 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
 				this.Insert(request);
 				return;
 			}
-			// Copies the fields onto the tracked row instead of issuing an update statement here.
+			// Copies the fields onto the row read from the database and writes that row back.
 			request.CopyTo(requestFromDb);
+			this.Update(requestFromDb);
 		}
 
 		public void AddResponse(JalneLioResponse response)

@@ -17,8 +17,13 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 		{
 			this.model = model;
 
-			// This handler is never detached here, unlike in the settings controller below.
 			Events.ActivatePhoneAndCardByCode += Events_ActivatePhoneAndCardByCode;
+		}
+
+		protected override void DisposeCore()
+		{
+			base.DisposeCore();
+			Events.ActivatePhoneAndCardByCode -= Events_ActivatePhoneAndCardByCode;
 		}
 
 		private void Events_ActivatePhoneAndCardByCode(object sender, RoutedEventArgs e)

@@ -71,14 +71,23 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
             // so either kind of swipe closes the popup.
             this.AddDisposable(inputEvents.SubscribeToCardRolled(this.OnCardRolledEvent, OnCardError, JalneLioCardViewController.ParserType, 10));
             this.AddDisposable(inputEvents.SubscribeToCardRolled(this.OnCardRolledEvent, OnCardError, "jalneLioEvtazo", 10));
-            // This handler is never removed in the shown code, so the static event keeps the
-            // controller reachable after the popup closes.
-            Front.Common.Ui.MvcFramework.Events.JalneLioCardViewOk += (s, e) => this.Events_JalneLioCardViewOk();
+            Front.Common.Ui.MvcFramework.Events.JalneLioCardViewOk += this.Events_JalneLioCardViewOk;
         }
 
         #endregion
 
         #region Methods
+
+        protected override void DisposeCore()
+        {
+            base.DisposeCore();
+            Front.Common.Ui.MvcFramework.Events.JalneLioCardViewOk -= this.Events_JalneLioCardViewOk;
+        }
+
+        private void Events_JalneLioCardViewOk(object sender, RoutedEventArgs e)
+        {
+            this.Events_JalneLioCardViewOk();
+        }
 
         private void Events_JalneLioCardViewOk()
         {

@@ -29,7 +29,6 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
         public JalneLioReplenishmentController(JalneLioReplenishmentModel model, IPopup popup, IInputObservable inputEvents) : base(popup)
         {
             this.model = model;
-            // The static event subscription is never removed in this class.
             Events.ReplenishJalneLioCard += Events_ReplenishJalneLioCard;
 
             this.AddDisposable(
@@ -38,6 +37,12 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
                     OnCardError,
                     "jalneLio",
                     100));
+        }
+
+        protected override void DisposeCore()
+        {
+            base.DisposeCore();
+            Events.ReplenishJalneLioCard -= Events_ReplenishJalneLioCard;
         }
 
         /// <summary>

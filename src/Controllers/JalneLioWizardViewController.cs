@@ -40,11 +40,17 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
             this.model = model;
             this.controller = controller;
 
-            // The handlers subscribe to shared Events and are never removed here, so each new
-            // instance adds another subscriber.
             Events.JalneLioWizardForward += Events_JalneLioWizardForward;
             Events.JalneLioWizardBack += Events_JalneLioWizardBack;
             Events.JalneLioWizardCancel += Events_JalneLioWizardCancel;
+        }
+
+        protected override void DisposeCore()
+        {
+            base.DisposeCore();
+            Events.JalneLioWizardForward -= Events_JalneLioWizardForward;
+            Events.JalneLioWizardBack -= Events_JalneLioWizardBack;
+            Events.JalneLioWizardCancel -= Events_JalneLioWizardCancel;
         }
 
         /// <summary>

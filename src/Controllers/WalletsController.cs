@@ -24,5 +24,11 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
             var model = (WalletModel) ((System.Windows.Controls.Button) e.Source).DataContext;
             ClosePopup(model);
         }
+
+        protected override void DisposeCore()
+        {
+            base.DisposeCore();
+            Events.WalletItemChoose -= Events_WalletItemChoose;
+        }
     }
 }

@@ -49,6 +49,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Extensions
 
                 case CardMaskInfoType.DiscountCard:
                 case CardMaskInfoType.GiftCard:
+                case CardMaskInfoType.CardBarcodeMask:
+                case CardMaskInfoType.Evtazo:
                     // check for empty mask to avoid exception in 'MaskMatcher' constructor;
                     //! RMS-97634 jalnelio: вместо binary представления маски будет приходить текст маски, очищенный от escape-последовательностей
                     if (string.IsNullOrEmpty(cardMask.CardNumberMask))

@@ -49,6 +49,8 @@ namespace FrontHost
 
         partial void AddCardCommands();
 
+        partial void CloseOrderScreen();
+
         partial void AddPaymentCommands();
 
         partial void AddCloseCommands();
@@ -70,6 +72,7 @@ namespace FrontHost
         /// <summary>Starts the service stand-in, puts the host data in place and starts the plug-in as the host does.</summary>
         public void Start()
         {
+            MonoWcfFixes.ContractTypeResolver.Register();
             Service.Start();
             var services = ServiceFactory.Instance = new ServiceFactory();
             services.Config.CorporatedProps.DepartmentId = DepartmentId;
@@ -77,16 +80,19 @@ namespace FrontHost
             services.Users.ActiveSession = new LoginSession(new User(Guid.NewGuid(), "Cashier"));
             services.License.CrmOrganizationId = OrganizationId;
 
-            var replenishProduct = new Product(Guid.NewGuid(), "900", "Wallet top-up");
+            var replenishProduct = new Product(Guid.NewGuid(), "900", "Wallet top-up", new NamedEntity(Guid.NewGuid(), "Bar"));
             var paymentSystem = new PaymentSystem(Guid.NewGuid(), PaymentSystemNames.JalneLio, replenishProduct, new IProduct[0]);
             PaymentType = new NonCashPaymentType(Guid.NewGuid(), "Solvonor", paymentSystem);
+            services.ServerEntities.AddOrUpdate(paymentSystem.Id, paymentSystem);
             services.ServerEntities.AddOrUpdate(PaymentType.Id, PaymentType);
+            services.ServerEntities.AddOrUpdate(Cash.Id, Cash);
 
             Settings = new Brarovo.Data.JalneLioSettings
             {
                 JalneLioServiceAddress = Service.ServiceAddress.ToString(),
                 RelatedType = new EntityRef(PaymentType.Id)
             };
+            Settings.ApplicablePaymentTypes.Add(new EntityRef(Cash.Id));
             Settings.DepartmentSpecific[new EntityRef(DepartmentId)] = new JalneLioDepartmentSettings { JalneLioId = OrganizationId, Password = "secret" };
 
             plugin = new JalneLioPluginContext();
@@ -118,6 +124,7 @@ namespace FrontHost
 
         public void Dispose()
         {
+            CloseOrderScreen();
             plugin?.Dispose();
             plugin = null;
             Service.Dispose();

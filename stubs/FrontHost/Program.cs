@@ -2,7 +2,6 @@
 // service stand-in and the plug-in, then reads one cashier action per line from standard input.
 using System;
 using System.IO;
-using System.Reflection;
 
 namespace FrontHost
 {
@@ -10,16 +9,11 @@ namespace FrontHost
     {
         public static int Main(string[] args)
         {
-            // Mono's WCF finds a configured contract by scanning the loaded assemblies in load order
-            // and fails on the first one with WPF types (there is no PresentationFramework here), so
-            // the contract assembly is loaded before the host's and the plug-in's.
-            Assembly.Load("jalneLio.Service.Contracts");
-            if (Environment.GetEnvironmentVariable("FRONTHOST_LOG") != null) log4net.Config.BasicConfigurator.Configure();
-            return Run(args);
-        }
+            if (Environment.GetEnvironmentVariable("FRONTHOST_LOG") != null)
+            {
+                log4net.Config.BasicConfigurator.Configure();
+            }
 
-        private static int Run(string[] args)
-        {
             var guestsFile = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "guests.xml");
             using (var front = new Front(guestsFile, new Uri("http://127.0.0.1:8731/"), Path.Combine(Environment.CurrentDirectory, "FrontHostData")))
             {

@@ -471,6 +471,22 @@ namespace JalneLio.ServiceStandIn
         }
 
         /// <summary>
+        /// The guest enters the promo code printed on a bill in the jalneLio app with one of the
+        /// guest's cards: the order that got the code is bound to that guest and card.
+        /// </summary>
+        public void EnterPromoCode(string promoCode, string cardExternalId)
+        {
+            lock (state.SyncRoot)
+            {
+                state.Record(Fmt("EnterPromoCode code={0} card={1}", promoCode, cardExternalId));
+                var order = state.orders.Values.FirstOrDefault(o => string.Equals(o.PromoCode, promoCode, StringComparison.OrdinalIgnoreCase))
+                    ?? throw new ArgumentException("No order has the promo code " + promoCode);
+                var card = state.FindCard(cardExternalId) ?? throw new ArgumentException("No guest has the card " + cardExternalId);
+                BindOrder(order.OrderId, new Match { Guest = card.Item1, ExternalId = card.Item2.ExternalId, IdType = card.Item2.IdType });
+            }
+        }
+
+        /// <summary>
         /// Applies the guest's first keyword not used on another paid order to this order: a free
         /// product (its sum can then be paid with the loyalty payment type on top of the balance)
         /// or an extra discount percent.

@@ -61,6 +61,9 @@ namespace JalneLio.ServiceStandIn
         /// <summary>Guests, wallets, operations, orders, events, diagnostics, POS settings, calls.</summary>
         public LoyaltyState State { get; }
 
+        /// <summary>The loyalty service itself, for what guests do at it directly (e.g. <see cref="JalneLioServiceStandIn.EnterPromoCode"/>).</summary>
+        public JalneLioServiceStandIn StandIn => service;
+
         public Uri ServiceAddress { get; }
         public Uri PosServiceAddress { get; }
         public Uri ConfigurationServiceAddress { get; }

@@ -236,7 +236,8 @@ namespace JalneLio.ServiceStandIn
                 return null;
             }
 
-            var id = externalId.Trim();
+            // A partner card's number comes as "cardType;idKind;id" (e.g. "jalneLioEvtazo;barCode;2980000000171").
+            var id = externalId.Trim().Split(';').Last();
             foreach (var guest in guests)
             {
                 var card = guest.cards.FirstOrDefault(c => string.Equals(c.ExternalId, id, StringComparison.OrdinalIgnoreCase));

@@ -239,7 +239,8 @@ namespace Brarovo.CashServer.Data
 
         protected DbConnection GetConnection()
         {
-            return new SqliteConnection("Data Source=" + DatabaseFilePath);
+            // No pooling: a pooled connection would keep using a database file after it is moved aside.
+            return new SqliteConnection("Data Source=" + DatabaseFilePath + ";Pooling=False");
         }
 
         protected abstract TContext GetDataContext(DbConnection connection, AccessMode mode);

@@ -160,6 +160,77 @@ namespace Brarovo.CashServer.Services
             entity.Save(token);
         }
 
+        /// <summary>
+        /// Closes the paid order: close info and status, Events.OrderClosed under the caller's lock,
+        /// then the bonus items the order had when the cashier closed it are processed, and the
+        /// order is saved.
+        /// </summary>
+        public void Close(IBaseOrderBuilder order, IUser cashier, ILockedObjectsToken token)
+        {
+            var entity = AsEntity(order);
+            var bonusItems = entity.BonusItems.ToList();
+            var closeInfo = new OrderCloseInfo(DateTime.Now, cashier);
+            entity.CloseInfo = closeInfo;
+            entity.Status = OrderStatus.Closed;
+            Brarovo.Front.Common.Ui.MvcFramework.Events.OnOrderClosed(this, entity, token);
+            foreach (var bonus in bonusItems)
+            {
+                bonus.Process(entity, closeInfo);
+            }
+
+            entity.Save(token);
+        }
+
+        /// <summary>Storno of a closed order: its payments are storned, its bonus items cancelled, and it is saved as deleted.</summary>
+        public void Storno(IBaseOrderBuilder order, ILockedObjectsToken token)
+        {
+            var entity = AsEntity(order);
+            foreach (var payment in entity.Payments.OfType<PaymentItem>())
+            {
+                payment.Status = PaymentItemStatus.Storned;
+            }
+
+            foreach (var bonus in entity.BonusItems.ToList())
+            {
+                bonus.Cancel(entity);
+            }
+
+            entity.Status = OrderStatus.Deleted;
+            entity.Save(token);
+        }
+
+        /// <summary>Cancels the order's bill: the order is open for changes again and saved.</summary>
+        public void CancelBill(IBaseOrderBuilder order, ILockedObjectsToken token)
+        {
+            var entity = AsEntity(order);
+            entity.Status = OrderStatus.New;
+            entity.PrechequeTime = null;
+            entity.Save(token);
+        }
+
+        /// <summary>
+        /// Divides the order by cash registers: each item goes to a new order of its own (one per
+        /// cash register), registered in FrontEntities; the source order keeps no items.
+        /// </summary>
+        public IReadOnlyList<IBaseOrderEntity> SplitByCashRegisters(IBaseOrderBuilder order, ILockedObjectsToken token)
+        {
+            var source = AsEntity(order);
+            var parts = new List<IBaseOrderEntity>();
+            foreach (var item in source.Items.Where(i => !i.Deleted).ToList())
+            {
+                var part = new OrderEntity(Guid.NewGuid(), System.Threading.Interlocked.Increment(ref lastNumber), source.RestaurantSection, source.Tables.First, source.Waiter);
+                part.Items.Add(item);
+                source.Items.Remove(item);
+                ServiceFactory.Instance.FrontEntities.AddOrUpdate(part.Id, part);
+                part.Save(token);
+                parts.Add(part);
+            }
+
+            source.Status = OrderStatus.Deleted;
+            source.Save(token);
+            return parts;
+        }
+
         private static OrderEntity AsEntity(IBaseOrder order)
         {
             if (order == null)
@@ -319,6 +390,76 @@ namespace Brarovo.CashServer.Services
                 .Where(i => !i.Deleted)
                 .Where(i => !(i is IDishOrderEntry dish) || paymentType == null || !paymentType.IsIncompatibleWithProduct(dish.Dish))
                 .Sum(i => orderPrices[i].Cost - discounts.Sum(d => d.GetDiscountSumFor(i)));
+        }
+
+        /// <summary>
+        /// The cash page pays the order with the payment. The processors of the order's service items
+        /// check the order first; then each service item is processed (its transaction kept on the item).
+        /// A refusal or failure is shown and the payment taken off again (false). Last comes the change
+        /// step: the payment actions are asked before the change is shown.
+        /// </summary>
+        public bool PayOrder(OrderEntity order, IPaymentItem payment, Guid? sessionId)
+        {
+            order.Payments.Add(payment);
+            try
+            {
+                foreach (var item in ServiceItems(order))
+                {
+                    Processor(item).ValidateOrder(item.Dish, order);
+                }
+
+                var prices = order.GetPrices();
+                foreach (var item in ServiceItems(order))
+                {
+                    CardTransaction transaction;
+                    Processor(item).Process(item, order, prices, sessionId, out transaction);
+                    item.Transaction = transaction;
+                }
+            }
+            catch (Exception e)
+            {
+                order.Payments.Remove(payment);
+                Brarovo.Front.Controllers.Core.ViewManager.Instance.MessageBox.ShowError(e.Message);
+                return false;
+            }
+
+            var plainPayment = payment as PaymentItem;
+            if (plainPayment != null)
+            {
+                plainPayment.Status = PaymentItemStatus.Processed;
+            }
+
+            order.Save(null);
+            var change = order.Payments.Sum(p => p.Sum) - order.GetResultSum();
+            if (change > 0)
+            {
+                var show = ServiceFactory.Instance.PaymentActions.Actions.All(action => action.BeforeChangeShow(order, change));
+                Console.WriteLine(show ? "[change] {0:0.00}" : "[change] {0:0.00}: the change screen is not shown (a payment action handled the change)", change);
+            }
+
+            return true;
+        }
+
+        /// <summary>Cancels the order's processed service items: each processor's cancel transaction.</summary>
+        public void CancelServiceItems(OrderEntity order, Guid? sessionId)
+        {
+            var prices = order.GetPrices();
+            foreach (var item in ServiceItems(order).Where(i => i.Transaction != null))
+            {
+                Processor(item).Cancel(item, item.Transaction, order.Id, prices, sessionId);
+                item.Transaction = null;
+            }
+        }
+
+        private static IEnumerable<ServiceOrderItemBuilder> ServiceItems(OrderEntity order)
+        {
+            return order.Items.OfType<ServiceOrderItemBuilder>().Where(i => !i.Deleted).ToList();
+        }
+
+        private static IServiceOrderItemProcessor Processor(ServiceOrderItemBuilder item)
+        {
+            return (IServiceOrderItemProcessor)ServiceFactory.Instance.PaymentActions.CreateServiceOrderItemProcessor(item.Data.GetType())
+                ?? throw new InvalidOperationException("No processor is registered for " + item.Data.GetType().Name + ".");
         }
     }
 

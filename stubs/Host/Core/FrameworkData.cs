@@ -19,10 +19,10 @@ namespace Brarovo.Framework.Data
     {
     }
 
-    /// <summary>Base of stored entities: a Guid id.</summary>
+    /// <summary>Base of stored entities: a Guid id, a new one for each new entity.</summary>
     public abstract class Entity : IEntity, IWithId<Guid>
     {
-        public Guid Id { get; set; }
+        public Guid Id { get; set; } = Guid.NewGuid();
     }
 
     /// <summary>Marks a member that is not persisted.</summary>

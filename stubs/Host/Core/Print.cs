@@ -1,5 +1,6 @@
 // Stand-in for the host's cheque printing (Brarovo.Framework.Common.Print.Tags.Xml markup, Brarovo.CashServer.Agent.Print printers): prints to stdout.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -160,10 +161,30 @@ namespace Brarovo.CashServer.Agent.Print
             return text.ToString();
         }
 
+        private static readonly List<string> PrintedTexts = new List<string>();
+
+        /// <summary>The text of every document printed so far in this process, oldest first.</summary>
+        public static IReadOnlyList<string> Printed
+        {
+            get
+            {
+                lock (PrintedTexts)
+                {
+                    return PrintedTexts.ToList();
+                }
+            }
+        }
+
         private static Task Print(string what, XElement document)
         {
+            var text = ToText(document);
+            lock (PrintedTexts)
+            {
+                PrintedTexts.Add(text);
+            }
+
             Console.WriteLine("[print " + what + "]");
-            Console.Write(ToText(document));
+            Console.Write(text);
             Console.WriteLine("[end of print]");
             return Task.CompletedTask;
         }

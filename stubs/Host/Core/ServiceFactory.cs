@@ -404,6 +404,8 @@ namespace Brarovo.CashServer.Services
             {
                 queue.Add(entity);
             }
+
+            Console.WriteLine("[update queue] " + entity);
         }
     }
 

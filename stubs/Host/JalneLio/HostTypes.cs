@@ -17,9 +17,11 @@ namespace Brarovo.CashServer.PaymentSystem.JalneLio
         }
     }
 
-    /// <summary>Marks the payment items of this payment system.</summary>
+    /// <summary>The payment items of this payment system, as the host starts them.</summary>
     public interface IJalneLioPaymentItem
     {
+        /// <summary>Called by the host when it adds the item to an order (along the given path, with a swiped card or none); false: the item is not added.</summary>
+        bool Initialize(Brarovo.CashServer.Services.EntityBuilders.Orders.IBaseOrderBuilder orderBuilder, PaymentCreationPath paymentCreationPath, bool force, bool interactive, Brarovo.Framework.Common.CardProcessor.ICardInfo card = null);
     }
 }
 

@@ -395,5 +395,8 @@ namespace Brarovo.CashServer.EntityBuilders.Orders
         public IPaymentSystem PaymentSystem { get; }
 
         public IServiceOrderItemData Data { get; }
+
+        /// <summary>The transaction the item's processor made when the order was paid; null before.</summary>
+        public CardTransaction Transaction { get; set; }
     }
 }

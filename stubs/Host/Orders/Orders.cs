@@ -213,11 +213,21 @@ namespace Brarovo.CashServer.Services.Data.Orders
         }
     }
 
+    /// <summary>A registered service-order-item processor as the host calls it, whatever its data and transaction types.</summary>
+    public interface IServiceOrderItemProcessor
+    {
+        void ValidateOrder(IProduct dish, IBaseOrder order);
+
+        ICheque Process(IServiceOrderItem orderItem, IBaseOrder order, IOrderPrices orderPrices, Guid? sessionId, out CardTransaction transaction);
+
+        void Cancel(IServiceOrderItem orderItem, CardTransaction transaction, Guid orderId, IOrderPrices orderPrices, Guid? sessionId);
+    }
+
     /// <summary>
     /// Processes a service order item (a top-up and the like) when its order is paid, and cancels it
     /// on storno. The host calls <see cref="Process"/> and <see cref="Cancel"/>.
     /// </summary>
-    public abstract class ServiceOrderItemProcessor<TData, TTransaction>
+    public abstract class ServiceOrderItemProcessor<TData, TTransaction> : IServiceOrderItemProcessor
         where TData : class, IServiceOrderItemData
         where TTransaction : CardTransaction
     {
@@ -251,6 +261,19 @@ namespace Brarovo.CashServer.Services.Data.Orders
             cancelTransaction.OrderId = orderId;
             cancelTransaction.OriginalTransactionId = transaction?.Id;
             PerformCancelTransaction(transaction, data, orderId, cancelTransaction);
+        }
+
+        ICheque IServiceOrderItemProcessor.Process(IServiceOrderItem orderItem, IBaseOrder order, IOrderPrices orderPrices, Guid? sessionId, out CardTransaction transaction)
+        {
+            TTransaction typed;
+            var cheque = Process(orderItem, order, orderPrices, sessionId, out typed);
+            transaction = typed;
+            return cheque;
+        }
+
+        void IServiceOrderItemProcessor.Cancel(IServiceOrderItem orderItem, CardTransaction transaction, Guid orderId, IOrderPrices orderPrices, Guid? sessionId)
+        {
+            Cancel(orderItem, (TTransaction)transaction, orderId, orderPrices, sessionId);
         }
 
         protected abstract TTransaction CreateTransaction(IServiceOrderItem orderItem, TData data, IOrderPrices orderPrices, Guid? sessionId);

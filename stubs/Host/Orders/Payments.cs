@@ -353,12 +353,24 @@ namespace Brarovo.CashServer.Services.Data
         void Save(IBaseOrderBuilder orderBuilder);
     }
 
+    /// <summary>A card payment item as the host runs it, whatever its transaction type.</summary>
+    public interface ICardPaymentItem : IPaymentItem
+    {
+        string ValidateSum(IBaseOrder order, decimal newSum);
+
+        void Process(IBaseOrderBuilder orderBuilder, ILockedObjectsToken token, ICafeSession cafeSession, IUser cashier, IOrderMultiSaver orderSaver, Action<string> changeProgressBarMessage = null);
+
+        IOrderPaymentTransaction Complete();
+
+        void Storno(IBaseOrder order, ICafeSession cafeSession, IUser cashier, Action<string> changeProgressBarMessage = null);
+    }
+
     /// <summary>
     /// A payment item of a card payment system. The host runs its pipeline: <see cref="ValidateSum"/>,
     /// <see cref="Process"/> (create and perform the transaction), <see cref="Complete"/> when the order
     /// closes, <see cref="Storno"/> and <see cref="Cancel"/>.
     /// </summary>
-    public abstract class CardPaymentItem<TTransaction> : IPaymentItem
+    public abstract class CardPaymentItem<TTransaction> : ICardPaymentItem
         where TTransaction : CardTransaction
     {
         private static readonly ILog StaticLog = LogManager.GetLogger(typeof(CardPaymentItem<TTransaction>));

@@ -94,14 +94,11 @@ namespace Brarovo.Front.Controllers
                 subscriptions.Add(new Subscription(handler, errorHandler, cardType, priority));
         }
 
+        /// <summary>Removes the handler from every card type it was added for.</summary>
         public void RemoveCardRolledHandler(EventHandler<CardRolledEventArgs> handler)
         {
             lock (subscriptions)
-            {
-                var index = subscriptions.FindLastIndex(s => s.Handler == handler);
-                if (index >= 0)
-                    subscriptions.RemoveAt(index);
-            }
+                subscriptions.RemoveAll(s => s.Handler == handler);
         }
 
         /// <summary>While the holder lives, handlers with a lower priority get no swipes.</summary>
@@ -117,20 +114,36 @@ namespace Brarovo.Front.Controllers
         }
 
         /// <summary>
-        /// A card was swiped: the host's card parsers (ServiceFactory.CardParsers) recognise it and the
-        /// card goes to the handlers of its type. Returns whether a handler took it.
+        /// A card was swiped: the host's card parsers (ServiceFactory.CardParsers) try it in their
+        /// order; a card a parser recognises goes to the handlers of its type, and when none of
+        /// them takes it the next parser tries. A parser's CardParserException ends the swipe: its
+        /// message goes to the error handlers of the parser's type. Returns whether a handler took it.
         /// </summary>
         public bool Swipe(MagnetTrackData trackData)
         {
-            var e = ServiceFactory.Instance.CardParsers.Parse(trackData);
-            if (e == null)
+            foreach (var parser in ServiceFactory.Instance.CardParsers.Parsers.ToList())
             {
-                Console.WriteLine("[card] not recognised");
-                return false;
+                ICardInfo card;
+                try
+                {
+                    card = parser.Parse(trackData);
+                }
+                catch (CardParserException e)
+                {
+                    Console.WriteLine("[card] {0}: {1}", parser.CardType, e.Message);
+                    OnCardError(parser.CardType, e.Message);
+                    return false;
+                }
+
+                if (card == null)
+                    continue;
+                Console.WriteLine("[card] {0}", parser.CardType);
+                if (OnCardRolled(new CardRolledEventArgs(parser.CardType, card, trackData)))
+                    return true;
             }
 
-            Console.WriteLine("[card] {0}", e.CardType);
-            return OnCardRolled(e);
+            Console.WriteLine("[card] not taken");
+            return false;
         }
 
         /// <summary>Delivers a parsed card; returns whether a handler took it.</summary>

@@ -8,10 +8,19 @@ namespace Brarovo.Front.Common.Ui.MvcFramework
 {
     /// <summary>
     /// Base of the views. The click handlers the plug-in's XAML names live here and raise the
-    /// matching <see cref="Events"/>, which the plug-in's controllers handle.
+    /// matching <see cref="Events"/>, which the plug-in's controllers handle. In the build that runs
+    /// under Mono (HostRuntime.targets) it derives from no WPF class, so that the plug-in's screen
+    /// and popup states, whose Enter returns a View, can be loaded there.
     /// </summary>
-    public class View : UserControl
+    public class View
+#if !HOST_RUNTIME
+        : UserControl
+#endif
     {
+#if HOST_RUNTIME
+        public object DataContext { get; set; }
+
+#endif
         protected static ViewManager ViewManager
         {
             get { return ViewManager.Instance; }

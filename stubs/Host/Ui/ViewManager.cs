@@ -124,10 +124,14 @@ namespace Brarovo.Front.Controllers.Core
             Console.WriteLine("[view manager] navigate to delivery edit: {0}", order == null ? (object)null : order.Id);
         }
 
+        /// <summary>The order on the cash page (the last one navigated to), null before.</summary>
+        public IBaseOrderBuilder CashPageOrder { get; private set; }
+
         public bool TryNavigateToCashPageOrBackSafe(
             IBaseOrderBuilder order, bool closeOrderOnCancel, bool fromBill, bool silent, ILockedObjectsToken token)
         {
             Console.WriteLine("[view manager] navigate to cash page: {0}", order.Id);
+            CashPageOrder = order;
             return true;
         }
 

@@ -10,7 +10,7 @@ using System.ServiceModel.Configuration;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 
-namespace MonoWcfAbortFix
+namespace MonoWcfFixes
 {
     /// <summary>Wraps the endpoint's binding, just before the channel factory is built, with <see cref="AbortTolerantBindingElement"/>.</summary>
     public sealed class AbortTolerantEndpointBehavior : IEndpointBehavior

@@ -1,0 +1,158 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Brarovo.CashServer.Data;
+using Brarovo.CashServer.PaymentSystem.jalneLio;
+using Brarovo.CashServer.PaymentSystem.jalneLio.Async;
+using Brarovo.CashServer.Services;
+using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Common.Ui.Core;
+using FrontHost;
+using jalneLio.Service.Contracts.Front.Data;
+using Xunit;
+
+namespace JalneLio.Tests
+{
+    public class QueueTests
+    {
+        /// <summary>The cashier cancels the bill of a new order: the plug-in queues an unbind for it.</summary>
+        private static Guid CancelBillOfNewOrder(Front front)
+        {
+            front.Execute("order Tea=100");
+            front.Notifications.OnOrderBillCancelled(new FrontOrder(front.Order.Id));
+            return front.Order.Id;
+        }
+
+        private static string[] CallsFor(Front front, params Guid[] orders)
+        {
+            return front.Service.State.Calls.Where(c => orders.Any(o => c.Contains("order=" + o))).ToArray();
+        }
+
+        [Fact]
+        public void RequestsQueuedWhileTheServiceIsDownAreSentInOrderAfterARestartAndOnlyOnce()
+        {
+            var started = DateTime.Now;
+            var dataFolder = TestFront.NewDataFolder();
+            Guid order;
+            using (var front = TestFront.Start(dataFolder: dataFolder))
+            {
+                ServiceSteps.WaitOnline();
+                ServiceSteps.TakeServiceDown(front, started);
+                order = CancelBillOfNewOrder(front);
+                // The cashier's next action comes later: request times are stored to the millisecond.
+                Thread.Sleep(50);
+                front.Notifications.OnOrderStorned(new FrontOrder(order));
+            }
+
+            using (var front = TestFront.Start(dataFolder: dataFolder))
+            {
+                ServiceSteps.WaitOnline();
+                // A new request wakes the queue; the older order's requests go first.
+                var next = CancelBillOfNewOrder(front);
+                TestFront.WaitFor(() => CallsFor(front, next).Any());
+
+                Assert.Equal(
+                    new[] { "UnbindExternalId order=" + order, "Abort order=" + order, "UnbindExternalId order=" + next },
+                    CallsFor(front, order, next));
+            }
+
+            using (var front = TestFront.Start(dataFolder: dataFolder))
+            {
+                ServiceSteps.WaitOnline();
+                var next = CancelBillOfNewOrder(front);
+                TestFront.WaitFor(() => CallsFor(front, next).Any());
+
+                Assert.Empty(CallsFor(front, order));
+            }
+        }
+
+        [Fact]
+        public void ADatabaseWithOnlyCompletedRequestsIsBackedUpAndStartedEmpty()
+        {
+            var dataFolder = TestFront.NewDataFolder();
+            using (var front = TestFront.Start(dataFolder: dataFolder))
+            {
+                ServiceSteps.WaitOnline();
+                CancelBillOfNewOrder(front);
+            }
+
+            using (TestFront.Start(dataFolder: dataFolder))
+            {
+                var folder = Path.Combine(JalneLioCommon.GetPluginStorageDirectory(), "jalneLioRequest");
+                Assert.Single(Directory.GetFiles(folder, "jalneLioRequest.db.*.bak"));
+                using (var context = new JalneLioOperationsStorage().GetDataContext(AccessMode.Read))
+                {
+                    Assert.Empty(context.PlatiusRequests);
+                }
+            }
+        }
+
+        [Fact]
+        public void AFailingSendIsRetried()
+        {
+            using (var front = TestFront.Start())
+            {
+                ServiceSteps.WaitOnline();
+                // The office clears the organization id: every send fails.
+                var department = front.Settings.DepartmentSpecific.Single().Value;
+                department.JalneLioId = "";
+                front.Execute("settings pos off");
+                var order = CancelBillOfNewOrder(front);
+                Assert.Empty(CallsFor(front, order));
+
+                department.JalneLioId = Front.OrganizationId;
+                front.Execute("settings pos off");
+                TestFront.WaitFor(() => CallsFor(front, order).Any(), 30);
+
+                Assert.Equal(new[] { "UnbindExternalId order=" + order }, CallsFor(front, order));
+            }
+        }
+
+        /// <summary>A request left unsent in the database by an earlier run, queued hoursAgo.</summary>
+        private static void LeaveQueuedRequest(string dataFolder, double hoursAgo)
+        {
+            HomePathHelper.HomePath = dataFolder;
+            var orderId = Guid.NewGuid();
+            using (var context = new JalneLioOperationsStorage().GetDataContext(AccessMode.ReadWrite))
+            {
+                context.ScheduleNewRequest(new JalneLioRequest(orderId, JalneLioOperationType.UnbindOrder, new JalneLioUnbindOrderRequestInfo { OrderId = orderId.ToString() })
+                {
+                    RequestTime = DateTime.Now.AddHours(-hoursAgo)
+                });
+            }
+        }
+
+        [Fact]
+        public void ThirtySecondTickShowsAnErrorWhenAQueuedRequestIsOlderThanThreeHours()
+        {
+            var dataFolder = TestFront.NewDataFolder();
+            LeaveQueuedRequest(dataFolder, 4);
+            using (var front = TestFront.Start(dataFolder: dataFolder))
+            {
+                ServiceSteps.WaitOnline();
+
+                front.Execute("tick 30s");
+
+                Assert.Contains(
+                    ServiceFactory.Instance.Messages.Shown,
+                    m => m.EndsWith("] Some data could not be sent to the loyalty service for a long time. Check the connection."));
+            }
+        }
+
+        [Fact]
+        public void ThirtySecondTickShowsNoErrorForAQueuedRequestYoungerThanThreeHours()
+        {
+            var dataFolder = TestFront.NewDataFolder();
+            LeaveQueuedRequest(dataFolder, 2.5);
+            using (var front = TestFront.Start(dataFolder: dataFolder))
+            {
+                ServiceSteps.WaitOnline();
+
+                front.Execute("tick 30s");
+
+                Assert.Empty(ServiceFactory.Instance.Messages.Shown);
+            }
+        }
+    }
+}

@@ -1,0 +1,116 @@
+using System;
+using System.Linq;
+using Brarovo.CashServer.Agent.Print;
+using Brarovo.CashServer.PaymentSystem.jalneLio;
+using Brarovo.CashServer.Services;
+using Brarovo.CashServer.Services.Data.Orders;
+using FrontHost;
+using JalneLio.ServiceStandIn;
+using Xunit;
+using JalneLioExternalIdType = jalneLio.Service.Contracts.Front.Data.JalneLioExternalIdType;
+
+namespace JalneLio.Tests
+{
+    /// <summary>Top-up of a guest's wallet: the change put on the card, the top-up order paid, refused and cancelled.</summary>
+    public class TopUpTests
+    {
+        private const string AnnaCard = "8641502620457310";
+
+        [Fact]
+        public void ChangePutOnTheCardBecomesATopUpAddedOnceWithItsCheque()
+        {
+            using (var front = StartWithCardOnOrder())
+            {
+                var printed = PrintManager.Printed.Count;
+                front.Execute("cash 1000 3");
+                var topUp = front.CashPageOrder;
+                Assert.NotEqual(front.Order.Id, topUp.Id);
+                Assert.Equal(70m, topUp.GetResultSum());
+                Assert.Equal("Wallet top-up", topUp.Items.Single().Dish.Name);
+                Assert.Equal(500m, front.Service.State.GetBalance(AnnaCard));
+
+                front.Execute("topup pay");
+
+                Assert.Equal(570m, front.Service.State.GetBalance(AnnaCard));
+                Assert.Equal(70m, TopUpOperations(front, topUp).Single(o => o.Kind == OperationKinds.Refill).Sum);
+                var cheque = PrintManager.Printed.Skip(printed).First();
+                Assert.Contains("Card replenishment", cheque);
+                Assert.Contains("Card: ************7310", cheque);
+                Assert.Contains("Sum  70.00", cheque);
+            }
+        }
+
+        [Fact]
+        public void TopUpPaidWithTheLoyaltyPaymentTypeIsRefused()
+        {
+            using (var front = StartWithCardOnOrder())
+            {
+                front.Execute("cash 1000 2");
+                front.Execute("topup pay Solvonor");
+
+                Assert.Empty(front.CashPageOrder.Payments);
+                Assert.Empty(TopUpOperations(front, front.CashPageOrder));
+                Assert.Equal(500m, front.Service.State.GetBalance(AnnaCard));
+            }
+        }
+
+        [Fact]
+        public void CancelledTopUpIsAbortedAtTheService()
+        {
+            using (var front = StartWithCardOnOrder())
+            {
+                front.Execute("cash 1000 2");
+                front.Execute("topup pay");
+                Assert.Equal(1070m, front.Service.State.GetBalance(AnnaCard));
+
+                front.Execute("topup cancel");
+
+                Assert.Contains("Abort order=" + front.CashPageOrder.Id, front.Service.State.Calls);
+                Assert.Equal(500m, front.Service.State.GetBalance(AnnaCard));
+            }
+        }
+
+        [Fact]
+        public void ChangeTakenInCashMakesNoTopUp()
+        {
+            using (var front = StartWithCardOnOrder())
+            {
+                var cashPageOrder = front.CashPageOrder;
+                front.Execute("cash 1000 1");
+
+                Assert.Same(cashPageOrder, front.CashPageOrder);
+                Assert.DoesNotContain(front.Service.State.Calls, call => call.StartsWith("RefillBalance", StringComparison.Ordinal));
+            }
+        }
+
+        [Fact]
+        public void ChangeBelowTheSmallestNoteIsOfferedWholeOnTheCard()
+        {
+            using (var front = StartWithCardOnOrder())
+            {
+                front.Execute("cash 500 2");
+
+                Assert.Equal(70m, front.CashPageOrder.GetResultSum());
+            }
+        }
+
+        /// <summary>
+        /// An order of 430.00 with Anna's card on it (the bonus item a swipe gives; put on directly until the card
+        /// swipe of the order screen is joined), the front settings (change may go on the card, smallest note 100) fetched.
+        /// </summary>
+        private static Front StartWithCardOnOrder()
+        {
+            var front = TestFront.Start();
+            TestFront.WaitFor(() => ServiceFactory.Instance.StatusBar.Items.Any());
+            front.Execute("tick minute");
+            front.Execute("order Soup=350 Tea=80");
+            front.Order.BonusItems.Add(new JalneLioBonus(new JalneLioCardIdentity(AnnaCard, JalneLioExternalIdType.CardNumber)));
+            return front;
+        }
+
+        private static LoyaltyOperation[] TopUpOperations(Front front, OrderEntity topUp)
+        {
+            return front.Service.State.Operations.Where(o => string.Equals(o.OrderId, topUp.Id.ToString(), StringComparison.OrdinalIgnoreCase)).ToArray();
+        }
+    }
+}
