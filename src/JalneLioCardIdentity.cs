@@ -55,6 +55,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             if (externalIdType != JalneLioExternalIdType.PhoneNumber &&
                 externalIdType != JalneLioExternalIdType.CardNumber &&
                 externalIdType != JalneLioExternalIdType.Barcode &&
+                externalIdType != JalneLioExternalIdType.Qr &&
+                externalIdType != JalneLioExternalIdType.Default &&
                 externalIdType != JalneLioExternalIdType.LpcSticker)
             {
                 throw new ArgumentOutOfRangeException("externalIdType", externalIdType, "externalIdType should be either Phone or MagnetCard or barcode");

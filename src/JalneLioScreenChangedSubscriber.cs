@@ -505,7 +505,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 // The customer is bound to the service before the phone-based card identity is
                 // added to the order.
                 JalneLioServiceFacade.Instance.BindNewCustomer(phone);
-                var cardIdentity = new JalneLioCardIdentity(phone, JalneLioExternalIdType.Plazius);
+                var cardIdentity = new JalneLioCardIdentity(phone, JalneLioExternalIdType.PhoneNumber);
                 deliveryOrder.Builder.AddOrUpdateJalneLioBonus(cardIdentity);
 
                 return ActivateDeliveryOrderDiscount(deliveryOrder, cardIdentity, pointOfSaleId);

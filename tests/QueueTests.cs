@@ -32,11 +32,12 @@ namespace JalneLio.Tests
         [Fact]
         public void RequestsQueuedWhileTheServiceIsDownAreSentInOrderAfterARestartAndOnlyOnce()
         {
-            var started = DateTime.Now;
             var dataFolder = TestFront.NewDataFolder();
             Guid order;
             using (var front = TestFront.Start(dataFolder: dataFolder))
             {
+                // The plug-in counts the 15 s between pings from its start.
+                var started = DateTime.Now;
                 ServiceSteps.WaitOnline();
                 ServiceSteps.TakeServiceDown(front, started);
                 order = CancelBillOfNewOrder(front);

@@ -36,9 +36,10 @@ namespace JalneLio.Tests
         [Fact]
         public void SettingsAreKeptWhenTheServiceIsDown()
         {
-            var started = DateTime.Now;
             using (var front = TestFront.Start())
             {
+                // The plug-in counts the 15 s between pings from its start.
+                var started = DateTime.Now;
                 ServiceSteps.WaitOnline();
                 front.Execute("tick minute");
                 var file = PluginFile("FrontSettings.xml");
@@ -57,9 +58,10 @@ namespace JalneLio.Tests
         [Fact]
         public void SettingsChangeWithPosServerSendsTheSettingsToThePosConfigurationService()
         {
-            var started = DateTime.Now;
             using (var front = TestFront.Start())
             {
+                // The plug-in counts the 15 s between pings from its start.
+                var started = DateTime.Now;
                 ServiceSteps.WaitOnline();
 
                 front.Execute("settings pos on");

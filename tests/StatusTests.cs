@@ -24,9 +24,10 @@ namespace JalneLio.Tests
         [Fact]
         public void FiveSecondTickPingsOnlyAfter15SecondsAndShowsOfflineWhenTheServiceIsDown()
         {
-            var started = DateTime.Now;
             using (var front = TestFront.Start())
             {
+                // The plug-in counts the 15 s between pings from its start.
+                var started = DateTime.Now;
                 ServiceSteps.WaitOnline();
                 var pings = front.Service.State.PingCount;
 

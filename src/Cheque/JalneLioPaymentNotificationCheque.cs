@@ -71,12 +71,12 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Cheque
         private IEnumerable<object> GetBody()
         {
             yield return new Np();
-            // The guest identity line appears only for Phone and Other id types; other types print
-            // no identifier.
-            if (card.Identity.ExternalIdType.In(JalneLioExternalIdType.Other, JalneLioExternalIdType.Phone))
+            // The guest identity line appears only for PhoneNumber and Other id types; other types
+            // print no identifier.
+            if (card.Identity.ExternalIdType.In(JalneLioExternalIdType.Other, JalneLioExternalIdType.PhoneNumber))
             {
                 // A phone identity uses its own label; both labels print the masked id.
-                var nbr = card.Identity.ExternalIdType == JalneLioExternalIdType.Phone
+                var nbr = card.Identity.ExternalIdType == JalneLioExternalIdType.PhoneNumber
                     ? JalneLioLocalResources.NotificationChequeGuestIdentityPhone
                     : JalneLioLocalResources.NotificationChequeGuestIdentity;
                 yield return new Left(string.Format(nbr, JalneLioCommon.GetMaskedCardNumber(card.Identity.ExternalId)));

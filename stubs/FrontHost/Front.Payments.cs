@@ -2,6 +2,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using Brarovo.CashServer.PaymentSystem.jalneLio;
 using Brarovo.CashServer.PaymentSystem.JalneLio;
 using Brarovo.CashServer.Services;
 using Brarovo.CashServer.Services.Data;
@@ -41,14 +42,16 @@ namespace FrontHost
         /// <summary>payment TRACK [SUM]: a Solvonor payment; the guest swipes TRACK in its card popup, the cashier accepts the sum offered, then types SUM.</summary>
         private void AddLoyaltyPayment(string[] args)
         {
-            var swiped = ServiceFactory.Instance.CardParsers.Parse(new MagnetTrackData(null, args[0], null));
-            if (swiped == null)
+            // The card popup takes the guest's card from the parser of this payment system.
+            var track = new MagnetTrackData(null, args[0], null);
+            var card = ServiceFactory.Instance.CardParsers.Parsers.Select(parser => parser.Parse(track)).OfType<JalneLioCard>().FirstOrDefault();
+            if (card == null)
             {
-                Console.WriteLine("[card] no parser knows {0}", args[0]);
+                Console.WriteLine("[card] not a card of this payment system: {0}", args[0]);
                 return;
             }
 
-            ViewManager.Instance.EnqueuePopupResult(swiped.CardInfo);
+            ViewManager.Instance.EnqueuePopupResult(card);
             ViewManager.Instance.EnqueuePopupResult(DialogResult.OK);
             var payment = PaymentType.CreatePaymentItem(Guid.NewGuid());
             if (((IJalneLioPaymentItem)payment).Initialize(Order, PaymentCreationPath.Manual, false, true))

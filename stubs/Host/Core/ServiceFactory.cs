@@ -119,21 +119,6 @@ namespace Brarovo.CashServer.Services
                 parsers.Add(parser);
             }
         }
-
-        /// <summary>The card recognised by the first parser that knows the track, or null.</summary>
-        public CardRolledEventArgs Parse(MagnetTrackData trackData)
-        {
-            foreach (var parser in parsers)
-            {
-                var card = parser.Parse(trackData);
-                if (card != null)
-                {
-                    return new CardRolledEventArgs(parser.CardType, card, trackData);
-                }
-            }
-
-            return null;
-        }
     }
 
     public enum EntityEventType
