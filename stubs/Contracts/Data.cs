@@ -38,8 +38,7 @@ namespace jalneLio.Service.Contracts.Front.Data
         [EnumMember] Wallet,
         [EnumMember] UID,
         [EnumMember] Other,
-        [EnumMember] Manual,
-        [EnumMember] Plazius
+        [EnumMember] Manual
     }
 
     /// <summary>
