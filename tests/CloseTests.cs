@@ -19,6 +19,8 @@ namespace JalneLio.Tests
         {
             var front = TestFront.Start();
             TestFront.WaitFor(() => ServiceFactory.Instance.StatusBar.Items.Any(i => i.Text == "Solvonor: online"));
+            // The front settings (barcode prefix, card masks) come with the minute's settings refresh.
+            front.Execute("tick minute");
             front.Execute("order Soup=250 Steak=650");
             if (swipeAnnasCard)
             {

@@ -1,29 +1,34 @@
 using System;
+using System.IO;
 using System.Linq;
+using Brarovo.CashServer.Agent.Print;
 using Brarovo.CashServer.PaymentSystem.jalneLio;
 using Brarovo.CashServer.Services;
 using Brarovo.CashServer.Services.Data;
 using FrontHost;
-using jalneLio.Service.Contracts.Front.Data;
 using Xunit;
 
 namespace JalneLio.Tests
 {
+    /// <summary>Paying with the loyalty payment type, refusal over the maximum, storno, and the payment screen.</summary>
     public class PaymentTests
     {
         private const string AnnasCard = "8641502620457310";
+        private const string BorisCard = "7963279111504482";
+        private const string CarlasCard = "1859038933079021";
 
         [Fact]
         public void PayTakesTheSumFromTheGuestsWallet()
         {
             using (var front = StartOnline())
             {
-                var payment = AddLoyaltyPayment(front, 300m).Cast<ICardPaymentItem>().Single();
+                front.Execute("order Soup=250 Steak=700");
+                front.Execute("payment " + CarlasCard + " 100");
 
                 front.Execute("pay");
 
-                Assert.Equal(PaymentItemStatus.Processed, payment.Status);
-                Assert.Equal(200m, front.Service.State.GetBalance(AnnasCard));
+                Assert.Equal("100.00 Processed", LoyaltyPayment(front));
+                Assert.Equal(20m, front.Service.State.GetBalance(CarlasCard));
             }
         }
 
@@ -32,14 +37,13 @@ namespace JalneLio.Tests
         {
             using (var front = StartOnline())
             {
-                var payment = AddLoyaltyPayment(front, 600m).Cast<ICardPaymentItem>().Single();
+                front.Execute("order Tea=80");
 
-                var message = payment.ValidateSum(front.Order, payment.Sum);
-                front.Execute("pay");
+                var output = Run(front, "payment " + BorisCard + " 100");
 
-                Assert.Equal("Insufficient funds on the card.", message);
-                Assert.Equal(PaymentItemStatus.New, payment.Status);
-                Assert.Equal(500m, front.Service.State.GetBalance(AnnasCard));
+                Assert.Contains("[message box: error] Insufficient funds on the card.", output);
+                Assert.NotEqual("100.00 New", LoyaltyPayment(front));
+                Assert.Equal(15m, front.Service.State.GetBalance(BorisCard));
                 Assert.DoesNotContain(front.Service.State.Calls, call => call.StartsWith("Pay "));
             }
         }
@@ -49,14 +53,15 @@ namespace JalneLio.Tests
         {
             using (var front = StartOnline())
             {
-                var payment = AddLoyaltyPayment(front, 300m).Cast<ICardPaymentItem>().Single();
+                front.Execute("order Soup=250 Steak=700");
+                front.Execute("payment " + CarlasCard + " 100");
                 front.Execute("pay");
 
                 front.Execute("paystorno");
 
-                Assert.Equal(PaymentItemStatus.Storned, payment.Status);
-                TestFront.WaitFor(() => front.Service.State.GetBalance(AnnasCard) == 500m);
-                Assert.Equal(500m, front.Service.State.GetBalance(AnnasCard));
+                Assert.Equal("100.00 Storned", LoyaltyPayment(front));
+                TestFront.WaitFor(() => front.Service.State.GetBalance(CarlasCard) == 120m);
+                Assert.Equal(120m, front.Service.State.GetBalance(CarlasCard));
             }
         }
 
@@ -75,21 +80,93 @@ namespace JalneLio.Tests
             }
         }
 
+        /// <summary>
+        /// The payment screen sends the order to the service and rebuilds the loyalty items from its answer: the swipe's
+        /// unpaid payment is dropped, the card's bonus and discount stay. The service reports nothing paid on the order
+        /// (PaymentSum 0), so no automatic bonus payment is added and no notification cheque is printed.
+        /// </summary>
+        [Fact]
+        public void PaymentScreenUpdatesTheOrderAndRebuildsItsLoyaltyItems()
+        {
+            using (var front = StartOnline())
+            {
+                front.Execute("order Soup=250 Steak=700");
+                front.Execute("swipe " + AnnasCard);
+                Assert.Equal("0.00 New", LoyaltyPayment(front));
+                var printed = PrintManager.Printed.Count;
+
+                front.Execute("payscreen");
+
+                Assert.Contains("UpdateOrder order=" + front.Order.Id + " sum=855.0 items=2", front.Service.State.Calls);
+                Assert.Null(LoyaltyPayment(front));
+                Assert.Equal(AnnasCard, front.Order.BonusItems.OfType<JalneLioBonus>().Single().JalneLioCardIdentity.ExternalId);
+                Assert.Single(front.Order.Discounts.Items);
+                Assert.Equal(printed, PrintManager.Printed.Count);
+            }
+        }
+
+        /// <summary>
+        /// The bonus the guest chose in the app to pay becomes the order's payment on the payment screen, with
+        /// the payment notice on the bill printer; it is charged once, and a second visit adds no second payment.
+        /// </summary>
+        [Fact]
+        public void PaymentScreenAddsTheBonusChosenInTheAppAndPrintsTheNotice()
+        {
+            using (var front = StartOnline())
+            {
+                front.Execute("order Soup=250 Steak=700");
+                front.Execute("apppay " + AnnasCard + " 200");
+                var printed = PrintManager.Printed.Count;
+
+                front.Execute("payscreen");
+
+                Assert.Equal("200.00 New", LoyaltyPayment(front));
+                var notice = PrintManager.Printed.Skip(printed).Single();
+                Assert.Contains("Order total  855.00", notice);
+                Assert.Contains("Paid with bonuses  200.00", notice);
+                Assert.Contains("To pay  655.00", notice);
+
+                front.Execute("pay");
+                front.Execute("payscreen");
+
+                Assert.Equal("200.00 Processed", LoyaltyPayment(front));
+                Assert.Equal(1, front.Service.State.Calls.Count(call => call.StartsWith("Pay ")));
+                Assert.Equal(300m, front.Service.State.GetBalance(AnnasCard));
+            }
+        }
+
         private static Front StartOnline()
         {
             var front = TestFront.Start();
-            TestFront.WaitFor(() => ServiceFactory.Instance.StatusBar.Items.Any(i => !i.HasProblem));
+            TestFront.WaitFor(() => ServiceFactory.Instance.StatusBar.Items.Any(i => i.Text == "Solvonor: online"));
+            // The front settings (card masks) come with the minute's settings refresh.
+            front.Execute("tick minute");
             return front;
         }
 
-        /// <summary>An order of 950 with a Solvonor payment for Anna's card, made as the plug-in's card processing makes it.</summary>
-        /// <remarks>Host types stay out of the signatures of this class: xunit would load them before the contracts (see TestFront).</remarks>
-        private static System.Collections.IEnumerable AddLoyaltyPayment(Front front, decimal sum)
+        /// <summary>The order's loyalty payments as "sum status", null when it has none.</summary>
+        private static string LoyaltyPayment(Front front)
         {
-            front.Execute("order Soup=250 Steak=700");
-            var payment = new JalneLioPaymentItem(Guid.NewGuid(), front.PaymentType, sum, new JalneLioCardIdentity(AnnasCard, JalneLioExternalIdType.CardNumber), null, null);
-            front.Order.Payments.Add(payment);
-            return front.Order.Payments;
+            var payments = front.Order.Payments.OfType<JalneLioPaymentItem>().Select(p => p.Sum.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " " + p.Status).ToList();
+            return payments.Count == 0 ? null : string.Join(", ", payments);
+        }
+
+        /// <summary>Runs the command and returns what the front printed.</summary>
+        private static string Run(Front front, string command)
+        {
+            var console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                front.Execute(command);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            return output.ToString();
         }
     }
 }

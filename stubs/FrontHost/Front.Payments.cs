@@ -25,6 +25,7 @@ namespace FrontHost
             commands.Add("pay", args => PayWithCards());
             commands.Add("paystorno", args => StornoCardPayments());
             commands.Add("balance", args => ShowGuestBalance());
+            commands.Add("apppay", args => Service.StandIn.ChooseAppPayment(Order.Id.ToString(), args[0], decimal.Parse(args[1], CultureInfo.InvariantCulture)));
         }
 
         /// <summary>payscreen: the cashier goes to the payment screen; the payment actions are told on the way.</summary>

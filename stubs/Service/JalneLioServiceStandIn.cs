@@ -205,6 +205,7 @@ namespace JalneLio.ServiceStandIn
                     first = first ?? free;
                 }
 
+                order.AppPaymentSum = Math.Max(0, order.AppPaymentSum - request.Sum);
                 return Result(first?.Id ?? Guid.NewGuid(), request.Sum, match, wallet, null);
             }
         }
@@ -483,6 +484,22 @@ namespace JalneLio.ServiceStandIn
                     ?? throw new ArgumentException("No order has the promo code " + promoCode);
                 var card = state.FindCard(cardExternalId) ?? throw new ArgumentException("No guest has the card " + cardExternalId);
                 BindOrder(order.OrderId, new Match { Guest = card.Item1, ExternalId = card.Item2.ExternalId, IdType = card.Item2.IdType });
+            }
+        }
+
+        /// <summary>
+        /// The guest chooses in the jalneLio app, with one of the guest's cards, to pay a sum of
+        /// bonus for the order: the order is bound to that guest, and the sum is the payment the
+        /// front is told about (PaymentSum) until it charges it.
+        /// </summary>
+        public void ChooseAppPayment(string orderId, string cardExternalId, decimal sum)
+        {
+            lock (state.SyncRoot)
+            {
+                state.Record(Fmt("ChooseAppPayment order={0} card={1} sum={2}", orderId, cardExternalId, sum));
+                var card = state.FindCard(cardExternalId) ?? throw new ArgumentException("No guest has the card " + cardExternalId);
+                BindOrder(orderId, new Match { Guest = card.Item1, ExternalId = card.Item2.ExternalId, IdType = card.Item2.IdType });
+                state.GetOrCreateOrder(orderId).AppPaymentSum = sum;
             }
         }
 
@@ -1000,7 +1017,7 @@ namespace JalneLio.ServiceStandIn
             var freeLeft = wallet.IsBonus ? FreeProductsLeft(order, guest) : 0;
             info.OrderId = orderInfo.OrderId;
             info.OrderSum = fullSum;
-            info.PaymentSum = paid;
+            info.PaymentSum = order.AppPaymentSum;
             info.OrderSumToPay = Math.Max(0, fullSum - paid);
             info.MaxPaymentSum = Math.Max(0, Math.Min(Spendable(guest, wallet) + freeLeft, Math.Min(payable, fullSum) - paid));
             info.BonusSum = Money(Math.Max(0, fullSum - paid) * guest.BonusPercent / 100);

@@ -137,6 +137,8 @@ namespace JalneLio.ServiceStandIn
         public string CardExternalId { get; internal set; }
         public JalneLioExternalIdType CardExternalIdType { get; internal set; }
         public string PromoCode { get; internal set; }
+        /// <summary>The bonus the guest chose in the app to pay for this order, until the front charges it.</summary>
+        public decimal AppPaymentSum { get; internal set; }
         public decimal LastSum { get; internal set; }
         public DateTime? PaidTime { get; internal set; }
         public string DividedFrom { get; internal set; }

@@ -58,7 +58,7 @@ namespace Brarovo.CashServer.Services
 
         public IRestaurantSection DefaultSection { get; set; } = new OrderPlace(Guid.NewGuid(), "Hall");
 
-        /// <summary>The order's sum to pay: items' cost less discounts (the given ones, or the order's fixed ones).</summary>
+        /// <summary>The order's sum to pay: items' cost less discounts (the given ones, or the order's own, fixed at the bill).</summary>
         public decimal GetResultSum(IBaseOrder order, IEnumerable<IAppliedDiscountItem> appliedDiscounts = null, IOrderPrices orderPrices = null)
         {
             var entity = AsEntity(order);
@@ -68,7 +68,7 @@ namespace Brarovo.CashServer.Services
             }
 
             var prices = orderPrices ?? entity.GetPrices();
-            var discounts = appliedDiscounts ?? entity.Discounts.FixedAppliedDiscounts;
+            var discounts = appliedDiscounts ?? ServiceFactory.Instance.Discounts.ApplyOrGetFixedDiscounts(entity);
             var cost = entity.Items.Where(i => !i.Deleted).Sum(i => prices[i].Cost);
             return cost - discounts.Sum(d => d.GetDiscountSum());
         }

@@ -174,7 +174,7 @@ namespace Brarovo.CashServer.Services.Data.Orders
         {
             var prices = GetPrices();
             var cost = AllItems().Sum(i => prices[i].Cost);
-            return cost - Discounts.FixedAppliedDiscounts.Sum(d => d.GetDiscountSum());
+            return cost - ServiceFactory.Instance.Discounts.ApplyOrGetFixedDiscounts(this).Sum(d => d.GetDiscountSum());
         }
 
         public override string ToString()
