@@ -7,7 +7,6 @@ using Brarovo.CashServer.Services.Data.Orders;
 using FrontHost;
 using JalneLio.ServiceStandIn;
 using Xunit;
-using JalneLioExternalIdType = jalneLio.Service.Contracts.Front.Data.JalneLioExternalIdType;
 
 namespace JalneLio.Tests
 {
@@ -25,18 +24,18 @@ namespace JalneLio.Tests
                 front.Execute("cash 1000 3");
                 var topUp = front.CashPageOrder;
                 Assert.NotEqual(front.Order.Id, topUp.Id);
-                Assert.Equal(70m, topUp.GetResultSum());
+                Assert.Equal(13m, topUp.GetResultSum());
                 Assert.Equal("Wallet top-up", topUp.Items.Single().Dish.Name);
                 Assert.Equal(500m, front.Service.State.GetBalance(AnnaCard));
 
                 front.Execute("topup pay");
 
-                Assert.Equal(570m, front.Service.State.GetBalance(AnnaCard));
-                Assert.Equal(70m, TopUpOperations(front, topUp).Single(o => o.Kind == OperationKinds.Refill).Sum);
+                Assert.Equal(513m, front.Service.State.GetBalance(AnnaCard));
+                Assert.Equal(13m, TopUpOperations(front, topUp).Single(o => o.Kind == OperationKinds.Refill).Sum);
                 var cheque = PrintManager.Printed.Skip(printed).First();
                 Assert.Contains("Card replenishment", cheque);
                 Assert.Contains("Card: ************7310", cheque);
-                Assert.Contains("Sum  70.00", cheque);
+                Assert.Contains("Sum  13.00", cheque);
             }
         }
 
@@ -61,7 +60,7 @@ namespace JalneLio.Tests
             {
                 front.Execute("cash 1000 2");
                 front.Execute("topup pay");
-                Assert.Equal(1070m, front.Service.State.GetBalance(AnnaCard));
+                Assert.Equal(1113m, front.Service.State.GetBalance(AnnaCard));
 
                 front.Execute("topup cancel");
 
@@ -88,15 +87,15 @@ namespace JalneLio.Tests
         {
             using (var front = StartWithCardOnOrder())
             {
-                front.Execute("cash 500 2");
+                front.Execute("cash 450 2");
 
-                Assert.Equal(70m, front.CashPageOrder.GetResultSum());
+                Assert.Equal(63m, front.CashPageOrder.GetResultSum());
             }
         }
 
         /// <summary>
-        /// An order of 430.00 with Anna's card on it (the bonus item a swipe gives; put on directly until the card
-        /// swipe of the order screen is joined), the front settings (change may go on the card, smallest note 100) fetched.
+        /// An order of 430.00 with Anna's card swiped on it (her 10% discount: 387.00 to pay), after the front settings
+        /// (change may go on the card, smallest note 100) were fetched.
         /// </summary>
         private static Front StartWithCardOnOrder()
         {
@@ -104,7 +103,7 @@ namespace JalneLio.Tests
             TestFront.WaitFor(() => ServiceFactory.Instance.StatusBar.Items.Any());
             front.Execute("tick minute");
             front.Execute("order Soup=350 Tea=80");
-            front.Order.BonusItems.Add(new JalneLioBonus(new JalneLioCardIdentity(AnnaCard, JalneLioExternalIdType.CardNumber)));
+            front.Execute("swipe " + AnnaCard);
             return front;
         }
 
