@@ -71,9 +71,14 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         /// <param name="factory">фабрика каналов</param>
         private void CloseChannelFactorySafe(ChannelFactory factory)
         {
-            // Faulted or already closed factories are skipped; Close would only throw for them.
+            // Faulted factories are aborted and already closed ones skipped; Close would only throw
+            // for them.
             if (factory == null || factory.State != CommunicationState.Opened)
             {
+                if (factory?.State == CommunicationState.Faulted)
+                {
+                    factory.Abort();
+                }
                 return;
             }
 
@@ -191,7 +196,16 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 ((IClientChannel) result).OperationTimeout = timeout.Value;
             }
 
-            ((IChannel) result).Open();
+            try
+            {
+                ((IChannel) result).Open();
+            }
+            catch
+            {
+                // A channel that failed to open is aborted, so it is not left in the factory.
+                ((IChannel) result).Abort();
+                throw;
+            }
            
             return result;
         }

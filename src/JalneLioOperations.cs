@@ -292,9 +292,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 }
 
                 INonCashPaymentType bonusPaymentType;
-                // With a payment code set, the bonus part is expected to be handled by the default
-                // type. The method returns before building any item, true only when that type
-                // exists.
+                // With a payment code set, the bonus part is paid with the default type; without
+                // that type there is nothing to pay it with.
                 if (!jalneLioPaymentType.JalneLioPaymentCode.IsNullOrEmpty())
                 {
                     bonusPaymentType = JalneLioCommon.GetDefaultJalneLioPaymentType();
@@ -303,7 +302,6 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                         Log.Debug($"Order: {order.Id}, bonus payment type was not found.");
                         return false;
                     }
-                    return true;
                 }
                 else
                     bonusPaymentType = jalneLioPaymentType;

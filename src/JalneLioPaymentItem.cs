@@ -395,6 +395,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio {
                 {
                     JalneLioServiceFacade.Instance.Unbind(orderBuilder.Id);
                 }
+
+                return false;
             }
 
             JalneLioCardIdentity = jalneLioCard.Identity;
@@ -430,6 +432,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio {
                 var result = JalneLioViewManager.ShowWizardPopup(this, order, customer, force, interactive, card);
                 if (result == null)
                 {
+                    JalneLioPluginContext.CurrentPreliminaryPaymentItemEditingContext = null;
                     return;
                 }
 

@@ -363,7 +363,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                         }
 
                         // Проверяем наличие оплаты jalneLio этого типа в заказе.
-                        if (order.GetPaymentItems().OfType<JalneLioPaymentItem>().Any(p => p.Type == paymentType))
+                        if (orderBuilder.GetPaymentItems().OfType<JalneLioPaymentItem>().Any(p => p.Type == paymentType))
                         {
                             Log.Debug($"Payment item of type {paymentType.Name} has already been added to order {order.Id}.");
                             return orderBuilder;

@@ -272,17 +272,18 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             }
 
             // Cancellation is checked after the channel is opened and before the photo request.
-            // Once the request has been sent it is not interrupted.
+            // Once the request has been sent it is not interrupted. The caller closes the channel,
+            // or aborts it on failure.
             return Task.Run(() =>
+                this.caller.InternalExecute(() => this.channelFactory.GetNewJalneLioServiceChannel(), jalneLioServiceChannel =>
                 {
-                    var jalneLioServiceChannel = this.channelFactory.GetNewJalneLioServiceChannel();
                     cancel.ThrowIfCancellationRequested();
 
                     return jalneLioServiceChannel.GetUserPhoto(
                         jalneLioCardIdentity.ExternalId,
                         jalneLioCardIdentity.ExternalIdType,
                         JalneLioConfig.OrganizationId);
-                }, cancel);
+                }), cancel);
         }
 
         public JalneLioOperationResult Replenish(

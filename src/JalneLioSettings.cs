@@ -75,12 +75,16 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
 
             ApplicablePaymentTypes = source.ApplicablePaymentTypes.Select(t => PaymentType.GetPaymentTypeFor(t, cache)).ToList();
 
-            // RelatedType is only assigned when the source has one, so a null source value leaves
-            // the previous value in place.
+            // A null source value clears RelatedType, so a payment type removed at the source does
+            // not linger.
             if (source.RelatedType != null)
             {
                 // The cast throws if the resolved payment type is not a non-cash type.
                 RelatedType = (NonCashPaymentType) PaymentType.GetPaymentTypeFor(source.RelatedType, cache);
+            }
+            else
+            {
+                RelatedType = null;
             }
         }
 

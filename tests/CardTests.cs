@@ -1,6 +1,7 @@
 using System.Linq;
 using Brarovo.CashServer.Data.Entities.CashServerEntities.Discounts;
 using Brarovo.CashServer.PaymentSystem.jalneLio;
+using Brarovo.CashServer.PaymentSystem.jalneLio.Evtazo;
 using Brarovo.CashServer.Services;
 using Brarovo.CashServer.Services.Data;
 using Brarovo.Framework.Common.CardProcessor;
@@ -85,6 +86,17 @@ namespace JalneLio.Tests
 
                 Assert.StartsWith(track + " ", BonusCard(front));
                 Assert.Contains(front.Service.State.Calls, call => call.Contains("number=jalneLioEvtazo;") && call.EndsWith("operator=Cashier") && call.Contains(track));
+            }
+        }
+
+        [Fact]
+        public void EvtazoBonusCardsPrintableNumberIsAValidEan13()
+        {
+            using (StartOnline())
+            {
+                var card = (EvtazoCard)new EvtazoCardParser().Parse(new MagnetTrackData(null, "6048090000000001", null));
+
+                Assert.Equal("2980000000003", card.Identity.PrintableUserId);
             }
         }
 

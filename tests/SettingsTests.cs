@@ -34,6 +34,21 @@ namespace JalneLio.Tests
         }
 
         [Fact]
+        public void SettingsReloadedWithoutTheirPaymentTypeDropIt()
+        {
+            using (var front = TestFront.Start())
+            {
+                var settings = (JalneLioSettings)ObjectConverter.ConvertFromServerData(front.Settings);
+                Assert.NotNull(settings.RelatedType);
+                front.Settings.RelatedType = null;
+
+                settings.ConvertFrom(front.Settings, null);
+
+                Assert.Null(settings.RelatedType);
+            }
+        }
+
+        [Fact]
         public void SettingsAreKeptWhenTheServiceIsDown()
         {
             using (var front = TestFront.Start())

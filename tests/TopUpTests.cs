@@ -40,6 +40,21 @@ namespace JalneLio.Tests
         }
 
         [Fact]
+        public void TopUpOfAnOrderWithNoWaiterPrintsItsCheque()
+        {
+            using (var front = StartWithCardOnOrder())
+            {
+                front.Execute("cash 1000 3");
+                front.CashPageOrder.Waiter = null;
+                var printed = PrintManager.Printed.Count;
+
+                front.Execute("topup pay");
+
+                Assert.Contains("Card replenishment", PrintManager.Printed.Skip(printed).FirstOrDefault());
+            }
+        }
+
+        [Fact]
         public void TopUpPaidWithTheLoyaltyPaymentTypeIsRefused()
         {
             using (var front = StartWithCardOnOrder())

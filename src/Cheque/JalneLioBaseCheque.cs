@@ -73,7 +73,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Cheque
             yield return new Pair(string.Format(ChequeLocalResources.BillHeaderSectionPattern, Order.RestaurantSection.Name), string.Format(ChequeLocalResources.BillHeaderTablePattern, Order.Tables.First.Num));
             yield return new Left(string.Format(CultureInfo.CurrentCulture, ChequeLocalResources.BillHeaderOrderOpenPattern, Order.OpenTime));
             yield return new Left(string.Format(ChequeLocalResources.BillHeaderOrderNumberPattern, Order.Number));
-            yield return new Left(string.Format(ChequeLocalResources.BillHeaderWaiterPattern, Order.Waiter.Name));
+            yield return new Left(string.Format(ChequeLocalResources.BillHeaderWaiterPattern, Order.Waiter?.Name));
             // The card number is printed masked, not in full.
             if (cardExternalId != null) 
                 yield return new Left(string.Format(ChequeLocalResources.CardPattern, JalneLioCommon.GetMaskedCardNumber(cardExternalId)));

@@ -90,9 +90,9 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Evtazo
 			var sum = 0;
 			for (var i = 0; i < 12; i++)
 			{
-				// Weights alternate 3,1 starting from the first digit; the check digit brings the
+				// Weights alternate 1,3 starting from the first digit; the check digit brings the
 				// weighted sum up to a multiple of ten.
-				sum += i % 2 == 0 ? bytes[i] * 3 : bytes[i];
+				sum += i % 2 == 0 ? bytes[i] : bytes[i] * 3;
 			}
 			bytes[12] = (byte)((10 - sum % 10) % 10);
 			var sb = new StringBuilder();

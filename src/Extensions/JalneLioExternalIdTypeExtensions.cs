@@ -54,8 +54,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Extensions
 		/// <summary>Конвертировать в <see cref="MaxPaymentRequestUserIdType" />.</summary>
 		public static MaxPaymentRequestUserIdType ToMaxPaymentRequestUserIdType(this JalneLioExternalIdType jalneLioExternalIdType)
 		{
-			// BarcodeNumpad has no case here, so it throws even though the other converters accept
-			// it.
+			// Both barcode kinds map to the string barcode type. Any other value throws.
 			switch (jalneLioExternalIdType)
 			{
 				case JalneLioExternalIdType.PhoneNumber:
@@ -65,6 +64,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Extensions
 				case JalneLioExternalIdType.Qr:
 					return MaxPaymentRequestUserIdType.Qr;
 				case JalneLioExternalIdType.Barcode:
+				case JalneLioExternalIdType.BarcodeNumpad:
 					return MaxPaymentRequestUserIdType.BarcodeString;
 				default:
 					throw new InvalidEnumArgumentException(nameof(jalneLioExternalIdType), (int) jalneLioExternalIdType, typeof (JalneLioExternalIdType));
