@@ -10,6 +10,7 @@ using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Common.Ui.Core;
 using FrontHost;
 using jalneLio.Service.Contracts.Front.Data;
+using LinqToDB.Data;
 using Xunit;
 
 namespace JalneLio.Tests
@@ -110,17 +111,73 @@ namespace JalneLio.Tests
             }
         }
 
-        /// <summary>A request left unsent in the database by an earlier run, queued hoursAgo.</summary>
-        private static void LeaveQueuedRequest(string dataFolder, double hoursAgo)
+        /// <summary>A request left unsent in the database by an earlier run, queued hoursAgo (an unbind's data under another type fails on every pass).</summary>
+        private static Guid LeaveQueuedRequest(string dataFolder, double hoursAgo, JalneLioOperationType type = JalneLioOperationType.UnbindOrder)
         {
             HomePathHelper.HomePath = dataFolder;
             var orderId = Guid.NewGuid();
             using (var context = new JalneLioOperationsStorage().GetDataContext(AccessMode.ReadWrite))
             {
-                context.ScheduleNewRequest(new JalneLioRequest(orderId, JalneLioOperationType.UnbindOrder, new JalneLioUnbindOrderRequestInfo { OrderId = orderId.ToString() })
+                context.ScheduleNewRequest(new JalneLioRequest(orderId, type, new JalneLioUnbindOrderRequestInfo { OrderId = orderId.ToString() })
                 {
                     RequestTime = DateTime.Now.AddHours(-hoursAgo)
                 });
+            }
+
+            return orderId;
+        }
+
+        [Fact]
+        public void AFailingRequestHoldsBackOnlyTheLaterRequestsOfItsOwnOrder()
+        {
+            var dataFolder = TestFront.NewDataFolder();
+            var stuck = LeaveQueuedRequest(dataFolder, 1, JalneLioOperationType.AddBonus);
+            using (var front = TestFront.Start(dataFolder: dataFolder))
+            {
+                ServiceSteps.WaitOnline();
+                front.Notifications.OnOrderStorned(new FrontOrder(stuck));
+                var next = CancelBillOfNewOrder(front);
+                TestFront.WaitFor(() => CallsFor(front, next).Any(), 30);
+
+                Assert.Equal(new[] { "UnbindExternalId order=" + next }, CallsFor(front, next));
+                Assert.Empty(CallsFor(front, stuck));
+            }
+        }
+
+        [Fact]
+        public void ARequestThatCannotBeStoredIsStillSent()
+        {
+            using (var front = TestFront.Start())
+            using (var context = new JalneLioOperationsStorage().GetDataContext(AccessMode.ReadWrite))
+            {
+                ServiceSteps.WaitOnline();
+                context.Execute("ALTER TABLE JalneLioRequest RENAME TO Unreachable");
+                var order = CancelBillOfNewOrder(front);
+                TestFront.WaitFor(() => CallsFor(front, order).Any());
+                context.Execute("ALTER TABLE Unreachable RENAME TO JalneLioRequest");
+
+                Assert.Equal(new[] { "UnbindExternalId order=" + order }, CallsFor(front, order));
+            }
+        }
+
+        [Fact]
+        public void StornoOfAPaymentOnAnOrderBoundToAnotherGuestUnbindsTheOrderAtOnce()
+        {
+            using (var front = TestFront.Start())
+            {
+                ServiceSteps.WaitOnline();
+                front.Execute("order Soup=250 Steak=700");
+                front.Execute("payment 8641502620457310 50");
+                front.Execute("pay");
+                // The bill is cancelled (the order is unbound) and another guest's card binds it.
+                front.Execute("cancelbill");
+                front.Execute("swipe 1859038933079021");
+
+                front.Execute("paystorno");
+                Func<string[]> sinceStorno = () => CallsFor(front, front.Order.Id).Select(c => c.Split(' ')[0]).SkipWhile(c => c != "CancelPayment").ToArray();
+                TestFront.WaitFor(() => sinceStorno().Length > 1, 5);
+
+                Assert.Equal(new[] { "CancelPayment", "UnbindExternalId" }, sinceStorno());
             }
         }
 

@@ -203,6 +203,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
             // The cached parsed object is not copied, so the target deserializes its own copy from
             // the Xml when needed.
             externalOperation.requestAdditionalInformation = requestAdditionalInformation;
+            externalOperation.rawRequestAdditionalInformation = null;
         }
    }
 }

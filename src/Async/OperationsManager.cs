@@ -27,6 +27,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
         readonly OperationsManagerContext context;
         readonly MonitoringService monitoringService;
         readonly IDisposable requestToAddSubscription, timerSubscription;
+        readonly EventLoopScheduler eventLoopScheduler = new EventLoopScheduler();
         readonly ILog log = LogManager.GetLogger(typeof(OperationsManager));
         /// <summary>
         /// UpdateOrder requests are the only type pruned by FilterIfNeeded, where only the newest
@@ -72,6 +73,10 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
         /// in ScheduleAndWait always counts as stale.
         /// </summary>
         DateTime lastSuccessCallTime;
+        /// <summary>
+        /// When a request of each order last failed; only the processing loop reads and writes it.
+        /// </summary>
+        readonly Dictionary<Guid, DateTime> orderFailureTimes = new Dictionary<Guid, DateTime>();
 
         #endregion
 
@@ -104,7 +109,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
 
             // The event-loop scheduler serialises persistence and dictionary updates on one thread
             // in arrival order.
-            requestToAddSubscription = requestToAdd.ObserveOn(new EventLoopScheduler()).Subscribe(OnRequestToAdd, OnAddCompleted);
+            requestToAddSubscription = requestToAdd.ObserveOn(eventLoopScheduler).Subscribe(OnRequestToAdd, OnAddCompleted);
             // The timer pushes a null item, which only starts a processing pass, so leftovers and
             // retries run even when no new request arrives.
             timerSubscription =
@@ -138,6 +143,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
                 }
 
                 requestToAddSubscription.Dispose();
+                eventLoopScheduler.Dispose();
                 requestToAdd.Dispose();
                 onResponse.Dispose();
                 disposed = true;
@@ -207,10 +213,18 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
                 // written to storage.
                 if (!request.IsWaitTask)
                 {
-                    using (var dataContext = context.GetDataContext())
+                    try
                     {
-                        log.DebugFormat("Schedule new request: {0}", request);
-                        dataContext.ScheduleNewRequest(request);
+                        using (var dataContext = context.GetDataContext())
+                        {
+                            log.DebugFormat("Schedule new request: {0}", request);
+                            dataContext.ScheduleNewRequest(request);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        // Kept in memory and sent all the same; completing it stores it.
+                        log.Error("Request not stored.", ex);
                     }
                 }
 
@@ -358,8 +372,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
         }
 
         /// <summary>
-        /// One pass handles every pending request of the order owning the oldest pending request;
-        /// it returns true only while pending work remains.
+        /// One pass handles the pending requests of one order, chosen as below, up to the first one
+        /// that fails; it returns true only while pending work remains.
         /// </summary>
         bool ProcessRequests()
         {
@@ -378,11 +392,14 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
                 return false;
             }
 
-            // Choosing by the oldest request keeps orders first come, first served, and keeps each
-            // order's requests in time order.
+            // Orders whose requests never failed come first, oldest first; then failed orders,
+            // the one that failed longest ago first, so a failing order holds back no other order.
+            // Each order's requests stay in time order.
+            DateTime failureTime;
             var oldest = scheduledRequests.Values
                 .Where(request => !request.Completed)
-                .OrderBy(request => request.RequestTime)
+                .OrderBy(request => orderFailureTimes.TryGetValue(request.OrderId, out failureTime) ? failureTime : DateTime.MinValue)
+                .ThenBy(request => request.RequestTime)
                 .First();
 
             var orderRequests = scheduledRequests.Values
@@ -394,8 +411,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
 
             IEnumerable<IJalneLioRequest> removed;
             orderRequests = FilterIfNeeded(orderRequests, out removed);
-            // Superseded requests are loaded, then completed with no response, so their waiters
-            // never get a matching result and they time out.
+            // Superseded requests are loaded, then completed with no response, and their waiters
+            // are released without a result.
             foreach (var request in removed)
             {
                 if (!request.IsWaitTask)
@@ -403,6 +420,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
                     LoadRequestData(request);
                 }
                 CompleteRequest(request, null);
+                request.TryCancelWaiters();
             }
 
             // Unreachable after a non-empty selection, since filtering always keeps at least one
@@ -421,6 +439,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
                 {
                     var response = Call(request, JalneLioConfig.OrganizationId);
                     CompleteRequest(request, response);
+                    orderFailureTimes.Remove(request.OrderId);
 
                     var result = new EventArgsWithResult<IJalneLioRequest, JalneLioResponse>(request)
                     {
@@ -435,9 +454,10 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
                     // pass, while its current waiters are released.
                     request.TryCancelWaiters();
                     request.ClearData();
-                    // The pause applies per failed request, and the loop carries on to the next
-                    // request of the same order.
+                    orderFailureTimes[request.OrderId] = DateTime.Now;
+                    // After the pause the pass ends: the order's later requests wait for this one.
                     Thread.Sleep(context.PauseOnError);
+                    break;
                 }
             }
 
@@ -537,12 +557,12 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
                         {
                             service.CancelPayment(cancelPaymentRequest);
                         }
-                        catch (JalneLioException ex)
+                        catch (System.ServiceModel.FaultException<global::jalneLio.Service.Contracts.Front.Exceptions.JalneLioServiceFault> ex)
                         {
                             // Only the already-bound-to-another-client fault is handled, by
                             // unbinding the order; any other fault propagates and the request is
                             // retried.
-                            if (ex.FaultReason != global::jalneLio.Service.Contracts.Front.Exceptions.JalneLioFaultReason.OrderForCancelPaymentAlreadyBoundToOtherClient)
+                            if (ex.Detail.FaultReason != global::jalneLio.Service.Contracts.Front.Exceptions.JalneLioFaultReason.OrderForCancelPaymentAlreadyBoundToOtherClient)
                             {
                                 throw;
                             }
@@ -552,9 +572,9 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
                                 OrderId = cancelPaymentRequest.OrderId,
                                 OrganizationExternalId = organizationId
                             };
-                            // Scheduled through the queue and waited on from inside the processing
-                            // loop.
-                            UnbindOrder(unbindOrderRequest, request.GetRequestAdditionalInformation());
+                            // Sent at once on the same channel: a queued unbind could only run
+                            // after this request, on this thread.
+                            service.UnbindExternalId(unbindOrderRequest);
                         }
                     }, request.GetRequestAdditionalInformation()), PosEventType.Refund, cancelPaymentRequest);
 
