@@ -1,7 +1,10 @@
+using System;
 using System.Linq;
+using System.Threading;
 using Brarovo.CashServer.Data;
 using Brarovo.CashServer.PaymentSystem.jalneLio.Async;
 using Brarovo.Front.Api.Data.Orders;
+using LinqToDB.Data;
 using Xunit;
 
 namespace JalneLio.Tests
@@ -32,6 +35,55 @@ namespace JalneLio.Tests
                     TestFront.WaitFor(() => !context.LoadNotSendPosEvents().Any());
                     Assert.Empty(context.LoadNotSendPosEvents());
                 }
+            }
+        }
+
+        [Fact]
+        public void WhileEventsCannotBeStoredCallsKeepTheirResultsAndUploadingGoesOnAfterwards()
+        {
+            using (var front = TestFront.Start())
+            using (var context = new JalneLioOperationsStorage().GetDataContext(AccessMode.ReadWrite))
+            {
+                ServiceSteps.WaitOnline();
+                context.Execute("ALTER TABLE StoredPosEvent RENAME TO Unreachable");
+                front.Execute("order Tea=100");
+                front.Notifications.OnOrderStorned(new FrontOrder(front.Order.Id));
+                // The abort succeeded: its request is done, not failed and sent again.
+                TestFront.WaitFor(() => !context.LoadAllNotCompletedRequests().Any(), 5);
+                Assert.Empty(context.LoadAllNotCompletedRequests());
+                // The upload loop (every 5 s) finds no event table at least once.
+                Thread.Sleep(6000);
+                context.Execute("ALTER TABLE Unreachable RENAME TO StoredPosEvent");
+
+                front.Execute("order Tea=100");
+                front.Notifications.OnOrderStorned(new FrontOrder(front.Order.Id));
+                TestFront.WaitFor(() => front.Service.State.PosEvents.Any());
+                Assert.Single(front.Service.State.PosEvents);
+            }
+        }
+
+        [Fact]
+        public void EventTimesAreUploadedInUtcOnAMachineOutsideUtc()
+        {
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                using (var front = TestFront.Start())
+                {
+                    ServiceSteps.WaitOnline();
+                    front.Execute("order Tea=100");
+                    front.Notifications.OnOrderStorned(new FrontOrder(front.Order.Id));
+                    TestFront.WaitFor(() => front.Service.State.PosEvents.Any());
+
+                    Assert.InRange(front.Service.State.PosEvents.Single().TimeStamp.ToUniversalTime(), DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
             }
         }
     }

@@ -39,8 +39,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Monitoring
             log.InfoFormat("Start MonitoringService");
 
             processEventsCts = new CancellationTokenSource();
-            // The loop runs on its own task; any exception other than cancellation ends it and is
-            // not observed.
+            // The loop runs on its own task; only cancellation ends it.
             Task.Factory.StartNew(() => ProcessEvents(processEventsCts.Token));
         }
 
@@ -55,11 +54,10 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Monitoring
         public T LogEvent<T>(Func<T> serverCall, PosEventType eventType, object additionalData, [System.Runtime.CompilerServices.CallerMemberName] string callerName = "")
         {
             var operationStartTime = DateTime.Now;
+            T result;
             try
             {
-                var result = serverCall();
-                OnSuccesEvent(eventType, additionalData, callerName, operationStartTime);
-                return result;
+                result = serverCall();
             }
             catch (Exception exception)
             {
@@ -68,6 +66,16 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Monitoring
                 // stack intact.
                 throw;
             }
+            try
+            {
+                OnSuccesEvent(eventType, additionalData, callerName, operationStartTime);
+            }
+            catch (Exception exception)
+            {
+                // The call succeeded: its result is returned even when its event cannot be stored.
+                log.Error("Error while store pos event.", exception);
+            }
+            return result;
         }
 
         private void OnSuccesEvent(PosEventType eventType, object additionalData, string callerName, DateTime operationStartTime)
@@ -103,38 +111,48 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Monitoring
                 while (!token.IsCancellationRequested)
                 {
                     var hasError = false;
-                    using (var context = getDataContext())
+                    try
                     {
-                        // Loads every unsent event, then sends them in batches of 10; each batch
-                        // is removed only after it is sent.
-                        var storedEvents = context.LoadNotSendPosEvents().ToList();
-                        var storedEventsSplit = storedEvents.SplitIntoBatches(RequestBatchSize).Select(b => b.ToArray());
-                        foreach (var storedEventsBatch in storedEventsSplit)
+                        using (var context = getDataContext())
                         {
-                            var dtos = storedEventsBatch.Select(PosEventConverter.ConvertToDto).ToArray();
-                            try
+                            // Loads every unsent event, then sends them in batches of 10; each batch
+                            // is removed only after it is sent.
+                            var storedEvents = context.LoadNotSendPosEvents().ToList();
+                            var storedEventsSplit = storedEvents.SplitIntoBatches(RequestBatchSize).Select(b => b.ToArray());
+                            foreach (var storedEventsBatch in storedEventsSplit)
                             {
-                                var serverResponse = caller.Execute(service => service.LogEvents(dtos));
-                                // A non-ok response is only logged; that batch is still removed
-                                // below and not retried.
-                                if (serverResponse.ResultCode != "ok")
+                                var dtos = storedEventsBatch.Select(PosEventConverter.ConvertToDto).ToArray();
+                                try
                                 {
-                                    log.ErrorFormat("Server returns an error with message {0}", serverResponse.Message);
+                                    var serverResponse = caller.Execute(service => service.LogEvents(dtos));
+                                    // A non-ok response is only logged; that batch is still removed
+                                    // below and not retried.
+                                    if (serverResponse.ResultCode != "ok")
+                                    {
+                                        log.ErrorFormat("Server returns an error with message {0}", serverResponse.Message);
+                                    }
                                 }
-                            }
-                            catch (Exception exception)
-                            {
-                                log.Error(@"Error while send pos events.");
-                                log.Error(exception);
-                                hasError = true;
-                                // A failed call stops the pass; the failed batch and later ones
-                                // stay stored and are retried after a one-hour wait.
-                                break;
-                            }
+                                catch (Exception exception)
+                                {
+                                    log.Error(@"Error while send pos events.");
+                                    log.Error(exception);
+                                    hasError = true;
+                                    // A failed call stops the pass; the failed batch and later ones
+                                    // stay stored and are retried after a one-hour wait.
+                                    break;
+                                }
 
-                            log.InfoFormat("Success send {0} events.", storedEventsBatch.Length);
-                            context.RemovePosEvents(storedEventsBatch);
+                                log.InfoFormat("Success send {0} events.", storedEventsBatch.Length);
+                                context.RemovePosEvents(storedEventsBatch);
+                            }
                         }
+                    }
+                    catch (Exception exception)
+                    {
+                        // A local storage or conversion error ends only this pass; the next one
+                        // comes after the usual delay.
+                        log.Error(@"Error while load or remove pos events.");
+                        log.Error(exception);
                     }
 
                     if (hasError)

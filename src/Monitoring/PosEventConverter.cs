@@ -65,9 +65,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Monitoring
             // Built once in the static constructor because it embeds MaxSize.
             TrimMsg = $"<StackTrace was trimmed to {MaxSize} characters to fit nvchar's maximum length.>";
             RedundantStartText = "System.Environment.get_StackTrace()" + Environment.NewLine;
-            // Environment.Version is the CLR version, not the Windows version, despite the field
-            // name.
-            osVersion = Environment.Version.ToString();
+            osVersion = Environment.OSVersion.Version.ToString();
             // Reports the OS bitness only, not the bitness of the process.
             osType = Environment.Is64BitOperatingSystem ? "x64 Windows" : "x86 Windows";
         }
@@ -320,14 +318,13 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Monitoring
         /// <returns>The PosEvent DTO object.</returns>
         public static PosEvent ConvertToDto(StoredPosEvent posEvent)
         {
-            // The stored time is relabelled as UTC without conversion, even though it was recorded
-            // in local time.
+            // The stored time was recorded in local time and is converted to UTC.
             return new PosEvent
                        {
                            EventType = posEvent.EventType,
                            EventScope = posEvent.EventScope,
                            EventSource = posEvent.EventSource,
-                           TimeStamp = DateTime.SpecifyKind(posEvent.DateTime, DateTimeKind.Utc),
+                           TimeStamp = posEvent.DateTime.ToUniversalTime(),
                            Duration = posEvent.Duration,
                            SourceMethodName = posEvent.SourceMethodName,
                            OsType = posEvent.OsType,
