@@ -242,6 +242,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 			private readonly IInputObservable inputEvents;
 			private CancellationTokenSource photoCancelTokenSource;
 			private readonly CompositeDisposable resources = new CompositeDisposable();
+			private readonly CompositeDisposable cardSubscriptions = new CompositeDisposable();
 
 			public StepAuthorization(IJalneLioWizardModel model, IInputObservable inputEvents)
 				: base(model)
@@ -253,6 +254,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 				// Holds card-reader priority 10 for the life of the wizard, matching the priority
 				// of the subscriptions made in Enter.
 				AddDisposable(MainControllerInstance.Instance.CardProcessor.CreateProcessorPriorityThresholdHolder(10));
+				AddDisposable(cardSubscriptions);
 			}
 
 			public void Dispose()
@@ -315,14 +317,15 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 
 			public override void Enter()
 			{
-				// Enter adds new subscriptions every time it runs, and Exit removes none. They
-				// stay until Dispose.
-				AddDisposable(inputEvents.SubscribeToCardRolled(OnCardRolledEvent, OnCardError, "JalneLioPreliminaryPayments", 10));
-				AddDisposable(inputEvents.SubscribeToCardRolled(OnCardRolledEvent, OnCardError, "jalneLioEvtazo", 10));
+				// Swipes are taken only while this step is shown: Exit removes the subscriptions
+				// and a later Enter makes them again.
+				cardSubscriptions.Add(inputEvents.SubscribeToCardRolled(OnCardRolledEvent, OnCardError, "JalneLioPreliminaryPayments", 10));
+				cardSubscriptions.Add(inputEvents.SubscribeToCardRolled(OnCardRolledEvent, OnCardError, "jalneLioEvtazo", 10));
 			}
 
 			public override void Exit()
 			{
+				cardSubscriptions.Clear();
 			}
 
 			/// <summary>
@@ -450,8 +453,9 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 
 			private void StartGetUserPhotoTask()
 			{
-				// A new token source replaces the previous one without cancelling it, so an
-				// earlier photo request can still complete.
+				// The previous request is cancelled before a new token source replaces it, so an
+				// earlier guest's photo cannot overwrite the current one.
+				photoCancelTokenSource?.Cancel();
 				photoCancelTokenSource = new CancellationTokenSource();
 				var getPhotoTask = JalneLioServiceFacade.Instance.GetUserPhotoTask(Model.Card.Identity, photoCancelTokenSource.Token);
 

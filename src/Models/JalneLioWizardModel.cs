@@ -246,8 +246,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Models
             {
                 throw new InvalidOperationException();
             }
-            // Only free products not yet added to the order are passed on in the result.
-            var freeProducts = new List<IJalneLioFreeProductModel>(FreeProducts.Where(p => !p.Added));
+            // Only the free products chosen to be added to the order are passed on in the result.
+            var freeProducts = new List<IJalneLioFreeProductModel>(FreeProducts.Where(p => p.Added));
             return new JalneLioWizardResult(Card, freeProducts, DiscountSums, SumNumpadState.DecimalValue);
         }
 
