@@ -298,9 +298,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
             }
 
             var typesForFiltering = typesByOperations[ProcessOperationRules.RemoveAllPreviousWithSameType];
-            // Despite its name this is true when filtering is needed.
-            var noNeedsFiltering = requests.Any(request => typesForFiltering.Contains(request.OperationType));
-            if (!noNeedsFiltering)
+            var needsFiltering = requests.Any(request => typesForFiltering.Contains(request.OperationType));
+            if (!needsFiltering)
             {
                 return requests;
             }
