@@ -504,10 +504,10 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
                 {
                     var addBonusRequest = request.GetTyped<global::jalneLio.Service.Contracts.Front.Data.JalneLioRequestInfo>();
                     addBonusRequest.OrganizationExternalId = organizationId;
-                    var result1 = context.Caller.Execute(service => service.AddBonus(addBonusRequest), new RequestAdditionalInformation{
+                    var operationResult = context.Caller.Execute(service => service.AddBonus(addBonusRequest), new RequestAdditionalInformation{
                         OrderNumber = addBonusRequest.Number
                     });
-                    result = (new JalneLioResponse(request.Id, result1));
+                    result = (new JalneLioResponse(request.Id, operationResult));
                     break;
                 }
                 case JalneLioOperationType.RegisterPaidOrder:
@@ -519,21 +519,21 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
                         {
                             OrderNumber = addBonusByPromoCodeOrOrderIdRequest.Number
                         };
-                        var result1 = monitoringService.LogEvent(
+                        var operationResult = monitoringService.LogEvent(
                             () => context.Caller.Execute(service => service.RegisterPaidOrder(addBonusByPromoCodeOrOrderIdRequest), additionalInfo),
                             PosEventType.Close, addBonusByPromoCodeOrOrderIdRequest);
 
-                        result = (new JalneLioResponse(request.Id, result1));
+                        result = (new JalneLioResponse(request.Id, operationResult));
                     break;
                 }
                 case JalneLioOperationType.CancelOrder:
                 {
                     var cancelOrderRequest = request.GetTyped<global::jalneLio.Service.Contracts.Front.Data.JalneLioAbortRequestInfo>();
                     cancelOrderRequest.OrganizationExternalId = organizationId;
-                    var result1 = monitoringService.LogEvent(
+                    var operationResult = monitoringService.LogEvent(
                         () => context.Caller.Execute(service => service.Abort(cancelOrderRequest),
                             request.GetRequestAdditionalInformation()), PosEventType.Reset, cancelOrderRequest);
-                    result = new JalneLioResponse(request.Id, result1);
+                    result = new JalneLioResponse(request.Id, operationResult);
                     break;
                 }
                 case JalneLioOperationType.UnbindOrder:
