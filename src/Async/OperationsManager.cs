@@ -512,16 +512,16 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
                 }
                 case JalneLioOperationType.RegisterPaidOrder:
                 {
-                        var addBonusByPromoCodeOrOrderIdRequest = request.GetTyped<global::jalneLio.Service.Contracts.Front.Data.JalneLioOrderInfo>();
-                        addBonusByPromoCodeOrOrderIdRequest.OrganizationExternalId = organizationId;
+                        var registerPaidOrderRequest = request.GetTyped<global::jalneLio.Service.Contracts.Front.Data.JalneLioOrderInfo>();
+                        registerPaidOrderRequest.OrganizationExternalId = organizationId;
 
                         var additionalInfo = new RequestAdditionalInformation
                         {
-                            OrderNumber = addBonusByPromoCodeOrOrderIdRequest.Number
+                            OrderNumber = registerPaidOrderRequest.Number
                         };
                         var operationResult = monitoringService.LogEvent(
-                            () => context.Caller.Execute(service => service.RegisterPaidOrder(addBonusByPromoCodeOrOrderIdRequest), additionalInfo),
-                            PosEventType.Close, addBonusByPromoCodeOrOrderIdRequest);
+                            () => context.Caller.Execute(service => service.RegisterPaidOrder(registerPaidOrderRequest), additionalInfo),
+                            PosEventType.Close, registerPaidOrderRequest);
 
                         result = (new JalneLioResponse(request.Id, operationResult));
                     break;
