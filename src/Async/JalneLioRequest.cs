@@ -58,11 +58,11 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
 			{
 				var ser = new DataContractSerializer(typeof(RequestAdditionalInformation));
 				using (var sr = new StringReader(requestAdditionalInformation))
-				using (var readerWriter = new XmlTextReader(sr))
+				using (var reader = new XmlTextReader(sr))
 				{
 					// The result is cached, so later changes to the Xml string are not picked up
 					// by this object.
-					rawRequestAdditionalInformation = (RequestAdditionalInformation)ser.ReadObject(readerWriter);
+					rawRequestAdditionalInformation = (RequestAdditionalInformation)ser.ReadObject(reader);
 				}
 			}
 
@@ -169,9 +169,9 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
 				// declared parameter type.
 				DataContractSerializer ser = new DataContractSerializer(requestAdditionalInformation.GetType());
 				using (var sw = new StringWriter())
-				using (var readerWriter = new XmlTextWriter(sw))
+				using (var writer = new XmlTextWriter(sw))
 				{
-					ser.WriteObject(readerWriter, requestAdditionalInformation);
+					ser.WriteObject(writer, requestAdditionalInformation);
 					RequestAdditionalInformation = sw.ToString();
 				}
 			}
