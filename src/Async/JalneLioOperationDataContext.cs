@@ -219,7 +219,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Async
 			Func<IJalneLioRequest, JalneLioRequest> makeRequest =
 				request => new JalneLioRequest
 				{
-					Id = ((IWithId<Guid>)request).Id,
+					Id = request.Id,
 					Completed = request.Completed,
 					OperationType = request.OperationType,
 					OrderId = request.OrderId,
