@@ -131,14 +131,14 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             {
                 // A null result is logged and ignored, while a JalneLioException becomes an error
                 // message for the user; any other exception propagates to the card processor.
-                var kactResult = JalneLioOperations.CallActivateKeyword(order, jalneLioCardIdentity, JalneLioCommon.GetDefaultJalneLioPaymentType(), JalneLioPluginContext.PointOfSaleService.GetPointOfSale(order.Id));
-                if (kactResult == null)
+                var activationResult = JalneLioOperations.CallActivateKeyword(order, jalneLioCardIdentity, JalneLioCommon.GetDefaultJalneLioPaymentType(), JalneLioPluginContext.PointOfSaleService.GetPointOfSale(order.Id));
+                if (activationResult == null)
                 {
                     Log.Debug("KeywordActivationResult is null");
                     return;
                 }
 
-                ProcessActivationResult(order, kactResult);
+                ProcessActivationResult(order, activationResult);
             }
             catch (JalneLioException exception)
             {
@@ -218,8 +218,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         /// </summary>
         internal static void OnNavigatedToPaymentPage(Guid orderId, ILockedObjectsToken token)
         {
-            var worker = OnAddItemsPaymentPage(orderId);
-            if (worker == null)
+            var orderBuilder = OnAddItemsPaymentPage(orderId);
+            if (orderBuilder == null)
             {
                 return;
             }
@@ -227,7 +227,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             // The builder is saved only when processing returns one; a null result means nothing
             // changes, either because the plugin is off, the order is closed, or an error was
             // reported.
-            worker.ToBaseOrder().Save(token);
+            orderBuilder.ToBaseOrder().Save(token);
         }
 
         /// <summary>
