@@ -138,8 +138,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
 
             // Once a factory has been opened its credentials are frozen, so it must be closed and
             // rebuilt from the same endpoint.
-            bool isChannelFactoryStateValidated = channelFactory.State != CommunicationState.Created;
-            if (isChannelFactoryStateValidated)
+            bool needsRebuild = channelFactory.State != CommunicationState.Created;
+            if (needsRebuild)
             {
                 if (channelFactory.State.In(CommunicationState.Opened, CommunicationState.Opening))
                 {
@@ -163,7 +163,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 credentials.UserName.Password = password;
             }
 
-            if (isChannelFactoryStateValidated)
+            if (needsRebuild)
             {
                 // Only rebuilt factories are reopened; a factory still in Created state is left
                 // for its owner to open.
