@@ -208,21 +208,21 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             catch (Exception exc)
             {
                 // Обработка обычных не перехваченных исключений
-                ErrorDescription wrappedException = exc.WrapJalneLioException();
-                Log.Error(String.Format(Brarovo.Front.Localization.Resources.JalneLioLocalResources.ServiceFailedErrorTemplate, wrappedException.ErrorForLog), exc);
+                ErrorDescription errorDescription = exc.WrapJalneLioException();
+                Log.Error(String.Format(Brarovo.Front.Localization.Resources.JalneLioLocalResources.ServiceFailedErrorTemplate, errorDescription.ErrorForLog), exc);
 
                 // With no user-facing text the original exception is rethrown unchanged, keeping
                 // its type and stack trace.
-                if (wrappedException.ErrorForUser == null)
+                if (errorDescription.ErrorForUser == null)
                 {
                     throw;
                 }
                 
-                Log.DebugFormat("Callback failed with message \"{0}\"", wrappedException.ErrorForUser);
+                Log.DebugFormat("Callback failed with message \"{0}\"", errorDescription.ErrorForUser);
 
                 // The fault reason is copied so callers can tell protocol faults apart from local
                 // errors.
-                throw new JalneLioException(wrappedException.ErrorForUser) { FaultReason = wrappedException.FaultReason };
+                throw new JalneLioException(errorDescription.ErrorForUser) { FaultReason = errorDescription.FaultReason };
             }
         }
 
