@@ -1,5 +1,4 @@
 using System;
-using System.Xml.Linq;
 using log4net;
 using Brarovo.CashServer.Agent.Print;
 using Brarovo.Framework.Common;
@@ -45,7 +44,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 var fiscalData = JalneLioServiceFacade.Instance.Abort(order.Id);
                 if (fiscalData != null && !fiscalData.ChequeFooterXml.IsNullOrEmpty())
                 {
-                    PrintManager.PrintReceiptChequeForDefaultCashRegister((XElement)new Doc(JalneLioChequeSubscriber.GetPreparedChequeFooter(fiscalData.ChequeFooterXml)));
+                    PrintManager.PrintReceiptChequeForDefaultCashRegister(new Doc(JalneLioChequeSubscriber.GetPreparedChequeFooter(fiscalData.ChequeFooterXml)));
                 }
             }
             catch (Exception e)
