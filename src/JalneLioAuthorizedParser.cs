@@ -37,10 +37,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
 			var cardTrack = trackData.Track2;
 			var externalIdType = GetExternalIdType(trackData);
 
-			var overriden = JalneLioCommon.IsJalneLioConfigured();
-
 			// An unconfigured plugin or an empty track 2 is not handled here.
-			if (!overriden || string.IsNullOrEmpty(cardTrack))
+			if (!JalneLioCommon.IsJalneLioConfigured() || string.IsNullOrEmpty(cardTrack))
 			{
 				return null;
 			}

@@ -112,8 +112,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
 		public override void OnRemove(Guid orderId)
 		{
 			base.OnRemove(orderId);
-			const string logMessage = "Removing bonus: UnbindUser";
-			Log.InfoFormat(logMessage);
+			Log.InfoFormat("Removing bonus: UnbindUser");
 			// Releases the card binding for the order after the base removal.
 			JalneLioServiceFacade.Instance.Unbind(orderId);
 		}

@@ -200,8 +200,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
 
             if (newPromoCode != null)
             {
-                var serverCode = newPromoCode.PromoCode;
-                Log.DebugFormat("New promocode received [{0}]", serverCode);
+                Log.DebugFormat("New promocode received [{0}]", newPromoCode.PromoCode);
 
                 // An empty footer from the service is treated like a missing one.
                 var preparedChequeData = newPromoCode.ChequeFooterXml.IsNullOrEmpty()

@@ -294,9 +294,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         {
             // Replenish identifies the card by track 2 data, and Sum and FullSum both carry the
             // replenished amount.
-            string format = $"cardNumber: {cardNumber}, sum: {sum}, order: {orderId}";
-
-            Log.Debug(format);
+            Log.Debug($"cardNumber: {cardNumber}, sum: {sum}, order: {orderId}");
 
             var request = new JalneLioRequestInfo
             {
@@ -549,9 +547,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 throw new ArgumentNullException(nameof(request));
             }
 
-            var format = $"Request: {request}";
-
-            Log.Debug(format);
+            Log.Debug($"Request: {request}");
 
             request.OrganizationExternalId = JalneLioConfig.OrganizationId;
             request.TerminalId = ServiceFactory.Instance.Config.CashServerConfig.TerminalId;
