@@ -697,14 +697,14 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             }
 
 
-            var braratro = JalneLioOperations.UpdateOrder(order, PointOfSaleService.GetPointOfSale(order.Id));
-            if (braratro == null)
+            var card = JalneLioOperations.UpdateOrder(order, PointOfSaleService.GetPointOfSale(order.Id));
+            if (card == null)
             {
                 return;
             }
 
-            e.Model.Campaigns = braratro.DiscountMarketingCampaigns;
-            e.Model.TotalDiscount = braratro.TotalDiscountSum;
+            e.Model.Campaigns = card.DiscountMarketingCampaigns;
+            e.Model.TotalDiscount = card.TotalDiscountSum;
         }
 
         #endregion
