@@ -55,13 +55,13 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 return string.Empty;
             }
 
-            var toShow = cardnumber.Length - SymbolsOnCardToShow;
-            if (toShow <= 0)
+            var maskedLength = cardnumber.Length - SymbolsOnCardToShow;
+            if (maskedLength <= 0)
             {
                 return cardnumber;
             }
 
-            return cardnumber.Substring(toShow).PadLeft(cardnumber.Length, '*');
+            return cardnumber.Substring(maskedLength).PadLeft(cardnumber.Length, '*');
         }
 
         public static bool IsNeedToGiveBonus(IBaseOrder order)
