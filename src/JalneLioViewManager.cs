@@ -194,13 +194,13 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
             var priceCategory = order.GetPriceCategory();
             // Only products that can be selected in this order's section, price category and price
             // list are considered.
-            var products = ModelFactoryBase.Instance.AllProducts.GetAllProducts().Where(p => Check(order, priceCategory, p.BaseProduct));
+            var products = ModelFactoryBase.Instance.AllProducts.GetAllProducts().Where(p => IsAvailableForSelection(order, priceCategory, p.BaseProduct));
             // Product codes match case-insensitively; duplicates in the list are harmless.
             var productCodeHashTable = new HashSet<string>(productCodes, StringComparer.InvariantCultureIgnoreCase);
             return products.Where(p => productCodeHashTable.Contains(p.BaseProduct.Num)).ToList();
         }
 
-        private static bool Check(IBaseOrder order, IClientPriceCategory priceCategory, IProduct product)
+        private static bool IsAvailableForSelection(IBaseOrder order, IClientPriceCategory priceCategory, IProduct product)
         {
             var basePriceListDocument = ServiceFactory.Instance.PriceList.GetActiveBasePriceListDocument(product, null);
             var basePriceListId = basePriceListDocument == null ? (Guid?) null : basePriceListDocument.Id;
