@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Linq;
 using log4net;
 using Brarovo.CashServer.Agent.Print;
 using Brarovo.Framework.Common;
@@ -44,7 +45,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
                 var fiscalData = JalneLioServiceFacade.Instance.Abort(order.Id);
                 if (fiscalData != null && !fiscalData.ChequeFooterXml.IsNullOrEmpty())
                 {
-                    PrintManager.PrintReceiptChequeForDefaultCashRegister(new Doc(JalneLioChequeSubscriber.GetPreparedChequeFooter(fiscalData.ChequeFooterXml)));
+                    PrintManager.PrintReceiptChequeForDefaultCashRegister((XElement)new Doc(JalneLioChequeSubscriber.GetPreparedChequeFooter(fiscalData.ChequeFooterXml)));
                 }
             }
             catch (Exception e)
