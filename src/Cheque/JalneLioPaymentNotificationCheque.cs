@@ -76,10 +76,10 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Cheque
             if (card.Identity.ExternalIdType.In(JalneLioExternalIdType.Other, JalneLioExternalIdType.PhoneNumber))
             {
                 // A phone identity uses its own label; both labels print the masked id.
-                var nbr = card.Identity.ExternalIdType == JalneLioExternalIdType.PhoneNumber
+                var identityFormat = card.Identity.ExternalIdType == JalneLioExternalIdType.PhoneNumber
                     ? JalneLioLocalResources.NotificationChequeGuestIdentityPhone
                     : JalneLioLocalResources.NotificationChequeGuestIdentity;
-                yield return new Left(string.Format(nbr, JalneLioCommon.GetMaskedCardNumber(card.Identity.ExternalId)));
+                yield return new Left(string.Format(identityFormat, JalneLioCommon.GetMaskedCardNumber(card.Identity.ExternalId)));
                 yield return new Np();
             }
             yield return new Pair(JalneLioLocalResources.NotificationChequeOrderSum, CurrencyHelper.MoneyToStringForPrint(card.OrderSum));
