@@ -54,17 +54,17 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Evtazo
 			if (track2.Length < PanLength) return null; 
 			
 			// Only the first 16 characters are read as the PAN; anything after them is ignored.
-			var th1 = track2.Substring(0, PanLength);
-			if (!IsCorrectPan(th1)) return null;
+			var pan = track2.Substring(0, PanLength);
+			if (!IsCorrectPan(pan)) return null;
 
-			var bin = GetBinFromPan(th1);
+			var bin = GetBinFromPan(pan);
 			// Bonus BINs send the PAN itself, with a derived EAN as the printable number. Payment
 			// BINs send only a hash and show the last five digits, so the full PAN is never used
 			// as the identity.
 			return JalneLioFrontConfig.Instance.EvtazoBonusBins.Contains(bin)
-				? new EvtazoCard(new EvtazoIdentity(th1, Ean(th1), EvtazoIdentityType.Pan)) 
+				? new EvtazoCard(new EvtazoIdentity(pan, Ean(pan), EvtazoIdentityType.Pan)) 
 				: JalneLioFrontConfig.Instance.EvtazoPaymentBins.Contains(bin)
-					? new EvtazoCard(new EvtazoIdentity(Hash(th1), th1.Substring(th1.Length - 5), EvtazoIdentityType.PanHash))
+					? new EvtazoCard(new EvtazoIdentity(Hash(pan), pan.Substring(pan.Length - 5), EvtazoIdentityType.PanHash))
 					: null;
 		}
 
@@ -85,7 +85,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Evtazo
 			// PAN digit are dropped.
 			for (var i = 0; i < 9; i++)
 			{
-				bytes[i + 3] = (byte)(pan[6 + i] - '0');
+				bytes[i + 3] = (byte)(pan[BinLength + i] - '0');
 			}
 			var sum = 0;
 			for (var i = 0; i < 12; i++)
