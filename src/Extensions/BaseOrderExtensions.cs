@@ -350,7 +350,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Extensions
                            ProductCode = orderEntry.Dish.Num,
                            ProductName = orderEntry.Dish.Name,
                            ProductCategory = orderEntry.Category?.Name,
-                           CanBePayedWithJalneLio = IsIncompatibleWithProduct(jalneLioPaymentType, orderEntry.Dish) == null ? (bool?)null : !IsIncompatibleWithProduct(jalneLioPaymentType, orderEntry.Dish),
+                           CanBePayedWithJalneLio = IsIncompatibleWithProduct(jalneLioPaymentType, orderEntry.Dish) == null ? null : !IsIncompatibleWithProduct(jalneLioPaymentType, orderEntry.Dish),
                            FixedPrice = orderPrices[orderEntry].Price,
                        };
 
