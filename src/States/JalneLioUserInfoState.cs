@@ -89,17 +89,17 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.States
 		private void StartGetUserPhotoTask(JalneLioUserInfoModel model)
 		{
 			cancelTokenSource = new CancellationTokenSource();
-			var successTask = JalneLioServiceFacade.Instance.GetUserPhotoTask(userCard.Identity, cancelTokenSource.Token);
+			var getPhotoTask = JalneLioServiceFacade.Instance.GetUserPhotoTask(userCard.Identity, cancelTokenSource.Token);
 			// The photo is applied on the UI thread and only when the request succeeds; cancelling
 			// the token skips it.
-			var errorTask = successTask.ContinueWith(t => model.SetPhoto(t.Result), cancelTokenSource.Token,
+			var setPhotoTask = getPhotoTask.ContinueWith(t => model.SetPhoto(t.Result), cancelTokenSource.Token,
 				TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.FromCurrentSynchronizationContext());
 			
 			// Failures of both the request and the photo update go to the same handler; these
 			// continuations use CancellationToken.None so they still run after a cancel.
-			successTask.ContinueWith(t => GetUserPhotoTaskErrorHandler(t, model), CancellationToken.None,
+			getPhotoTask.ContinueWith(t => GetUserPhotoTaskErrorHandler(t, model), CancellationToken.None,
 				TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
-			errorTask.ContinueWith(t => GetUserPhotoTaskErrorHandler(t, model), CancellationToken.None,
+			setPhotoTask.ContinueWith(t => GetUserPhotoTaskErrorHandler(t, model), CancellationToken.None,
 				TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
 		}
 
