@@ -83,15 +83,15 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Models
             {
                 // Copied once so the emptiness check, the stored value and the sum all read one
                 // snapshot instead of enumerating the source three times.
-                List<DiscountMarketingCampaign> tmp = discountMarketingCampaigns.ToList();
+                List<DiscountMarketingCampaign> campaigns = discountMarketingCampaigns.ToList();
                 // An empty sequence is treated like null: the campaign block stays hidden,
                 // DiscountMarketingCampaigns stays null and Total stays zero.
-                if (tmp.Any())
+                if (campaigns.Any())
                 {
                     DiscountMarketingCampaignsVisible = true;
-                    DiscountMarketingCampaigns = tmp;
+                    DiscountMarketingCampaigns = campaigns;
                     // Sum of every campaign's discount, for example 5 and 2.5 give a Total of 7.5.
-                    Total = tmp.Sum(x => x.TotalDiscount);
+                    Total = campaigns.Sum(x => x.TotalDiscount);
                 }
             }
 
