@@ -162,8 +162,8 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Models
             FreeProductsAdded = new List<IProductOrderItemBuilder>();
             DiscountMarketingCampaigns = new List<DiscountMarketingCampaign>();
             OrderSum = Services.Orders.GetResultSum(order);
-            CardNumberNumpadState = AddDisposable(ModelFactory.GetDigitStringValueInput(16));
-            BarcodeNumpadState = AddDisposable(ModelFactory.GetDigitStringValueInput(13));
+            CardNumberNumpadState = AddDisposable(ModelFactory.GetDigitStringValueInput(JalneLioCardViewModel.NumberMaxLength));
+            BarcodeNumpadState = AddDisposable(ModelFactory.GetDigitStringValueInput(JalneLioCardViewModel.BarcodeMaxLength));
             // Zero is the floor here, and the very large ceiling is only a starting value.
             // UpdateMaxPaymentSum later replaces it with the real limit.
             SumNumpadState = AddDisposable(ModelFactory.GetMoneyValueInput(9999999999999999999m, decimal.Zero, decimal.Zero, false));
