@@ -10,7 +10,7 @@ using Brarovo.CashServer.Services.EntityBuilders.Deliveries;
 using Brarovo.CashServer.Services.EntityBuilders.Orders;
 using Brarovo.Common.Ui;
 using Brarovo.Front.Common.Ui.MvcFramework.ModelInterfaces.ValueInput;
-using jalneLioUserPhoto = jalneLio.Service.Contracts.Front.Data.JalneLioUserPhoto;
+using JalneLioUserPhoto = jalneLio.Service.Contracts.Front.Data.JalneLioUserPhoto;
 using JalneLioOrderInfo = jalneLio.Service.Contracts.Front.Data.JalneLioOrderInfo;
 
 namespace Brarovo.CashServer.PaymentSystem.jalneLio.ModelInterface
@@ -142,7 +142,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.ModelInterface
         /// Задать фотографию пользователя
         /// </summary>
         /// <param name="jalneLioUserPhoto">Полученная информация о фотографии</param>
-        void SetPhoto(jalneLioUserPhoto jalneLioUserPhoto);
+        void SetPhoto(JalneLioUserPhoto jalneLioUserPhoto);
         /// <summary>
         /// Задать сообщение об ошибке фотографии
         /// </summary>
