@@ -301,11 +301,9 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Models
                         return true;
 
                     // Otherwise the input must be non-empty and a valid EAN-8 or EAN-13 code.
-                    var isOkButtonEnabled = !String.IsNullOrEmpty(barcodeNumpadStateStringValue) && 
-                                            (BarcodeEan8.IsValid(barcodeNumpadStateStringValue)
-                                            || BarcodeEan13.IsValid(barcodeNumpadStateStringValue));
-
-                    return isOkButtonEnabled;
+                    return !String.IsNullOrEmpty(barcodeNumpadStateStringValue) && 
+                           (BarcodeEan8.IsValid(barcodeNumpadStateStringValue)
+                           || BarcodeEan13.IsValid(barcodeNumpadStateStringValue));
                 }
                 case UserSearchType.PhoneNumber:
                     return !String.IsNullOrEmpty(PhoneNumberNumpadState.StringValue);

@@ -540,8 +540,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Models
             get { return _userSearchType_cached; }
             set
             {
-                var isSame = Equals(value, _userSearchType_cached);
-                if (isSame)
+                if (Equals(value, _userSearchType_cached))
                 {
                     return;
                 }
