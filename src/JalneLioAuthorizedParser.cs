@@ -162,9 +162,9 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
 						Log.Error(e);
 						throw new CardParserException(e.Message);
 					}
-					catch (Exception e2)
+					catch (Exception e)
 					{
-						Log.Error(e2);
+						Log.Error(e);
 						throw new CardParserException(Resources.JalneLioLocalResources.UnknownServiceFailedError);
 					}
 				}, Resources.JalneLioLocalResources.RequestingJalneLioCardInfo, null, false);

@@ -289,7 +289,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio {
             string errorMessage = string.Empty;
             
             // The editing context is set only while the service is asked about the maximum
-            // payment, and it is cleared again at 291 once the progress bar has finished.
+            // payment, and it is cleared again below once the progress bar has finished.
             JalneLioPluginContext.CurrentPreliminaryPaymentItemEditingContext = new PreliminaryPaymentItemEditingContext(
                 ServiceFactory.Instance.Orders.GetResultSum(order), 
                 newSum);

@@ -1,7 +1,7 @@
 using System;
 using Brarovo.Framework.Attributes.JetBrains;
 
-using jalneLioUserSex = jalneLio.Service.Contracts.Front.Data.JalneLioUserSex;
+using JalneLioUserSex = jalneLio.Service.Contracts.Front.Data.JalneLioUserSex;
 
 namespace Brarovo.CashServer.PaymentSystem.jalneLio
 {
@@ -17,7 +17,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio
         /// </summary>
         string fullName;
         DateTime? firstVisit;
-        jalneLioUserSex? sex;
+        JalneLioUserSex? sex;
         DateTime? birthday;
         decimal balance;
         int? visitsCount;

@@ -95,7 +95,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
             {
                 // A JalneLioException closes the popup with Cancel before the error shows; any
                 // other exception is not caught here.
-                this.model.Card = this.RetriveCardNumberByUserInput(
+                this.model.Card = this.RetrieveCardByUserInput(
                     this.GetNumpadNumber(),
                     this.model.UserSearchType.ToUserSearchScope());
             }
@@ -124,7 +124,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
         /// если карта партнёра не найдена или номер не является картой партнёра, спрашиваем 
         /// выбранный тип номера jalneLio по номеру.
         /// </summary>
-        private JalneLioCard RetriveCardNumberByUserInput(string number, UserSearchScope userSearchScope)
+        private JalneLioCard RetrieveCardByUserInput(string number, UserSearchScope userSearchScope)
         {
             // Every branch runs inside the progress-bar call, so the service requests happen while
             // the progress bar is shown.

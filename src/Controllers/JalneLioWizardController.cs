@@ -365,7 +365,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 				JalneLioCard card;
 				try
 				{
-					card = RetriveCardNumberByUserInput(number, userSearchScope);
+					card = RetrieveCardByUserInput(number, userSearchScope);
 				}
 				catch (JalneLioException ex)
 				{
@@ -396,7 +396,7 @@ namespace Brarovo.CashServer.PaymentSystem.jalneLio.Controllers
 				return true;
 			}
 
-			private JalneLioCard RetriveCardNumberByUserInput(string number, UserSearchScope userSearchScope)
+			private JalneLioCard RetrieveCardByUserInput(string number, UserSearchScope userSearchScope)
 			{
                 return ViewManager.ExecuteWithProgressBar(
                     () => JalneLioServiceFacade.Instance.GetCardInfoForNumber(number, userSearchScope),
