@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Brarovo.CashServer.Data.Entities.Events;
 using Brarovo.CashServer.Services;
@@ -30,24 +29,6 @@ namespace JalneLio.Tests
             return front;
         }
 
-        /// <summary>Runs the command and returns what the front printed.</summary>
-        private static string Run(Front front, string command)
-        {
-            var console = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                front.Execute(command);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-
-            return output.ToString();
-        }
-
         /// <summary>The bonus events queued for the order: sum, cancelled. (No host types in member signatures: xunit's discovery
         /// would load the host's assembly before the contracts, which Mono's WCF needs first.)</summary>
         private static Tuple<decimal, bool>[] BonusEvents(Guid orderId)
@@ -66,7 +47,7 @@ namespace JalneLio.Tests
             using (var front = StartWithOrder(swipeAnnasCard: true))
             {
                 front.Execute("bill");
-                var cheque = Run(front, "close");
+                var cheque = TestFront.Run(front, "close");
 
                 Assert.Equal(545.00m, front.Service.State.GetBalance(AnnasCard));
                 Assert.Contains("Bonus credited (5%)  45.00", cheque);
@@ -97,7 +78,7 @@ namespace JalneLio.Tests
         {
             using (var front = StartWithOrder(swipeAnnasCard: false))
             {
-                var bill = Run(front, "bill");
+                var bill = TestFront.Run(front, "bill");
 
                 var promoCode = front.Service.State.GetOrder(front.Order.Id.ToString()).PromoCode;
                 Assert.NotNull(promoCode);
@@ -112,7 +93,7 @@ namespace JalneLio.Tests
             {
                 front.Execute("bill");
                 front.Execute("close");
-                var printed = Run(front, "storno");
+                var printed = TestFront.Run(front, "storno");
 
                 Assert.Equal(1, CallsCount(front, "Abort"));
                 Assert.Equal(500.00m, front.Service.State.GetBalance(AnnasCard));

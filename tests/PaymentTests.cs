@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Brarovo.CashServer.Agent.Print;
 using Brarovo.CashServer.PaymentSystem.jalneLio;
@@ -39,7 +38,7 @@ namespace JalneLio.Tests
             {
                 front.Execute("order Tea=80");
 
-                var output = Run(front, "payment " + BorisCard + " 100");
+                var output = TestFront.Run(front, "payment " + BorisCard + " 100");
 
                 Assert.Contains("[message box: error] Insufficient funds on the card.", output);
                 Assert.NotEqual("100.00 New", LoyaltyPayment(front));
@@ -149,24 +148,6 @@ namespace JalneLio.Tests
         {
             var payments = front.Order.Payments.OfType<JalneLioPaymentItem>().Select(p => p.Sum.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " " + p.Status).ToList();
             return payments.Count == 0 ? null : string.Join(", ", payments);
-        }
-
-        /// <summary>Runs the command and returns what the front printed.</summary>
-        private static string Run(Front front, string command)
-        {
-            var console = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                front.Execute(command);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-
-            return output.ToString();
         }
     }
 }

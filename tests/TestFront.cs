@@ -21,6 +21,24 @@ namespace JalneLio.Tests
             return Path.Combine(Path.GetTempPath(), "JalneLioTests", Guid.NewGuid().ToString("N"));
         }
 
+        /// <summary>Runs the command and returns what the front printed.</summary>
+        public static string Run(Front front, string command)
+        {
+            var console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                front.Execute(command);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            return output.ToString();
+        }
+
         /// <summary>Waits for what the plug-in does on its own threads.</summary>
         public static void WaitFor(Func<bool> condition, int seconds = 20)
         {
